@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
 using GarriZo.Facade;
-using GarriZo.Facade.FacadeUtils;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Facade.StateManagement;
 using GarriZo.Facade.Telemetry;

@@ -8,10 +8,13 @@ namespace GarriZo.DetailedMassing
     public enum FloorBandKind
     {
         Standard,
+        Normal = Standard,
         Lobby,
         Mechanical,
         Transfer,
         Amenity,
-        Custom
+        Custom,
+        BuildingMassFacade,
+        StructuralSplit
     }
 }

@@ -30,12 +30,6 @@ namespace GarriZo.DetailedMassing
             };
         }
     }
-    public enum FloorBandKind
-    {
-        Podium,
-        Tower,
-        Special
-    }
 
     public sealed class MassingFloorAssignment
     {

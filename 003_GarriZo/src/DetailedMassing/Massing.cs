@@ -620,13 +620,13 @@ namespace GarriZo.DetailedMassing
             }
 
             var template = new IndexSetParameter(
-                id: "indexSet",
-                name: "Index Set",
+                name: "indexSet",
+                label: "Index Set",
                 description: string.Empty,
-                originObject: assignment,
-                symbolSet: string.Empty,
-                minValue: 0,
-                maxValue: 10000);
+                parent: assignment,
+                defaultSpec: string.Empty,
+                min: 0,
+                max: 10000);
             template.SetValue(assignment?.IndexSetSpec ?? string.Empty);
             return (template.GetValue() as List<int> ?? new List<int>()).Distinct().OrderBy(static id => id).ToList();
         }
@@ -942,9 +942,9 @@ namespace GarriZo.DetailedMassing
                                         preferDoubleHeightMechanical,
                                         isTowerContext,
                                         allowLooseOnlyFallback,
-                                        resolvedPodiumTopFloorIndex: null,
-                                        resolveSymbolToken: null,
-                                        geometryTolerance: 0.000001)
+                                        podiumTopFloorIndex: null,
+                                        indexSetSymbolResolver: null,
+                                        tolerance: 0.000001)
                                     ?? floorBands;
             // The floor bands are built twice. The first pass has no podium index and no symbol
             // resolver, and serves only to find the podium top floor. The second pass feeds that
@@ -963,9 +963,9 @@ namespace GarriZo.DetailedMassing
                        preferDoubleHeightMechanical,
                        isTowerContext,
                        allowLooseOnlyFallback,
-                       resolvedPodiumTopFloorIndex: podiumTopFloorIndex,
-                       resolveSymbolToken: token => ResolveIndexSetSymbolToken(token, breps),
-                       geometryTolerance: 0.000001)
+                       podiumTopFloorIndex: podiumTopFloorIndex,
+                       indexSetSymbolResolver: token => ResolveIndexSetSymbolToken(token, breps),
+                       tolerance: 0.000001)
                    ?? floorBands;
         }
 
@@ -1093,13 +1093,13 @@ namespace GarriZo.DetailedMassing
                 {
                     var assignment = validAssignments[j];
                     var template = new IndexSetParameter(
-                        id: "indexSet",
-                        name: "Index Set",
+                        name: "indexSet",
+                        label: "Index Set",
                         description: string.Empty,
-                        originObject: this,
-                        symbolSet: string.Empty,
-                        minValue: 0,
-                        maxValue: maxIndex);
+                        parent: this,
+                        defaultSpec: string.Empty,
+                        min: 0,
+                        max: maxIndex);
                     template.SetValue(assignment.IndexSetSpec ?? string.Empty);
                     var indices = (template.GetValue() as List<int>) ?? new List<int>();
                     for (var k = 0; k < indices.Count; k++)
@@ -1181,13 +1181,13 @@ namespace GarriZo.DetailedMassing
                 }
 
                 var template = new IndexSetParameter(
-                    id: "indexSet",
-                    name: "Index Set",
+                    name: "indexSet",
+                    label: "Index Set",
                     description: string.Empty,
-                    originObject: this,
-                    symbolSet: string.Empty,
-                    minValue: 0,
-                    maxValue: maximumFloorIndex);
+                    parent: this,
+                    defaultSpec: string.Empty,
+                    min: 0,
+                    max: maximumFloorIndex);
                 template.SetValue(assignment.IndexSetSpec ?? string.Empty);
                 var indices = (template.GetValue() as List<int>) ?? new List<int>();
                 for (var k = 0; k < indices.Count; k++)
@@ -1763,12 +1763,12 @@ namespace GarriZo.DetailedMassing
                        maxZ - minZ,
                        assignmentsForBaseline,
                        DoubleHeightLobby,
-                       preferDoubleHeightMechanical: false,
-                       isTowerContext: this is TowerMassing,
-                       allowLooseOnlyFallback: false,
-                       resolvedPodiumTopFloorIndex: null,
-                       resolveSymbolToken: null,
-                       geometryTolerance: 0.000001)
+                       doubleHeightMechanical: false,
+                       reserveTopBand: this is TowerMassing,
+                       applyCustomHeightDeltaToTotalHeight: false,
+                       podiumTopFloorIndex: null,
+                       indexSetSymbolResolver: null,
+                       tolerance: 0.000001)
                    ?? floorBands;
         }
 

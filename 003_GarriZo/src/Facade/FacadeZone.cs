@@ -384,9 +384,9 @@ namespace GarriZo.Facade
                         // Each missing required type adds its own failure, and the operation still
                         // receives the dependencies that were found.
                         results.Add(RebuildResult.Fail(
-                            RebuildErrorCode.OperationFailure,
+                            RebuildErrorCode.OperationFailed,
                             $"Could not find required dependency {depType.Name} for {op.Name}",
-                            owner: op));
+                            operation: op));
                     }
                 }
             }
@@ -424,7 +424,7 @@ namespace GarriZo.Facade
                         // the others.
                         results.Add(RebuildResult.Warn(
                             RebuildWarningCode.OptionalDependencyViolation,
-                            $"Couldn't find optional dependency {depType.Name} for {op.Name}", owner: op));
+                            $"Couldn't find optional dependency {depType.Name} for {op.Name}", operation: op));
                     }
                 }
             }

@@ -5,15 +5,9 @@ using Rhino.Display;
 using Rhino.UI;
 using Eto.Drawing;
 using Eto.Forms;
-using GarriZo.OSM;
 using Rhino.Geometry.Collections;
-using GarriZo.Facades.LodGeneration;
 using Rhino.Geometry;
-using GarriZo.Root_Components.Essentials;
-using GarriZo.Kernel_Components.Essentials;
-using GarriZo.ElevationComparison;
 using GarriZo.Facade.Operation_Interfaces;
-using GarriZo.Kernel_Components;
 using Rhino.DocObjects.Tables;
 
 namespace GarriZo.Parameter_Interfaces

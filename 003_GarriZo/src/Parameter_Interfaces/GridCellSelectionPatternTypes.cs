@@ -8,6 +8,7 @@ namespace GarriZo.Parameter_Interfaces
     {
         None,
         AsIs,
+        Include = AsIs,
         Invert
     }
 
@@ -26,17 +27,25 @@ namespace GarriZo.Parameter_Interfaces
         /// counts.
         /// </summary>
         WidthLessOrEqual,
+        WidthLessThanEqual = WidthLessOrEqual,
         WidthGreaterOrEqual,
+        WidthGreaterThanEqual = WidthGreaterOrEqual,
         HeightLessOrEqual,
+        HeightLessThanEqual = HeightLessOrEqual,
         HeightGreaterOrEqual,
+        HeightGreaterThanEqual = HeightGreaterOrEqual,
         WidthLessThan,
         WidthGreaterThan,
         HeightLessThan,
         HeightGreaterThan,
         GridColumnsLessOrEqual,
+        GridColumnsLessThanEqual = GridColumnsLessOrEqual,
         GridColumnsGreaterOrEqual,
+        GridColumnsGreaterThanEqual = GridColumnsGreaterOrEqual,
         GridRowsLessOrEqual,
+        GridRowsLessThanEqual = GridRowsLessOrEqual,
         GridRowsGreaterOrEqual,
+        GridRowsGreaterThanEqual = GridRowsGreaterOrEqual,
         GridColumnsLessThan,
         GridColumnsGreaterThan,
         GridRowsLessThan,

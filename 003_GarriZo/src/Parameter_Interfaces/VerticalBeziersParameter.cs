@@ -207,7 +207,7 @@ namespace GarriZo.Parameter_Interfaces
         #endregion
 
         #region sample function
-        public enum HitKind { None, P0, P1, P2, P3 }
+        public enum HitKind { None, P0, Start = P0, P1, Cp1 = P1, P2, Cp2 = P2, P3, End = P3 }
 
         static List<CurveDef> CreateVerticalLines(int count)
         {

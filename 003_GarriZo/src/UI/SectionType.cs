@@ -10,8 +10,20 @@ namespace GarriZo.UI
         Offset,
         Zone,
         FacadeBuilding,
+        Facade = FacadeBuilding,
         Podium,
         Tower,
-        MassingBuilding
+        MassingBuilding,
+        Ignore,
+        BlockBreps,
+        Prune,
+        AdaptivePattern,
+        AdaptiveCurve,
+        AdaptiveSurface,
+        SavedDesigns,
+        Composite,
+        Mass,
+        PodiumMassing,
+        TowerMassing
     }
 }

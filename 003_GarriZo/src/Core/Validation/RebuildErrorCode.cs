@@ -29,7 +29,9 @@ namespace GarriZo.Core.Validation
 
         MeshingFailed = 8,
 
-        DependencyViolation = 9
+        DependencyViolation = 9,
+
+        UnexpectedException = 10
     }
 
     /// <summary>

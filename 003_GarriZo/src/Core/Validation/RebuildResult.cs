@@ -32,9 +32,9 @@ namespace GarriZo.Core.Validation
             RebuildErrorCode error,
             string message,
             string details = "",
-            int? failedOpIndex = null,
+            int? failedStepIndex = null,
             string failedOpName = null,
-            FacadeOperation op = null)
+            FacadeOperation operation = null)
         {
             return new MassingRebuildResult
             {
@@ -42,9 +42,9 @@ namespace GarriZo.Core.Validation
                 Error = error,
                 Message = message,
                 Details = details,
-                FailedOpIndex = failedOpIndex,
+                FailedOpIndex = failedStepIndex,
                 FailedOpName = failedOpName,
-                Operation = op
+                Operation = operation
             };
         }
 
@@ -56,7 +56,7 @@ namespace GarriZo.Core.Validation
             RebuildWarningCode warning,
             string message,
             string details = "",
-            BaseOperation op = null)
+            FacadeOperation operation = null)
         {
             return new MassingRebuildResult
             {
@@ -64,7 +64,7 @@ namespace GarriZo.Core.Validation
                 WarningCode = warning,
                 Message = message,
                 Details = details,
-                Operation = op
+                Operation = operation
             };
         }
     }

@@ -6,6 +6,8 @@ namespace GarriZo.DetailedMassing.Operation_Interfaces
     public enum MassingOperationPhase
     {
         PreFloorSplit = 0,
-        PostFloorSplit = 1
+        FloorSplitPreHeightSplit = PreFloorSplit,
+        PostFloorSplit = 1,
+        AdditiveAfterFloorSplit = PostFloorSplit
     }
 }

@@ -31,7 +31,7 @@ namespace GarriZo.DetailedMassing.Operations
                 "Index Set",
                 "Indices to apply this operation to.",
                 this,
-                inputString: "", min: 0, max: 100
+                defaultSpec: "", min: 0, max: 100
             );
 
             _height = new DoubleParameter("height", "Height", "Target height for each selected floor.", this, 30.0, 0.0, 100000.0);

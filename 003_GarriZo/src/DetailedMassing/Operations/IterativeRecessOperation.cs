@@ -32,8 +32,8 @@ namespace GarriZo.DetailedMassing.Operations
 
         public IterativeRecessOperation()
         {
-            _startIndex = new IntegerParameter("Start Index", "Start Index", "Starting mass index for iterative recess.", this, 0, min: 0, max: 100, useRange: true);
-            _endIndex = new IntegerParameter("End Index", "End Index", "Ending mass index for iterative recess.", this, 0, min: 0, max: 100, useRange: true);
+            _startIndex = new IntegerParameter("Start Index", "Start Index", "Starting mass index for iterative recess.", this, 0, min: 0, max: 100);
+            _endIndex = new IntegerParameter("End Index", "End Index", "Ending mass index for iterative recess.", this, 0, min: 0, max: 100);
             _startScaleFactor = new DoubleParameter("Start Recess Distance", "Start Recess Distance", "Recess distance at the start of the range.", this, 0.0, -100000.0, 100000.0);
             _endScaleFactor = new DoubleParameter("End Recess Distance", "End Recess Distance", "Recess distance at the end of the range.", this, 0.0, -100000.0, 100000.0);
             _scaleDirection = new BooleanParameter("Scale Direction", "Flip Direction", "Direction of scaling.", this, false);

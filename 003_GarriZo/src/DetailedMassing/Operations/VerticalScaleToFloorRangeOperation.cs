@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarriZo.DetailedMassing.Core.Types;
 using GarriZo.DetailedMassing.Operation_Interfaces;
 using GarriZo.Parameter_Interfaces;
 using Newtonsoft.Json.Linq;
@@ -43,20 +42,18 @@ namespace GarriZo.DetailedMassing.Operations
                 "Start Floor",
                 "Start floor id for target span (inclusive).",
                 this,
-                value: 0,
+                defaultValue: 0,
                 min: 0,
-                max: 200,
-                tryMax: true);
+                max: 200);
 
             _endFloor = new IntegerParameter(
                 "End Floor",
                 "End Floor",
                 "End floor id for target span (inclusive).",
                 this,
-                value: 10,
+                defaultValue: 10,
                 min: 0,
-                max: 200,
-                tryMax: true);
+                max: 200);
         }
 
         public override List<IUIParameter> GetParameters()

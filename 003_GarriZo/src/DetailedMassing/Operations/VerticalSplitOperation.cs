@@ -1,5 +1,4 @@
 #nullable disable
-using GarriZo.DetailedMassing.Core.Types;
 using GarriZo.DetailedMassing.Operation_Interfaces;
 using GarriZo.Parameter_Interfaces;
 using Newtonsoft.Json.Linq;
@@ -51,18 +50,16 @@ namespace GarriZo.DetailedMassing.Operations
                 "Mass Id",
                 "Index of the mass to split.",
                 this,
-                value: 0,
+                defaultValue: 0,
                 min: 0,
-                max: 0,
-                tryMax: true);
+                max: 0);
             _splitDistances = new DoubleListParameter(
                 "splitDistances",
                 "Split Distances",
                 "Comma-separated distances between cuts along the selected axis.",
                 this,
-                initialValues: new[] { 5000d, 5000d },
-                minValue: 0,
-                maxValue: null);
+                defaultValuesMillimeters: new[] { 5000d, 5000d },
+                minMillimeters: 0);
             // The saved key is "Scale Direction", so it must stay the same for settings to reload.
             _splitDirection = new BooleanParameter("Scale Direction", "Flip Direction", "Split direction.", this, false);
             _reverseDirection = new BooleanParameter("Reverse Direction", "Flip 180", "Reverse split direction to start from the opposite side on the same axis.", this, false);

@@ -472,13 +472,13 @@ namespace GarriZo.Facade.Operation_Interfaces
         /// <summary>
         /// The signature holds quantized length, quantized area, segment count and sorted quantized
         /// segment lengths. Curves that differ by less than a quantum, or that only differ in
-        /// segment order, share a signature.
+        /// segment order, share a signature. includeOrientation adds the winding in the source plane.
         /// </summary>
         public static string BuildDeterministicCurveSignature(
             Curve curve,
             Plane sourcePlane,
             double tolerance,
-            bool includePlaneAngleToken = true)
+            bool includeOrientation = false)
         {
             if (curve == null)
                 return "null";
@@ -503,13 +503,14 @@ namespace GarriZo.Facade.Operation_Interfaces
             var areaQuantum = ResolveAreaQuantum(tolerance, area);
 
             var segToken = BuildSegmentLengthToken(working, lengthQuantum);
-            return string.Join(",", new[]
+            var signature = string.Join(",", new[]
             {
                 "len=" + Quantize(len, lengthQuantum),
                 "area=" + Quantize(area, areaQuantum),
                 segmentCount.ToString(CultureInfo.InvariantCulture),
                 "segs=" + segToken
             });
+            return includeOrientation ? signature + ",orient=" + working.ClosedCurveOrientation(Plane.WorldXY) : signature;
         }
 
         /// <summary>
@@ -767,12 +768,12 @@ namespace GarriZo.Facade.Operation_Interfaces
         }
 
         /// <summary>
-        /// Any profile other than Prototype always enables the override. Under Prototype, only the
+        /// Any profile other than Normal always enables the override. Under Normal, only the
         /// environment variable enables it.
         /// </summary>
         private static bool IsDebugColorOverrideActive()
         {
-            if (FacadeColorProfileRuntime.CurrentProfile != FacadeColorProfile.Prototype)
+            if (FacadeColorProfileRuntime.CurrentProfile != FacadeColorProfile.Normal)
                 return true;
 
             var raw = Environment.GetEnvironmentVariable("GARRIZO_FACADE_DEBUG_UNIQUENESS_COLORS");

@@ -158,16 +158,15 @@ namespace GarriZo.Facade.Operation_Interfaces
                 {
                     var prefixes = new List<string> { namePrefix };
                     // Definitions reported by LayerUtils as protected are excluded from the purge,
-                    // as are those matching the zone key token.
+                    // and only instances owned by this zone are deleted.
                     var extraProtectedIds = LayerUtils.GetProtectedBrokenFacadeDefinitionIds(doc);
 
                     LayerUtils.PurgeBlocksContainingAny(
                         doc,
                         prefixes,
-                        recursive: true,
-                        extraProtectedIds: extraProtectedIds,
-                        extraProtectedTokens: new[] { zoneBlockName },
-                        undoable: false);
+                        alsoRemoveChildrenOfMatches: true,
+                        protectedDefinitionIds: extraProtectedIds,
+                        explicitTargetZoneKeys: new[] { zoneBlockName });
                 }
 
                 zonePurgeStopwatch.Stop();

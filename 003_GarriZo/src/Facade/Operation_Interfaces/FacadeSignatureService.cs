@@ -68,6 +68,14 @@ namespace GarriZo.Facade.Operation_Interfaces
         }
 
         /// <summary>
+        /// The same key as the list form, for parameters written out in the call.
+        /// </summary>
+        public static string BuildKey(string operationName, params FacadeSignatureParam[] signatureParams)
+        {
+            return BuildKey(operationName, (IReadOnlyList<FacadeSignatureParam>)signatureParams);
+        }
+
+        /// <summary>
         /// A null source gives just the operation name, the same as an empty parameter list.
         /// </summary>
         public static string BuildKey(string operationName, IFacadeSignatureSource source)

@@ -1,7 +1,6 @@
 using GarriZo.Core.Validation;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Facade.StateManagement;
-using GarriZo.Facade.Services;
 using GarriZo.Facade;
 using GarriZo.Parameter_Interfaces;
 using Rhino;

@@ -256,7 +256,7 @@ namespace GarriZo.Facade.Operations
                         };
                     },
                     $"roof_region_{i}",
-                    enableSoftReuse: true);
+                    emitInstance: true);
 
                 swPlacement.Stop();
                 addBlockMs += swPlacement.ElapsedMilliseconds;

@@ -40,9 +40,9 @@ namespace GarriZo.Facade.Operations
             LayerUtils layerUtils)
         {
             LayerUtils = layerUtils;
-            _width1 = new Parameter_Interfaces.DoubleParameter("Width", "Width", "The desired panel width.", this, defaultValue: 1000, minimum: 0, maximum: 5000);
-            _width2 = new Parameter_Interfaces.DoubleParameter("Width2", "Width2", "The desired panel width for alternating panels.", this, defaultValue: 500, minimum: 0, maximum: 5000);
-            _shift = new Parameter_Interfaces.DoubleParameter("Shift", "Shift", "The shift distance of the odd number floor panels along the edge curve.", this, defaultValue: 0, minimum: -5000, maximum: 5000);
+            _width1 = new Parameter_Interfaces.DoubleParameter("Width", "Width", "The desired panel width.", this, defaultValue: 1000, min: 0, max: 5000);
+            _width2 = new Parameter_Interfaces.DoubleParameter("Width2", "Width2", "The desired panel width for alternating panels.", this, defaultValue: 500, min: 0, max: 5000);
+            _shift = new Parameter_Interfaces.DoubleParameter("Shift", "Shift", "The shift distance of the odd number floor panels along the edge curve.", this, defaultValue: 0, min: -5000, max: 5000);
             _ignorePlate = new Parameter_Interfaces.BooleanParameter("IgnorePlate", "Ignore Plate Thickness", "If true, the resulting panels span the entire floor-floor height.", this, defaultValue: false);
             ParentOperation = parentOperation;
         }

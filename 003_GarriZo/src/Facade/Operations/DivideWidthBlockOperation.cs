@@ -728,7 +728,7 @@ namespace GarriZo.Facade.Operations
             }
 
             var basePlane = new Plane(panelStart, localX, Vector3d.ZAxis);
-            var shapeSignature = FacadeOperation.BuildPanelSegmentShapeSignature(trimmed, basePlane, tolerance);
+            var shapeSignature = BaseOperation.BuildPanelSegmentShapeSignature(trimmed, basePlane, tolerance);
             var metricsKey = BuildPanelSignatureCacheKey(length, angle, midAngle, height, tolerance, angleTolerance);
             if (!metricsKeyCounts.ContainsKey(metricsKey))
             {

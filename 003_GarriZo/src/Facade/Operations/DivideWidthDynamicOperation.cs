@@ -46,8 +46,8 @@ namespace GarriZo.Facade.Operations
                 "The desired panel width.",
                 this,
                 defaultValue: 1000.0,
-                minimum: 0.0,
-                maximum: 5000.0);
+                min: 0.0,
+                max: 5000.0);
 
             _width1B = new DoubleParameter(
                 "Width 1B",
@@ -55,8 +55,8 @@ namespace GarriZo.Facade.Operations
                 "The desired panel width.",
                 this,
                 defaultValue: 1000.0,
-                minimum: 0.0,
-                maximum: 5000.0);
+                min: 0.0,
+                max: 5000.0);
 
             _width2A = new DoubleParameter(
                 "Width 2A",
@@ -64,8 +64,8 @@ namespace GarriZo.Facade.Operations
                 "The desired panel width.",
                 this,
                 defaultValue: 500.0,
-                minimum: 0.0,
-                maximum: 5000.0);
+                min: 0.0,
+                max: 5000.0);
 
             _width2B = new DoubleParameter(
                 "Width 2B",
@@ -73,8 +73,8 @@ namespace GarriZo.Facade.Operations
                 "The desired panel width.",
                 this,
                 defaultValue: 500.0,
-                minimum: 0.0,
-                maximum: 5000.0);
+                min: 0.0,
+                max: 5000.0);
 
             _shiftA = new DoubleParameter(
                 "Shift A",
@@ -82,8 +82,8 @@ namespace GarriZo.Facade.Operations
                 "The first shift distance.",
                 this,
                 defaultValue: 0.0,
-                minimum: -5000.0,
-                maximum: 5000.0);
+                min: -5000.0,
+                max: 5000.0);
 
             _shiftB = new DoubleParameter(
                 "Shift B",
@@ -91,8 +91,8 @@ namespace GarriZo.Facade.Operations
                 "The second shift distance.",
                 this,
                 defaultValue: 0.0,
-                minimum: -5000.0,
-                maximum: 5000.0);
+                min: -5000.0,
+                max: 5000.0);
 
             _alternatingShift = new DoubleParameter(
                 "Alt Shift",
@@ -100,8 +100,8 @@ namespace GarriZo.Facade.Operations
                 "The alternating floor shift distance.",
                 this,
                 defaultValue: 0.0,
-                minimum: -5000.0,
-                maximum: 5000.0);
+                min: -5000.0,
+                max: 5000.0);
 
             _patternFrequency = new IntegerParameter(
                 "PatternFrequency",

@@ -1,5 +1,4 @@
 using GarriZo.Core.Validation;
-using GarriZo.Facade.Core;
 using GarriZo.Facade.Telemetry;
 using System;
 using System.Collections.Generic;
@@ -786,7 +785,7 @@ namespace GarriZo.Facade.Operations
             var emitter = new FacadeBlockEmissionService(this, context);
             // The geometry tolerance comes from the base class; every clamp, key quantum and
             // degeneracy test in this class scales with it.
-            var tol = GetFacadeGeometryTolerance(defaultToleranceMillimeters: 0.1, minimumToleranceMillimeters: 1.0);
+            var tol = GetFacadeGeometryTolerance(minMillimeters: 0.1, maxMillimeters: 1.0);
             var panelGeomByDef = BuildPanelGeometryDescriptorByDefinition(sourcePanels, tol);
             var bottomEdgeByDef = BuildBottomEdgeByDefinition(sourcePanels, tol);
             var topologyKeysByPlanIndex = new Dictionary<int, string>();
@@ -1189,8 +1188,8 @@ namespace GarriZo.Facade.Operations
                                 DisplayTags = new List<string> { "solid" }
                             };
                         },
-                        instanceName: localName,
-                        layerFallbackToRoot: true);
+                        semanticSourceId: localName,
+                        emitInstance: true);
 
                     if (!emitResult.Emitted)
                     {

@@ -1,6 +1,3 @@
-using GarriZo.Core.Control;
-using GarriZo.Core.Jobs;
-using GarriZo.Core.Results;
 using Rhino;
 using Rhino.Geometry;
 using System;
@@ -10,9 +7,7 @@ using System.Linq;
 using System.Text;
 using Operation = GarriZo.Facade.Operation_Interfaces.FacadeCompositeOperation;
 using GarriZo.Core.Validation;
-using GarriZo.Types;
 using GarriZo.Parameter_Interfaces;
-using GarriZo.Helpers;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Facade.Telemetry;
 
@@ -253,7 +248,7 @@ namespace GarriZo.Facade.Operations
                             };
                         },
                         id,
-                        allowReuse: true);
+                        emitInstance: true);
                     if (!result.Emitted)
                     {
                         if (geometryFailed)
@@ -433,13 +428,13 @@ namespace GarriZo.Facade.Operations
                     bestSplit,
                     -frameDepth,
                     solid: true,
-                    orientSolid: true,
+                    extend: true,
                     tolerance);
                 var positiveOffset = FacadeGeometryContract.TryCreateOffsetBrepFirst(
                     bestSplit,
                     frameDepth,
                     solid: true,
-                    orientSolid: true,
+                    extend: true,
                     tolerance);
                 // The preferred normal is sampled on the panel's largest face near the panel's
                 // bbox centre, so frames go to the same side of every cell on one panel.
@@ -670,8 +665,8 @@ namespace GarriZo.Facade.Operations
             if (source == null)
                 return false;
 
-            var neg = FacadeGeometryContract.TryCreateOffsetBrepFirst(source, -depth, solid: true, orientSolid: true, tolerance);
-            var pos = FacadeGeometryContract.TryCreateOffsetBrepFirst(source, depth, solid: true, orientSolid: true, tolerance);
+            var neg = FacadeGeometryContract.TryCreateOffsetBrepFirst(source, -depth, solid: true, extend: true, tolerance);
+            var pos = FacadeGeometryContract.TryCreateOffsetBrepFirst(source, depth, solid: true, extend: true, tolerance);
             solid = ChoosePreferredOffset(source, neg, pos, preferredNormal);
             return solid != null;
         }

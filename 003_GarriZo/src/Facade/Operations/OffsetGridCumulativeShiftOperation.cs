@@ -74,10 +74,10 @@ namespace GarriZo.Facade.Operations
             LayerUtils = layerUtils;
             _offset = new DoubleParameter(
                 name: "Offset",
-                description: "Offset",
-                helpText: "The offset distance from the edge of the input brep to the inside of the offset geometry.",
-                parentOperation: this,
-                value: 1000,
+                label: "Offset",
+                description: "The offset distance from the edge of the input brep to the inside of the offset geometry.",
+                parent: this,
+                defaultValue: 1000,
                 min: 0,
                 max: 5000
             );

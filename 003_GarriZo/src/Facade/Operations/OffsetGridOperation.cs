@@ -784,7 +784,7 @@ namespace GarriZo.Facade.Operations
                             };
                         },
                         $"offset_grid_floor_{totalFloorIndex}",
-                        buildMeshCache: false);
+                        emitInstance: false);
                     if (emissionResult.Emitted)
                     {
                         if (localPanelBrep != null)

@@ -595,8 +595,8 @@ namespace GarriZo.Facade.Operations
             // Instantiate parameters for vertical elements
             _verticalWidth = new DoubleParameter(
                 name: "Vertical Width",
-                prompt: "Vertical Width",
-                desc: "The width of the vertical elements.",
+                label: "Vertical Width",
+                description: "The width of the vertical elements.",
                 parent: this,
                 defaultValue: 500.0,
                 min: 0.0,
@@ -604,8 +604,8 @@ namespace GarriZo.Facade.Operations
 
             _verticalDepth = new DoubleParameter(
                 name: "Vertical Depth",
-                prompt: "Vertical Depth",
-                desc: "The depth of the vertical elements.",
+                label: "Vertical Depth",
+                description: "The depth of the vertical elements.",
                 parent: this,
                 defaultValue: 200.0,
                 min: 0.0,
@@ -614,8 +614,8 @@ namespace GarriZo.Facade.Operations
             // Instantiate parameters for horizontal elements
             _horizontalHeight = new DoubleParameter(
                 name: "Horizontal Height",
-                prompt: "Horizontal Height",
-                desc: "The height of the horizontal elements.",
+                label: "Horizontal Height",
+                description: "The height of the horizontal elements.",
                 parent: this,
                 defaultValue: 200.0,
                 min: 0.0,
@@ -623,16 +623,16 @@ namespace GarriZo.Facade.Operations
 
             _horizontalDepth = new DoubleParameter(
                 name: "Horizontal Depth",
-                prompt: "Horizontal Depth",
-                desc: "The depth of the horizontal elements.",
+                label: "Horizontal Depth",
+                description: "The depth of the horizontal elements.",
                 parent: this,
                 defaultValue: 100.0,
                 min: 0.0,
                 max: 1000.0);
             _horizontalLength = new DoubleParameter(
                 name: "Horizontal Length",
-                prompt: "Horizontal Length",
-                desc: "Absolute target length of horizontal elements along the panel edge. Set to 0 for auto full-span.",
+                label: "Horizontal Length",
+                description: "Absolute target length of horizontal elements along the panel edge. Set to 0 for auto full-span.",
                 parent: this,
                 defaultValue: 0.0,
                 min: 0.0,
@@ -641,8 +641,8 @@ namespace GarriZo.Facade.Operations
             // Instantiate frequency parameters for horizontal placement
             _floorFrequency = new IntegerParameter(
                 name: "Floor Frequency",
-                prompt: "Floor Frequency",
-                desc: "The frequency of floors with a horizontal element.",
+                label: "Floor Frequency",
+                description: "The frequency of floors with a horizontal element.",
                 parent: this,
                 defaultValue: 3,
                 min: 0,
@@ -650,8 +650,8 @@ namespace GarriZo.Facade.Operations
 
             _floorShift = new IntegerParameter(
                 name: "Floor Shift",
-                prompt: "Floor Shift",
-                desc: "Moves the first element in the horizontal pattern up by X floors.",
+                label: "Floor Shift",
+                description: "Moves the first element in the horizontal pattern up by X floors.",
                 parent: this,
                 defaultValue: 0,
                 min: 0,
@@ -660,8 +660,8 @@ namespace GarriZo.Facade.Operations
             // Instantiate cap parameter for the top floor
             _capTop = new BooleanParameter(
                 name: "Cap Top",
-                prompt: "Cap Top",
-                desc: "If true, cap the top floor with a horizontal element.",
+                label: "Cap Top",
+                description: "If true, cap the top floor with a horizontal element.",
                 parent: this,
                 defaultValue: true);
 

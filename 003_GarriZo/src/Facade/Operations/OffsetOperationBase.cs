@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Rhino.Geometry;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Core;
-using RH = GarriZo.Core.RhinoPlanUtil;
 
 namespace GarriZo.Facade.Operations
 {

@@ -8,7 +8,6 @@ using System.Runtime;
 using GarriZo.Core.Validation;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Facade.Telemetry;
-using GarriZo.Facade.Utils;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.Geometry;

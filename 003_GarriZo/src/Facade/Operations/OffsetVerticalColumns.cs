@@ -516,8 +516,8 @@ namespace GarriZo.Facade.Operations
                                 DisplayTags = new List<string> { "metal" }
                             };
                         },
-                        blockNamePrefix: $"offset_division_{i}_{j}",
-                        sharedDefinition: true);
+                        semanticSourceId: $"offset_division_{i}_{j}",
+                        emitInstance: true);
 
                     FacadePipelineTrace.Log("offset_vertical_emit_decision",
                         ("divisionI", i),

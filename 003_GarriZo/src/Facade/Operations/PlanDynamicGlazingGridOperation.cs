@@ -63,14 +63,14 @@ namespace GarriZo.Facade.Operations
                 "Comma-separated width list used to plan column spans.",
                 this,
                 new double[] { 1200.0, 1500.0 },
-                min: 1.0);
+                minMillimeters: 1.0);
             _divisionHeights = new DoubleListParameter(
                 "DivisionHeights",
                 "Division Heights",
                 "Comma-separated height list used to plan row spans.",
                 this,
                 new double[] { 1200.0 },
-                min: 1.0);
+                minMillimeters: 1.0);
 
             _widthAnchor = new RadioEnumParameter<DynamicGridAnchorMode>(
                 "Width Anchor",

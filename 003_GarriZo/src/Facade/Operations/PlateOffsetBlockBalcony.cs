@@ -263,8 +263,8 @@ namespace GarriZo.Facade.Operations
                 plannedInstance,
                 _uniqueBalconyEdgeLocals,
                 _balconyEdges,
-                localStreamBuilder: () => localShiftedEdge,
-                dependencyStreamCloner: c => c?.DuplicateCurve());
+                uniqueDependencyFactory: () => localShiftedEdge,
+                dependencyDuplicator: c => c?.DuplicateCurve());
 
             addUniqueTimer.Stop();
             state.AddBlockMsTotal += addUniqueTimer.ElapsedMilliseconds;

@@ -126,10 +126,10 @@ namespace GarriZo.Facade.Operations
                     new FacadeSignatureParam("d", _depth.Value),
                     new FacadeSignatureParam("off", _offset.Value));
 
-                FacadeEmissionPipeline.RawDefinitionEmissionResult result = FacadeEmissionPipeline.EmitRawDefinitionInstance(
+                FacadeEmissionPipelineResult result = FacadeEmissionPipeline.EmitRawDefinitionInstance(
                     emitter: facadeBlocks,
-                    compilationKey: compilationKey,
-                    worldPlacementTransform: placementPlane,
+                    signatureKey: compilationKey,
+                    placementPlane: placementPlane,
                     payloadFactory: () =>
                     {
                         // The width is centred on the plane origin, the height runs from 0 upward
@@ -162,7 +162,7 @@ namespace GarriZo.Facade.Operations
                             DisplayTags = new List<string> { "metal" }
                         };
                     },
-                    occurrenceIdHint: $"panel_instance_{floorIndex}"
+                    semanticSourceId: $"panel_instance_{floorIndex}"
                 );
 
                 if (!result.Emitted)

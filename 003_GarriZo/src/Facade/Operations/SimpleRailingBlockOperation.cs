@@ -55,7 +55,7 @@ namespace GarriZo.Facade.Operations
                 return;
             }
 
-            double geometricTolerance = FacadeOperation.GetFacadeGeometryTolerance(fineDocumentTolerance: 0.05, coarseDocumentTolerance: 1.0);
+            double geometricTolerance = FacadeOperation.GetFacadeGeometryTolerance(minMillimeters: 0.05, maxMillimeters: 1.0);
             bool hasAnyGeomPath = false;
             int fails = 0;
             int inputs = balconyOp.FacadeBlockInstances.Count;
@@ -124,7 +124,7 @@ namespace GarriZo.Facade.Operations
                     emission,
                     sig,
                     toWorld,
-                    factory: () =>
+                    payloadFactory: () =>
                     {
                         // The extrusion is built along world Z before moving into the local frame,
                         // so the railing stays vertical after the instance transform.
@@ -145,8 +145,8 @@ namespace GarriZo.Facade.Operations
                             DisplayTags = new List<string> { "glass" }
                         };
                     },
-                    instanceTag: $"balcony_instance_{i}",
-                    enableSourceIdentity: true);
+                    semanticSourceId: $"balcony_instance_{i}",
+                    emitInstance: true);
                 if (!emit.Emitted)
                 {
                     fails++;

@@ -9,6 +9,7 @@ namespace GarriZo.Facade.StateManagement
     public enum FacadeManagedExportSourceKind
     {
         Unknown = 0,
+        None = Unknown,
         Building = 1,
         Podium = 2,
         Tower = 3

@@ -1,0 +1,2 @@
+// Stand-in for Rhino (RhinoCommon): placeholder namespace.
+namespace Rhino { }
