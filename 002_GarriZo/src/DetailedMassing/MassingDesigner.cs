@@ -803,8 +803,6 @@ namespace GarriZo.DetailedMassing
                 MassingActionRunHelpers.RunAsync(
                     "MassingDesigner.SolveMassing",
                     token => EnqueueSolveMassingAsync(context),
-                    allowConcurrent: true,
-                    isMutation: true,
                     context: context),
                 "MassingDesigner.SolveMassing");
         }
@@ -821,7 +819,6 @@ namespace GarriZo.DetailedMassing
                     MassingActionRunHelpers.BuildMassingDesignerActionKey("Solve"),
                     DocumentActionDuplicatePolicy.CoalesceLatest,
                     queueToken => SolveMassingAsync(queueToken),
-                    allowConcurrent: true,
                     context: context)
                 .ConfigureAwait(false);
         }

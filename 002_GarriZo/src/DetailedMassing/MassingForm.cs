@@ -253,6 +253,25 @@ namespace GarriZo.DetailedMassing
         private const string ExportAllToFacadeIdleText = "⇢";
         private const string UpdateAllLinkedFacadeIdleText = "↻";
 
+        public MassingForm()
+        {
+            // The most recently constructed panel becomes Current. PanelClosing and TearDown clear
+            // it. The add and preview buttons live as long as the panel; InitializeButtons wires
+            // their clicks and UpdateForm places them.
+            Current = this;
+            _addNewBuildingButton = new Button { Text = ButtonStyleHelpers.GetAddLabel("Building") }
+                .Describe("Adds a new building to the massing design.");
+            ToggleConduitButton = new Button()
+                .Describe("Toggles the massing preview.");
+            UiTheme.EnsureStarted();
+            // The theme is forced on construction because no controls have been themed yet.
+            ApplyTheme(true);
+            _onThemeChanged = OnThemeChanged;
+            UiTheme.ThemeChanged += _onThemeChanged;
+            _onSizeChanged = OnFormSizeChanged;
+            SizeChanged += _onSizeChanged;
+        }
+
         private void ApplyTheme(bool forceFullRetheme = false)
         {
             FormUiHelpers.ApplyPanelTheme(this, _sectionTitleLabel, ref _appliedThemeVersion, forceFullRetheme);
@@ -346,7 +365,7 @@ namespace GarriZo.DetailedMassing
                 DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning,
                 () =>
                 {
-                    _ = GarriZoPlugin.Instance.MassingActions.BakeToRhino(false);
+                    GarriZoPlugin.Instance.MassingActions.BakeToRhino(false);
                     return Task.CompletedTask;
                 }), "MassingActions.BakeToRhino");
         }
@@ -359,7 +378,7 @@ namespace GarriZo.DetailedMassing
                 DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning,
                 () =>
                 {
-                    _ = GarriZoPlugin.Instance.MassingActions.CreateFromPlan();
+                    GarriZoPlugin.Instance.MassingActions.CreateFromPlan();
                     return Task.CompletedTask;
                 }), "MassingActions.CreateFromPlan");
         }
@@ -468,7 +487,7 @@ namespace GarriZo.DetailedMassing
             {
                 ["ReproScope"] = "MassingExportAllToFacadeClick"
             };
-            // returnImmediately lets the click handler return while the export runs.
+            // runInBackground lets the click handler return while the export runs.
             // RejectIfQueuedOrRunning blocks a second bulk export until this one finishes.
             ForgetHelper.Forget(MassingActionRunHelpers.RunAsync(
                 "MassingActions.ExportAllBuildingsToFacade",
@@ -481,8 +500,7 @@ namespace GarriZo.DetailedMassing
                         ExportAllBuildingsToFacadeQueuedAsync,
                         context: context).ConfigureAwait(false);
                 },
-                returnImmediately: true,
-                affectsRhinoDocument: true,
+                runInBackground: true,
                 context: context), "MassingActions.ExportAllBuildingsToFacade");
         }
 
@@ -642,14 +660,14 @@ namespace GarriZo.DetailedMassing
             AppendBulkExportLog("[GarriZo][Massing->Facade][Bulk] postprocess_rebind_zone_inputs_begin");
             await InvokeUiWithRetriesAsync(() =>
             {
-                // forceRecompute makes every rebound zone recompute even if its inputs look
+                // forceRefresh makes every rebound zone recompute even if its inputs look
                 // unchanged.
-                var reboundCount = plugin.FacadeDesigner?.RebindZoneInputsFromDocument(doc, forceRecompute: true) ?? 0;
+                var reboundCount = plugin.FacadeDesigner?.RebindZoneInputsFromDocument(doc, forceRefresh: true) ?? 0;
                 AppendBulkExportLog($"[GarriZo][Massing->Facade][Bulk] postprocess_rebind_zone_inputs_done rebound={reboundCount}");
                 return 0;
             }, "bulk_rebind_zone_inputs").ConfigureAwait(false);
 
-            var performOpsOptions = ActionRunOptionPresets.EtoUiBackground(runAsync: true);
+            var performOpsOptions = ActionRunOptionPresets.EtoUiBackground();
             // The background dialog is turned off so the bulk operation runs without a modal
             // progress window.
             performOpsOptions.ShowInBackgroundDialog = false;
@@ -668,14 +686,13 @@ namespace GarriZo.DetailedMassing
                     AppendBulkExportLog("[GarriZo][Massing->Facade][Bulk] postprocess_perform_ops_delegate_enter");
                     var swDelegate = Stopwatch.StartNew();
                     // Queued under the facade designer's key with RejectIfQueuedOrRunning, so a
-                    // second bulk PerformOperations is refused while one is pending. captureUndo
-                    // is false, so this step adds no undo record.
+                    // second bulk PerformOperations is refused while one is pending. The queue
+                    // adds no undo record for this step.
                     await FacadeActionRunHelpers.EnqueueFacadeComputeMutationAsync(
                         "FacadeDesigner.PerformOperations.ExportFromMassing.Bulk.Queued",
                         FacadeActionRunHelpers.BuildFacadeDesignerActionKey("PerformOperations.ExportFromMassing.Bulk"),
                         DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning,
-                        queueToken => plugin.FacadeDesigner.PerformOperationsAsync(forceSynchronousCommit: true, token: queueToken),
-                        captureUndo: false,
+                        queueToken => plugin.FacadeDesigner.PerformOperationsAsync(updatePreview: true, token: queueToken),
                         context: performOpsOptions.Context).ConfigureAwait(false);
                     swDelegate.Stop();
                     AppendBulkExportLog($"[GarriZo][Massing->Facade][Bulk] postprocess_perform_ops_delegate_exit elapsedMs={swDelegate.ElapsedMilliseconds}");
@@ -726,7 +743,7 @@ namespace GarriZo.DetailedMassing
                 {
                     // Preview objects are reindexed from the document after the commits, before
                     // the preview is made visible.
-                    var reindexed = plugin.FacadeDesigner.ReindexManagedPreviewObjectsFromDocument(doc, enableDebugDump: false);
+                    var reindexed = plugin.FacadeDesigner.ReindexManagedPreviewObjectsFromDocument(doc);
                     AppendBulkExportLog($"[GarriZo][Massing->Facade][Bulk] postprocess_preview_reindex_done count={reindexed}");
                 }
 
@@ -861,8 +878,7 @@ namespace GarriZo.DetailedMassing
                         await BuildingMassingView.FinalizeManagedFacadeUpdatesBatchAsync(affectedBuildings.ToList(), doc).ConfigureAwait(false);
                     }
                 },
-                returnImmediately: true,
-                affectsRhinoDocument: false,
+                runInBackground: true,
                 context: context), "MassingActions.UpdateAllLinkedFacade");
         }
 

@@ -32,8 +32,9 @@ namespace GarriZo.Execution
 
     public enum FailurePolicy
     {
-        Debug,
-        ReleaseLike
+        DevLike,
+        ReleaseLike,
+        ExceptionPassthrough
     }
 
     public enum ActionCallSource { EtoUI, Test, Other }

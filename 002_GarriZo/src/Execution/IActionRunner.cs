@@ -24,8 +24,8 @@ namespace GarriZo.Execution
         Task<ActionRunResult> RunAsync(string name, Func<CancellationToken, Task> body, ActionRunOptions options = null);
 
         // Async UI action with return value
-        Task<(ActionRunResult result, T value)> RunAsync<T>(string name, Func<Task<T>> body, ActionRunOptions options = null);
-        Task<(ActionRunResult result, T value)> RunAsync<T>(string name, Func<CancellationToken, Task<T>> body, ActionRunOptions options = null);
+        Task<(ActionRunResult Result, T Value)> RunAsync<T>(string name, Func<Task<T>> body, ActionRunOptions options = null);
+        Task<(ActionRunResult Result, T Value)> RunAsync<T>(string name, Func<CancellationToken, Task<T>> body, ActionRunOptions options = null);
 
         // Task inspection / cancellation
         IReadOnlyList<ActionTaskInfo> GetRunningTasks();

@@ -16,7 +16,6 @@ using Eto.Drawing;
 using Rhino.UI.Forms;
 using Rhino.UI.Controls;
 using GarriZo.Facade.StateManagement;
-using GarriZo.Facade.FacadeRules;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Rh;
 using System.Drawing;

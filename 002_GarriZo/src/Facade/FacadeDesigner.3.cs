@@ -15,7 +15,6 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using GarriZo;
 using GarriZo.Facade.Operation_Interfaces;
-using GarriZo.Facade.Pattern;
 using GarriZo.Facade.StateManagement;
 using GarriZo.Rh.FacadeUI;
 using GarriZo.Rh.MassingUI;
@@ -226,7 +225,7 @@ namespace GarriZo.Facade
                 // or keep them and just hide them.
                 if (UseDocumentPreview && clearManagedPreviewOnHide)
                 {
-                    ClearManagedPreviewObjects(doc, includeBroken: true);
+                    ClearManagedPreviewObjects(doc, allowFallbackScan: true);
                 }
 
                 if (UseDocumentPreview && !clearManagedPreviewOnHide)
@@ -718,7 +717,7 @@ namespace GarriZo.Facade
                     }
 
                     var zonesToUpdate = new List<FacadeZone>();
-                    var zonesToRemove = new List<FacadeZone>();
+                    var zonesToRemove = new List<string>();
                     for (int i = 0; i < keys.Count; i++)
                     {
                         var zoneKeyToRefresh = keys[i];
@@ -730,13 +729,10 @@ namespace GarriZo.Facade
 
                         if (match == null)
                         {
-                            // A key with no matching zone becomes a placeholder zone carrying only
-                            // the tag name. The placeholders are collected but never passed on,
+                            // A key with no matching zone is collected as a key only. These keys
+                            // are collected but never passed on,
                             // because only zonesToUpdate reaches ApplyPreviewDelta below.
-                            zonesToRemove.Add(new FacadeZone
-                            {
-                                TagName = zoneKeyToRefresh
-                            });
+                            zonesToRemove.Add(zoneKeyToRefresh);
                             continue;
                         }
 
@@ -832,7 +828,7 @@ namespace GarriZo.Facade
             designer.SolverEnabled = save.SolverEnabled;
             // Link state is restored after all facades are added, since it depends on their zones
             // being present.
-            designer.RestorePersistedLinkState(save, syncPreviewIfMissing: true);
+            designer.RestorePersistedLinkState(save, refreshUi: true);
             // Refresh all buildings' managed facade Update buttons based on current link state
             BuildingMassingView.RefreshAllManagedFacadeUpdateButtons();
             return designer;
@@ -840,7 +836,7 @@ namespace GarriZo.Facade
 
         public int RebindMissingZoneInputsFromDocument(RhinoDoc doc)
         {
-            return RebindZoneInputsFromDocument(doc, withUiPasses: false);
+            return RebindZoneInputsFromDocument(doc, forceRefresh: false);
         }
     }
 }

@@ -368,7 +368,7 @@ namespace GarriZo.Facade
 
                         // Delta fast path: only refresh named zone keys instead of walking all zone views.
                         var zonesToUpdate = ResolveZones(zoneKeys);
-                        this.ApplyPreviewDelta(zonesToUpdate, null, requireSolveAndPreviewUiGate: false);
+                        this.ApplyPreviewDelta(zonesToUpdate, null, persistState: false);
 
                         Rhino.RhinoDoc doc = GarriZo.Rh.GarriZoPlugin.Instance?.CurrentDocument;
                         if (doc != null)
@@ -389,7 +389,7 @@ namespace GarriZo.Facade
         /// Async variant — callers in async UI flows should await this so the relink task is tracked
         /// by the awaited delegate's lifetime.
         /// </summary>
-        private async System.Threading.Tasks.Task<int> ExecutePendingRelinkAfterAsyncUndoAsync()
+        public async System.Threading.Tasks.Task<int> ProcessRelinkQueueAsync()
         {
             if (_isTornDown)
             {
@@ -479,7 +479,7 @@ namespace GarriZo.Facade
                 var start = batch.Start;
                 // The end is clamped to the total, so a batch that runs past the list stops at its
                 // end.
-                var endExclusive = Math.Min(batch.Start + batch.Count, total);
+                var endExclusive = Math.Min(batch.End, total);
                 var batchDetachedCount = FormUiHelpers.InvokeOnUiThreadSafe(
                     new System.Func<int>(() =>
                     {
@@ -583,14 +583,22 @@ namespace GarriZo.Facade
         private sealed class UnlinkPlan
         {
             /// <summary>
-            /// TotalCount always equals the ordered id count. Each batch is a Start and Count range
-            /// into that list.
+            /// TotalCount always equals the ordered id count. Each batch is a Start and End range
+            /// into that list, End exclusive.
             /// </summary>
             public int TotalCount => OrderedObjectIds.Count;
 
             public List<Guid> OrderedObjectIds { get; } = new List<Guid>();
 
-            public List<(int Start, int Count)> Batches { get; } = new List<(int Start, int Count)>();
+            public List<(int Start, int End)> Batches { get; } = new List<(int Start, int End)>();
+
+            // The ids in plan order, the zone keys they were detached from, the transforms they had
+            // before an edit moved them (null when unknown) and the zones to mark fully unlinked.
+            public List<Guid> Sockets => OrderedObjectIds;
+            public HashSet<string> Keys { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            public IDictionary<Guid, Transform> ResolvedTransforms { get; set; }
+            public bool HasOriginalTransformsLookup => ResolvedTransforms != null;
+            public HashSet<string> FullyUnlinked { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
 
         private sealed class ZoneSolveWorkItem

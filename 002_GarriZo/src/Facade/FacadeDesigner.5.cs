@@ -19,7 +19,7 @@ namespace GarriZo.Facade
 {
 	public partial class FacadeDesigner
 	{
-		public async Task<int> DetachManagedZonePreviewObjects(IEnumerable<Guid> objectIds, int batchSize, IDictionary<Guid, Transform> originalTransformsById, Action<int, int> progress, bool markZonesFullyUnlinked)
+		public async Task<int> UnlinkManagedPreviewObjectsAsync(IEnumerable<Guid> objectIds, IDictionary<Guid, Transform> originalTransformsById = null, int batchSize = 200, Action<int, int> progress = null, bool markZonesFullyUnlinked = false)
 		{
 			// Returns 0 after teardown or for a null or empty id list, and the UI is not touched.
 			if (_isTornDown)
@@ -88,6 +88,67 @@ namespace GarriZo.Facade
 			FacadePerformanceTelemetry.RecordCatalogTotalDefinitions(GarriZoPlugin.Instance?.CurrentDocument?.InstanceDefinitions?.Count ?? 0, "unlink_async");
 			FacadePerformanceTelemetry.Flush(250);
 			return detachedCount;
+		}
+
+		private static UnlinkPlan BuildUnlinkPlan(IEnumerable<Guid> objectIds, int batchSize, IDictionary<Guid, Transform> originalTransformsById)
+		{
+			UnlinkPlan plan = BuildUnlinkPlan(objectIds, batchSize);
+			plan.ResolvedTransforms = originalTransformsById;
+			return plan;
+		}
+
+		// Detaches the objects from start to endExclusive (UI thread) and returns how many were
+		// detached. Their zone keys go into keys and affectedZoneKeys, and into fullyUnlinked when
+		// the zones are to be marked fully unlinked.
+		private int DetachSocketBatch(List<Guid> sockets, HashSet<string> keys, IDictionary<Guid, Transform> resolvedTransforms, int start, int endExclusive, bool hasOriginalTransformsLookup, HashSet<string> fullyUnlinked, bool markZonesFullyUnlinked, HashSet<string> affectedZoneKeys, Dictionary<string, int> detachedDefinitionIndexBySourceName, string detachBatchId)
+		{
+			RhinoDoc doc = GarriZoPlugin.Instance?.CurrentDocument;
+			if (doc == null || _isTornDown)
+			{
+				return 0;
+			}
+			int moved = 0;
+			_isPreviewSyncing = true;
+			try
+			{
+				for (int i = start; i < endExclusive; i++)
+				{
+					if (TryUnlinkManagedPreviewObject(doc, sockets[i], detachBatchId, hasOriginalTransformsLookup ? resolvedTransforms : null, detachedDefinitionIndexBySourceName, keys))
+					{
+						moved++;
+					}
+				}
+			}
+			finally
+			{
+				_isPreviewSyncing = false;
+			}
+			affectedZoneKeys.UnionWith(keys);
+			if (markZonesFullyUnlinked)
+			{
+				fullyUnlinked.UnionWith(keys);
+			}
+			return moved;
+		}
+
+		// Runs once after the last batch (UI thread): the touched zones' operations are flagged for
+		// rebuild, marked fully unlinked when asked and queued for relink, and the orphan sweep
+		// drops the managed block definitions no instance uses any more.
+		private void DeduplicateManagedInstanceBlocks(HashSet<string> affectedZoneKeys, HashSet<string> fullyUnlinked)
+		{
+			RhinoDoc doc = GarriZoPlugin.Instance?.CurrentDocument;
+			if (doc == null || _isTornDown)
+			{
+				return;
+			}
+			if (affectedZoneKeys.Count > 0)
+			{
+				ForceManagedOperationsPendingRebuild(affectedZoneKeys);
+				MarkZonesFullyUnlinked(fullyUnlinked);
+				EnqueueRelinkZones(affectedZoneKeys);
+				LayerUtils.RequestGlobalFacadeOrphanSweep(doc, "unlink_async");
+			}
+			RebuildManagedZoneBoundsCache(doc);
 		}
 	}
 

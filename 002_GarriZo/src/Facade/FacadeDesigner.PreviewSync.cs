@@ -299,10 +299,10 @@ namespace GarriZo.Facade
 
                             if (workItem.ZoneView != null)
                             {
-                                // persistState is false here, so applying each zone does not write
+                                // updateViz is false here, so applying each zone does not write
                                 // document state. A single UI pass per batch would otherwise turn
                                 // into many saves.
-                                workItem.ZoneView.ApplySolveResults(workItem.Snapshot, persistState: false);
+                                workItem.ZoneView.ApplySolveResults(workItem.Snapshot, updateViz: false);
                             }
                             else if (workItem.Snapshot.GeometryChanged)
                             {
@@ -333,7 +333,7 @@ namespace GarriZo.Facade
                     var swUpdatePreview = Stopwatch.StartNew();
                     // This calls through the plugin singleton rather than this instance. It
                     // assumes the plugin's FacadeDesigner is set while this runs.
-                    GarriZoPlugin.Instance.FacadeDesigner.UpdatePreview(reloadData: true);
+                    GarriZoPlugin.Instance.FacadeDesigner.UpdatePreview(persistState: true);
                     swUpdatePreview.Stop();
                     state.UiUpdatePreviewMs = swUpdatePreview.ElapsedMilliseconds;
                 }
@@ -342,9 +342,9 @@ namespace GarriZo.Facade
                 var doc = GarriZoPlugin.Instance?.CurrentDocument;
                 if (doc != null)
                 {
-                    // The sweep runs with defer false, so unused facade definitions are cleaned up
-                    // inside this UI call, after any preview reload above.
-                    GarriZo.LayerUtils.RequestGlobalFacadeOrphanSweep(doc, reason: "perform_ops_after_apply", defer: false);
+                    // The sweep is queued for the next idle, so unused facade definitions are
+                    // cleaned up after any preview reload above.
+                    GarriZo.LayerUtils.RequestGlobalFacadeOrphanSweep(doc, reason: "perform_ops_after_apply");
                     state.OrphanSweepQueuedAfterSolve = 1;
                 }
                 swCleanupDefinitions.Stop();
@@ -767,13 +767,12 @@ namespace GarriZo.Facade
             }
 
             // The trailing underscore limits the purge to block names that start with this zone
-            // key followed by a separator. Instances tagged with the zone key are protected.
+            // key followed by a separator. Only instances owned by this zone are deleted.
             GarriZo.LayerUtils.PurgeBlocksContaining(
                 doc,
                 zoneKey + "_",
-                preserveDiagnosticDefinitions: true,
                 protectedDefinitionIds: protectedDefinitionIds,
-                protectedInstanceTags: new[] { zoneKey });
+                explicitTargetZoneKeys: new[] { zoneKey });
 
             ClearManagedPreviewObjectsForZone(doc, zoneKey);
             ClearManagedZoneBounds(zoneKey);

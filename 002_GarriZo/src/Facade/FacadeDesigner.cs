@@ -1,7 +1,6 @@
 using Eto.Forms;
 using GarriZo.Execution;
 using GarriZo.Facade;
-using GarriZo.Facade.AI;
 using GarriZo.Facade.StateManagement;
 using GarriZo.Visualization;
 using GarriZo.Rh;
@@ -49,6 +48,9 @@ namespace GarriZo.Facade {
         public List<BuildingFacadeView> BuildingFacadeViews { get; set; } = new List<BuildingFacadeView>();
         private readonly HashSet<Guid> _pendingBreakLinkObjectIds = new HashSet<Guid>();
         private readonly Dictionary<Guid, Transform> _pendingBreakLinkOriginalTransforms = new Dictionary<Guid, Transform>();
+        private readonly object _pendingBrokenLinkLock = new object();
+        private readonly HashSet<string> _pendingBrokenLinkZoneKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private DateTime _pendingBrokenLinkOccurredAt = DateTime.MinValue;
         private readonly HashSet<string> _pendingZonePreviewUpdateKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _fullyUnlinkedZoneKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _pendingRelinkZoneKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -61,6 +63,8 @@ namespace GarriZo.Facade {
         private readonly Dictionary<string, HashSet<Guid>> _managedPreviewObjectIdsByZone =
             new Dictionary<string, HashSet<Guid>>(StringComparer.OrdinalIgnoreCase);
         private bool _isTornDown;
+        // A document open or close is under way, so the document may be half torn down.
+        private bool DocumentIsDestructing => GarriZoPlugin.Instance?.IsDocumentTransitionInProgress ?? false;
         private bool _isDocInitialized;
         private uint _documentSerial;
         private EventHandler _onIdle;

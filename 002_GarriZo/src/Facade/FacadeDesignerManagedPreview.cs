@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.Rh;
-using GarriZo.Rh.Facade.Providers;
 
 namespace GarriZo.Facade
 {
@@ -419,7 +418,7 @@ namespace GarriZo.Facade
             if (doc != null && keyPrefixes.Count > 0)
             {
                 var protectedBrokenDefinitionIds = LayerUtils.GetProtectedBrokenFacadeDefinitionIds(doc);
-                LayerUtils.PurgeBlocksContainingAny(doc, keyPrefixes, removeFacadeDefinitions: true, protectedDefinitionIds: protectedBrokenDefinitionIds, facadeScopeKeys: zoneKeys, includeLiveProviderMembers: false);
+                LayerUtils.PurgeBlocksContainingAny(doc, keyPrefixes, deleteDefinitions: true, protectedDefinitionIds: protectedBrokenDefinitionIds, explicitTargetZoneKeys: zoneKeys);
             }
             ForceManagedOperationsPendingRebuild(zoneKeys);
             FacadeOperation.ClearDefinitionReuseCache();
@@ -461,7 +460,7 @@ namespace GarriZo.Facade
             // as still detached.
             RemoveZoneKeysFromTrackedState(zoneKeys);
             for (int i = 0; i < targets.Count; i++)
-                targets[i].SolveFacade(forceRegenerate: true);
+                targets[i].SolveFacade(updateVis: true);
             RefreshLinkStateUi();
             sw.Stop();
             FacadePerformanceTelemetry.RecordActionTiming("relink_queue_sync", zoneKeys.Count, sw.ElapsedMilliseconds);
@@ -537,7 +536,7 @@ namespace GarriZo.Facade
 
             var targets = ResolveZoneViews(keys);
             for (int i = 0; i < targets.Count; i++)
-                targets[i].SolveFacade(forceRegenerate: true);
+                targets[i].SolveFacade(updateVis: true);
             RefreshLinkStateUi();
             return targets.Count;
         }

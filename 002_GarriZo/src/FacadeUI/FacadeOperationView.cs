@@ -1,13 +1,9 @@
 using GarriZo.Rh;
 using GarriZo.Rh.FacadeUI;
 using GarriZo.Parameter_Interfaces;
-using GarriZo.Core.Params;
 using GarriZo.Core.Validation;
 using GarriZo.Execution;
-using GarriZo.Facade.FacadeValidation;
 using GarriZo.Facade.Operation_Interfaces;
-using GarriZo.Facade.Ops.Geometry;
-using GarriZo.Facade.Ops.MeshFlow;
 using GarriZo.Facade.Operations;
 using GarriZo.Shared_Elements;
 using GarriZo.UI;
@@ -198,10 +194,10 @@ public class FacadeOperationView : OperationViewBase
             new StackLayoutItem(_parameterStack, HorizontalAlignment.Stretch, true));
 
         InitializeOperationChrome(
-            operation: operation.Name,
+            operationName: operation.Name,
             toggleCommand: _toggleCommand,
-            collapsedHeaderChildren: new Control[] { StatusLabel },
-            expandedContent: _expandedStack,
+            headerPrefixControls: new Control[] { StatusLabel },
+            bodyContent: _expandedStack,
             operationDescription: FacadeOperation.Description);
 
         ApplyInitialExpandedMode();

@@ -319,8 +319,8 @@ namespace GarriZo.MassingUI
                     MassingUiPerfTrace.Write("operation_parameters_changed_fire", "operation=" + (e?.Name ?? "<null>"));
                     RefreshParameterUiForOperation(e);
                 },
-                actionName: "Massing.OperationView.OnParametersChanged.UiDispatch",
-                debounceActionName: "Massing.OperationView.OnParametersChanged.Debounce");
+                uiDispatchCrashScope: "Massing.OperationView.OnParametersChanged.UiDispatch",
+                debounceCrashScope: "Massing.OperationView.OnParametersChanged.Debounce");
         }
 
         private void RefreshParameterUiForOperation(MassingOperation operation)

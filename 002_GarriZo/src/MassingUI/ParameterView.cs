@@ -50,10 +50,18 @@ namespace GarriZo.MassingUI
         /// <see cref="GarriZo.Rh.ParameterViewRebuildHelpers.ShouldQueueParameterMutation"/>
         /// asks for it; otherwise runs <paramref name="action"/> through the action runner, or directly.
         /// </summary>
-        protected bool RunUiGuarded(string actionName, System.Action action, System.Action onBlocked = null)
+        protected bool RunUiGuarded(string actionName, System.Action action, System.Action onBlocked = null, System.Action cleanup = null)
         {
             if (action == null)
                 return false;
+            // cleanup runs after the body, even when it throws, and stands in for onBlocked when
+            // the edit cannot begin.
+            if (cleanup != null)
+            {
+                var body = action;
+                action = () => { try { body(); } finally { cleanup(); } };
+                onBlocked = onBlocked ?? cleanup;
+            }
             // When an edit cannot begin, onBlocked runs (its exceptions swallowed) and false
             // reports that the action did not run.
             if (!ParameterViewRebuildHelpers.TryBeginParameterEdit(actionName, Parameter?.Parent))

@@ -144,7 +144,7 @@ namespace GarriZo.ParameterUI
             _canvas.KeyDown += _onKeyDown;
 
             // Mouse up commits the drag: it notifies Changed once and requests a partial rebuild
-            // (forceFull false), not one rebuild per move.
+            // (markFacadePendingRebuild false), not one rebuild per move.
             _onMouseUp = (_, e) =>
             {
                 if (_p == null || _canvas == null) return;
@@ -162,7 +162,7 @@ namespace GarriZo.ParameterUI
                             "BezierGraphParameterView.MouseUpRebuild",
                             _p.Parent,
                             _rebuildCallback,
-                            forceFull: false);
+                            markFacadePendingRebuild: false);
                     },
                     cleanup: () =>
                     {
@@ -195,7 +195,7 @@ namespace GarriZo.ParameterUI
                         "BezierGraphParameterView.LinearRebuild",
                         _p.Parent,
                         _rebuildCallback,
-                        forceFull: false);
+                        markFacadePendingRebuild: false);
                 }, null);
             };
 

@@ -46,7 +46,7 @@ namespace GarriZo.ParameterUI
                         "BooleanParameterView.RebuildCallback",
                         parameter.Parent,
                         rebuildCallback,
-                        forceFull: true);
+                        markFacadePendingRebuild: true);
                 },
                 cleanup: () =>
                 {

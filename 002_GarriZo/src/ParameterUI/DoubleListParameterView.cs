@@ -172,7 +172,7 @@ namespace GarriZo.ParameterUI
                                 nameof(DoubleListParameterView) + ".RebuildCallback",
                                 parameter.Parent,
                                 rebuildCallback,
-                                forceFull: true);
+                                markFacadePendingRebuild: true);
                         }
 
                         SetEditingState(false);

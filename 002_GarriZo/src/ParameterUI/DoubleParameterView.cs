@@ -97,7 +97,7 @@ namespace GarriZo.ParameterUI
                                 "DoubleParameterView.RebuildCallback",
                                 parameter.Parent,
                                 rebuildCallback,
-                                forceFull: true);
+                                markFacadePendingRebuild: true);
                         }
                     }
 

@@ -77,7 +77,7 @@ namespace GarriZo.ParameterUI
                                 "IndexSetParameterView.RebuildCallback",
                                 parameter.Parent,
                                 rebuildCallback,
-                                preferSoftRefreshFirst: true);
+                                markFacadePendingRebuild: false);
                         }
                     },
                     () =>

@@ -194,7 +194,7 @@ namespace GarriZo.ParameterUI
                         "IntegerParameterView.RebuildCallback",
                         parameter.Parent,
                         rebuildCallback,
-                        preferSoftRefreshFirst: true);
+                        markFacadePendingRebuild: false);
                 },
                 () =>
                 {

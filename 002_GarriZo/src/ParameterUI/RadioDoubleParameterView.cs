@@ -102,7 +102,7 @@ namespace GarriZo.ParameterUI
                         "RadioDoubleParameterView.RebuildCallback",
                         p.Parent,
                         _rebuildCallback,
-                        preferSoftRefreshFirst: true);
+                        markFacadePendingRebuild: false);
                 },
                 () =>
                 {

@@ -108,7 +108,7 @@ namespace GarriZo.ParameterUI
                         "RadioEnumParameterView.RebuildCallback",
                         p.Parent,
                         _rebuildCallback,
-                        preferSoftRefreshFirst: true);
+                        markFacadePendingRebuild: false);
                 },
                 () =>
                 {

@@ -110,7 +110,7 @@ namespace GarriZo.ParameterUI
           "VerticalBezierParameterView.CountChangedRebuild",
           p.Parent,
           _rebuildCallback,
-          allowQueuedRecovery: false);
+          markFacadePendingRebuild: false);
       },
       () =>
       {
@@ -320,7 +320,7 @@ namespace GarriZo.ParameterUI
             "VerticalBezierParameterView.RebuildCallback",
             p.Parent,
             _rebuildCallback,
-            allowQueuedRecovery: false);
+            markFacadePendingRebuild: false);
         }
       },
       () =>

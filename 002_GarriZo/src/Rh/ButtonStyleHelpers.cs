@@ -75,7 +75,7 @@ namespace GarriZo.Rh
         /// Inputs: Icon Button, size and supported font size.
         /// Outputs: None.
         /// </summary>
-        public static void ApplyIconButtonStyle(Button button, int width = 38, int height = 25, float fontSize = 11f)
+        public static void ApplyIconButtonStyle(this Button button, int width = 38, int height = 25, float fontSize = 11f)
         {
             if (button == null)
             {
@@ -92,7 +92,7 @@ namespace GarriZo.Rh
         /// Inputs: Button.
         /// Outputs: None.
         /// </summary>
-        public static void ApplyPrimaryStyle(Button button)
+        public static void ApplyPrimaryStyle(this Button button)
         {
             // Primary shares the neutral palette and semantic tag, so reapply gives the same look
             // as neutral.
@@ -105,7 +105,7 @@ namespace GarriZo.Rh
         /// Inputs: Button.
         /// Outputs: None.
         /// </summary>
-        public static void ApplyNeutralStyle(Button button)
+        public static void ApplyNeutralStyle(this Button button)
         {
             SetSemanticStyle(button, SemanticStyle.Neutral);
             Apply(button, UiTheme.ButtonNeutralBackground, UiTheme.ButtonTextOnNeutral);
@@ -159,7 +159,7 @@ namespace GarriZo.Rh
         /// Inputs: Button.
         /// Outputs: None.
         /// </summary>
-        public static void ApplyPreviewStyle(Button button)
+        public static void ApplyPreviewStyle(this Button button)
         {
             ApplyNeutralStyle(button);
         }
@@ -199,7 +199,7 @@ namespace GarriZo.Rh
         /// Inputs: Button.
         /// Outputs: None.
         /// </summary>
-        public static void ApplyDangerStyle(Button button)
+        public static void ApplyDangerStyle(this Button button)
         {
             SetSemanticStyle(button, SemanticStyle.Danger);
             Apply(button, UiTheme.ButtonDangerBackground, UiTheme.ButtonTextOnFill);

@@ -94,7 +94,7 @@ namespace GarriZo.Rh
             onUpdated?.Invoke();
         }
 
-        protected void SetVisibilityAndRebuild(bool visible, Action onUpdated, bool onlyIfChanged)
+        protected void SetVisibilityAndRebuild(bool visible, Action onUpdated, bool onlyIfChanged = false)
         {
             if (Model == null || Section == null) return;
             // With onlyIfChanged, a repeated request skips the rebuild and the onUpdated callback

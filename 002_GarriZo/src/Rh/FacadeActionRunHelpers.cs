@@ -123,7 +123,7 @@ namespace GarriZo.Rh
                 await EnqueueFacadeComputeMutationAsync(
                     performOpsTaskName,
                     performOpsKey,
-                    DocumentActionDuplicatePolicy.Coalesce,
+                    DocumentActionDuplicatePolicy.CoalesceLatest,
                     queueToken => GarriZoPlugin.Instance.FacadeDesigner.PerformOperationsAsync(updatePreview, queueToken),
                     showInBackgroundDialog,
                     context).ConfigureAwait(false);

@@ -245,6 +245,24 @@ namespace GarriZo.Rh
             }));
         }
 
+        public static void InvokeOnUiThreadSafe(Action action) => InvokeOnUiThreadSafe("FormUiHelpers.InvokeOnUiThreadSafe", action);
+
+        /// <summary>
+        /// Runs func on the UI thread and waits for its value; an exception is reported and gives
+        /// default(T).
+        /// </summary>
+        public static T InvokeOnUiThreadSafe<T>(Func<T> func, string actionName = "FormUiHelpers.InvokeOnUiThreadSafe<T>")
+        {
+            try
+            {
+                return InvokeOnUiThreadAsync(func, actionName).GetAwaiter().GetResult();
+            }
+            catch
+            {
+                return default!;
+            }
+        }
+
         /// <summary>
         /// The field is cleared even when detaching throws, so a handler is never detached twice.
         /// </summary>

@@ -849,7 +849,7 @@ namespace GarriZo.Rh
             ForgetHelper.Forget(ActionRunner.RunAsync(
                 "History.RestoreSnapshot",
                 token => EnqueueHistoryRestoreDocumentActionAsync(snapshotJson, reason, currentSnapshotHint, token),
-                ActionRunOptionPresets.EtoUiBackgroundNoUserError(cancellable: true)), "History.RestoreSnapshot");
+                ActionRunOptionPresets.EtoUiBackgroundNoUserError()), "History.RestoreSnapshot");
         }
 
         private async Task EnqueueHistoryRestoreDocumentActionAsync(string snapshotJson, string reason, string currentSnapshotHint, CancellationToken token)
@@ -1724,10 +1724,10 @@ namespace GarriZo.Rh
                     designer.ApplyPreviewDelta(
                         zonesToSolve.Where(z => z?.Model != null).Select(z => z.Model),
                         removedZonesForPreview,
-                        refreshLinkedExternalObjects: false);
+                        persistState: false);
 
                     if (removedZoneKeysForPreview.Count > 0)
-                        designer.RemovePreviewForZoneKeys(removedZoneKeysForPreview, refreshLinkedExternalObjects: false);
+                        designer.RemovePreviewForZoneKeys(removedZoneKeysForPreview, persistState: false);
                     designer.RestorePersistedLinkState(targetFacade, true);
                 }, "FormUiHelpers.InvokeOnUiThreadAsync").ConfigureAwait(false);
 
@@ -2163,7 +2163,7 @@ namespace GarriZo.Rh
 
             await FormUiHelpers.InvokeOnUiThreadAsync(() =>
             {
-                designer.ApplyPreviewDelta(changedBuildingIds, removedBuildingIds, refreshLinkedExternalObjects: false);
+                designer.ApplyPreviewDelta(changedBuildingIds, removedBuildingIds, persistState: false);
             }, "FormUiHelpers.InvokeOnUiThreadAsync").ConfigureAwait(false);
 
             return true;
@@ -3163,7 +3163,7 @@ namespace GarriZo.Rh
                 return;
 
             RefreshMassingInputsFromDocument(doc);
-            FacadeDesigner?.RebindZoneInputsFromDocument(doc, refreshLinkedExternalObjects: true);
+            FacadeDesigner?.RebindZoneInputsFromDocument(doc, forceRefresh: true);
         }
 
         private void RefreshMassingInputsFromDocument(RhinoDoc doc)

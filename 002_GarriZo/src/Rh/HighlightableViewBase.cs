@@ -151,7 +151,7 @@ namespace GarriZo.Rh
         {
             // Facade behaviour is chosen only by an exact, case-sensitive match of the scope
             // string with the FacadeViewBase type name.
-            return string.Equals(_scope, nameof(FacadeViewBase), StringComparison.Ordinal);
+            return string.Equals(_scope, nameof(FacadeUI.FacadeViewBase), StringComparison.Ordinal);
         }
 
         private void Run(string actionName, Action<BrepPreviewConduit> action)

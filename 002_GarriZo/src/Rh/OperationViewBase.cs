@@ -63,7 +63,7 @@ namespace GarriZo.Rh
             Spacing = 1,
             BackgroundColor = UiTheme.SectionBackground
         };
-        protected UITooltip _tipMgr = new UITooltip(screenPoint_offset: 0.1);
+        protected UITooltip _tipMgr = new UITooltip(0.1);
         public List<ParameterView> ParameterViews { get; } = new List<ParameterView>();
         public bool IsExpanded { get; protected set; } = true;
         public bool IsTornDown => _isTornDown;
@@ -108,7 +108,7 @@ namespace GarriZo.Rh
                 Enabled = false
             }, "Operation cards remain expanded.");
             ButtonStyleHelpers.ApplyIconButtonStyle(_toggleButton, 22, 22, 9f);
-            TooltipAttachHelpers.AttachDescribedTrees(_tipMgr, _toggleButton, includeChildrenTooltips: true);
+            TooltipAttachHelpers.AttachDescribedTrees(_tipMgr, _toggleButton, fallbackToCommonText: true);
 
             var headerRow = new StackLayout
             {
@@ -486,7 +486,7 @@ namespace GarriZo.Rh
             // The old manager is disposed before it is replaced, so its registrations do not
             // outlive it. Controls must be registered again with the new one.
             _tipMgr?.Dispose();
-            _tipMgr = new UITooltip(screenPoint_offset: 0.1);
+            _tipMgr = new UITooltip(0.1);
         }
 
         protected List<object> SnapshotParameterValues()

@@ -137,13 +137,13 @@ namespace GarriZo.Shared_Elements
         private EventHandler<EventArgs> _onCopyClick;
         private EventHandler<EventArgs> _onSizeChanged;
 
-        public ErrorBanner(Action dismissError = null, Color? bannerColor = null, bool showDismissButton = true, bool showCopyButton = true)
+        public ErrorBanner(Action dismissError = null, Color? bannerColor = null, bool isDismissable = true, bool isActionButton = true)
         {
             _dismissError = dismissError;
             // The Dismiss button is only offered when a callback was given, because clicking it
             // would do nothing otherwise.
-            _showDismissButton = showDismissButton && dismissError != null;
-            _showCopyButton = showCopyButton;
+            _showDismissButton = isDismissable && dismissError != null;
+            _showCopyButton = isActionButton;
 
             // When no colour is passed, the default banner colour is used for both the panel and
             // the two text blocks.

@@ -75,10 +75,9 @@ namespace GarriZo.Testing
             var objRefs = CurrentSelectionService.GetObjects(
                 "Select closed plan curves and 3D text labels.",
                 ObjectType.Curve | ObjectType.Annotation,
-                minimumCount: 1,
-                maximumCount: int.MaxValue,
-                preselectedObjectsFirst: true,
-                enableClearObjectsOnEntry: false);
+                minCount: 1,
+                maxCount: int.MaxValue,
+                allowPreselection: true);
 
             if (objRefs == null || objRefs.Length == 0)
             {

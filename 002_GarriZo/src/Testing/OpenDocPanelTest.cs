@@ -59,7 +59,7 @@ namespace GarriZo.Testing
                 // and Windows casing still match.
                 if (activeDoc != null
                     && !string.IsNullOrWhiteSpace(activeDoc.Path)
-                    && string.Equals(Path.GetFullPath(activeDoc.Path), Path.GetFullPath(expectedFilePath), StringComparison.OrdinalIgnoreCase))
+                    && string.Equals(System.IO.Path.GetFullPath(activeDoc.Path), System.IO.Path.GetFullPath(expectedFilePath), StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -76,7 +76,7 @@ namespace GarriZo.Testing
             if (activeDoc == null || string.IsNullOrWhiteSpace(activeDoc.Path))
                 return false;
 
-            return string.Equals(Path.GetFullPath(activeDoc.Path), Path.GetFullPath(expectedFilePath), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(System.IO.Path.GetFullPath(activeDoc.Path), System.IO.Path.GetFullPath(expectedFilePath), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -210,8 +210,7 @@ namespace GarriZo.Rh.FacadeUI
                     {
                         await zoneView.SolveFacadeAsync(true, token).ConfigureAwait(true);
                     }
-                }, "BuildingFacadeView.AddFacadeZone.Ui"),
-                allowWhileComputeBusy: true).ConfigureAwait(false);
+                }, "BuildingFacadeView.AddFacadeZone.Ui")).ConfigureAwait(false);
 
             // Returns null when the token was cancelled before the UI body ran or when no breps
             // were selected.
@@ -236,8 +235,7 @@ namespace GarriZo.Rh.FacadeUI
                 ObjectType.Brep,
                 minCount: 1,
                 maxCount: int.MaxValue,
-                preselectCurrentSelection: true,
-                clearSelectionAfterSuccess: false);
+                allowPreselection: true);
 
             var breps = selectedRefs
                 .Select(o => o.Brep().DuplicateBrep())

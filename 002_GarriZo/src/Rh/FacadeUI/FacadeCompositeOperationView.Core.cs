@@ -5,16 +5,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarriZo;
 using GarriZo.Execution;
-using GarriZo.Security;
 using Eto.Drawing;
 using Eto.Forms;
-using static GarriZo.FacadeUI.FacadeDropdown;
 using static GarriZo.FacadeUI.FacadeOperationView;
 using GarriZo.Facade;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.FacadeUI;
-using GarriZo.Json;
-using GarriZo.Json.Facade;
 using GarriZo.Rh;
 using GarriZo.UI;
 using Newtonsoft.Json;
@@ -165,7 +161,7 @@ namespace GarriZo.Rh.FacadeUI
                         if (_isTornDown)
                             return;
                         GarriZo.Execution.ForgetHelper.Forget(QueueRebuildFacade(), "FacadeCompositeOperationView.RequestRebuildFacade");
-                    }, _options ?? GarriZo.Execution.ActionRunOptionPresets.EtoUi());
+                    }, _options ?? GarriZo.Rh.ActionRunOptionPresets.EtoUi());
                 },
                 "FacadeCompositeOperationView.RequestRebuildFacade.UiDispatch",
                 "FacadeCompositeOperationView.RequestRebuildFacade.Debounce");

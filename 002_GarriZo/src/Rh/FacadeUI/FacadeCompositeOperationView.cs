@@ -1,16 +1,12 @@
 using System.Collections.Generic;
 using GarriZo;
 using GarriZo.Execution;
-using GarriZo.Security;
 using Eto.Drawing;
 using Eto.Forms;
-using static GarriZo.FacadeUI.FacadeDropdown;
 using static GarriZo.FacadeUI.FacadeOperationView;
 using GarriZo.Facade;
 using GarriZo.Facade.Operation_Interfaces;
 using GarriZo.FacadeUI;
-using GarriZo.Json;
-using GarriZo.Json.Facade;
 using GarriZo.Rh;
 using GarriZo.UI;
 using Newtonsoft.Json;

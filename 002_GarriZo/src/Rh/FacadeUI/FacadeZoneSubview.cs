@@ -1,7 +1,5 @@
 using GarriZo.Facade;
 using GarriZo.Facade.Operation_Interfaces;
-using GarriZo.Facade.Operation_Types.Container_Templates;
-using GarriZo.Facade.Operation_Types.Opaque_Templates;
 using GarriZo.Facade.StateManagement;
 using GarriZo.Rh;
 using GarriZo.Rh.FacadeUI;
@@ -235,7 +233,7 @@ namespace GarriZo.Rh.FacadeUI
 
             sw.Restart();
             StatusLabel = CreateStatusLabel();
-            GarriZo.UI.TooltipAttachHelpers.AttachDescribedTrees(_tipMgr, StatusLabel, describe: true);
+            GarriZo.UI.TooltipAttachHelpers.AttachDescribedTrees(_tipMgr, StatusLabel, fallbackToCommonText: true);
             // The handler is stored in a field so TearDown can detach the same delegate instance
             // from the zone operation.
             _onIssueStatusChanged += OnIssueStatusChanged;
@@ -281,11 +279,11 @@ namespace GarriZo.Rh.FacadeUI
 
             sw.Restart();
             Section = CreateSection(
-                contentBuilder: BuildContents,
-                recalc: () => Task.CompletedTask,
-                onToggle: ToggleExpanded,
-                onAdd: () => { },
-                onFilterChanged: _ => { },
+                buildContents: BuildContents,
+                removeAction: () => Task.CompletedTask,
+                toggleExpanded: ToggleExpanded,
+                toggleVisibility: () => { },
+                setTitle: _ => { },
                 sectionType: type
             );
             sw.Stop();

@@ -112,7 +112,7 @@ namespace GarriZo.Rh.FacadeUI
             _zoneLinkToggleButton.Click += _zoneLinkToggleHandler;
             _zoneLinkToggleButton.MouseEnter += _zoneLinkToggleEnterHandler;
             _zoneLinkToggleButton.MouseLeave += _zoneLinkToggleLeaveHandler;
-            _tipMgr.AttachDescribedTrees(_zoneLinkToggleButton);
+            TooltipAttachHelpers.AttachDescribedTrees(_tipMgr, _zoneLinkToggleButton);
             _zoneLinkBanner = new ErrorBanner(null, UiTheme.ZoneLinkWarningText, false, true);
             // Refreshing here sets the button glyph and the banner state before the section is
             // created.
@@ -157,7 +157,7 @@ namespace GarriZo.Rh.FacadeUI
                 SetNewInputs,
                 HighlightSetInputs,
                 UnHighlightSetInputs,
-                extraActionButtons: new[] { _zoneLinkToggleButton });
+                extraHeaderControls: new[] { _zoneLinkToggleButton });
             phaseStopwatch.Stop();
             LogCtorProfile($"zone_ctor_create_section ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
             // The queue feedback is hooked after CreateSection, so the remove and set-inputs
@@ -395,7 +395,7 @@ namespace GarriZo.Rh.FacadeUI
                             var unlinked = await designer
                                 .UnlinkZoneAsync(
                                     Model,
-                                    progressStep: 200,
+                                    batchSize: 200,
                                     progress: (done, total) => RhinoApp.SetCommandPrompt(
                                         $"Unlinking zone blocks... {done}/{total}"))
                                 .ConfigureAwait(false);
@@ -550,8 +550,7 @@ namespace GarriZo.Rh.FacadeUI
                     "FacadeZone.RebuildFacade",
                     FacadeActionRunHelpers.BuildFacadeZoneActionKey("Solve", FacadeDesignerManagedPreviewHelpers.GetZoneKey(Model)),
                     DocumentActionDuplicatePolicy.CoalesceLatest,
-                    token => SolveFacadeAsync(updateVis, token),
-                    autoInvokeError: true),
+                    token => SolveFacadeAsync(updateVis, token)),
                 "RebuildFacade");
         }
 
@@ -1190,7 +1189,7 @@ namespace GarriZo.Rh.FacadeUI
         private async Task ApplyCompositeFacadeOnUi(string json)
         {
             ThreadSeparationGuard.ExpectUi("FacadeZoneView.ApplyCompositeFacade");
-            if (!JsonImportHelpers.TryDeserialize(json, out FacadeZoneStyleData imported, invalidJsonMessage: "⚠ Invalid or empty JSON string.", errorPrefix: "⚠ Failed to parse composite: ")) return;
+            if (!JsonImportHelpers.TryDeserialize(json, out FacadeZoneStyleData imported, emptyMessage: "⚠ Invalid or empty JSON string.", parseErrorPrefix: "⚠ Failed to parse composite: ")) return;
             await ApplyCompositeFacadeData(imported, true, true).ConfigureAwait(true);
         }
 
@@ -1327,7 +1326,7 @@ namespace GarriZo.Rh.FacadeUI
                 GetRemoveActionKey(),
                 DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning,
                 RemoveActionCore,
-                actionContext: BuildZoneActionContext());
+                context: BuildZoneActionContext());
         }
 
         private IReadOnlyDictionary<string, object> BuildZoneActionContext()
@@ -1393,7 +1392,7 @@ namespace GarriZo.Rh.FacadeUI
                 FacadeActionRunHelpers.BuildFacadeZoneActionKey("SetInputs", zoneKey),
                 DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning,
                 token => FormUiHelpers.InvokeOnUiThreadAsync(() => SetNewInputsCoreAsync(token), "FacadeZoneView.SetNewInputs.Ui"),
-                actionContext: BuildZoneActionContext());
+                context: BuildZoneActionContext());
         }
 
         private async Task SetNewInputsCoreAsync(CancellationToken token)
@@ -1514,7 +1513,7 @@ namespace GarriZo.Rh.FacadeUI
             }
             try
             {
-                designer.RemovePreviewForZones(new[] { Model }, refreshDisplay: false);
+                designer.RemovePreviewForZones(new[] { Model }, persistState: false);
                 LogZoneResetDeep("after_remove_preview_for_zones " + logSignature);
             }
             catch (Exception ex)

@@ -717,7 +717,7 @@ namespace GarriZo.Rh.Forms
             _documentQueueCancelButton.Visible = false;
             _documentQueueCancelButton.Enabled = false;
             _documentQueueTipMgr = new UITooltip(0.1);
-            _documentQueueTipMgr.AttachDescribedTrees(_documentQueueCancelButton, true);
+            TooltipAttachHelpers.AttachDescribedTrees(_documentQueueTipMgr, _documentQueueCancelButton, true);
             _onDocumentQueueCancelClick = OnDocumentQueueCancelClick;
             _documentQueueCancelButton.Click += _onDocumentQueueCancelClick;
 
@@ -2243,7 +2243,7 @@ namespace GarriZo.Rh.Forms
                 case AuthClient.LongPollOutcomeState.Expired:
                     SetLicenseStatus("License confirmation expired. Please try again.", UiTheme.ErrorText);
                     return true;
-                case AuthClient.LongPollOutcomeState.Denied:
+                case AuthClient.LongPollOutcomeState.Failed:
                     SetLicenseStatus("License verification failed.", UiTheme.ErrorText);
                     return true;
                 case AuthClient.LongPollOutcomeState.NotFound:

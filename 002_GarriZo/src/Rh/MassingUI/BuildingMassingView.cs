@@ -6,14 +6,7 @@ namespace GarriZo.Rh.MassingUI
 	using System.Linq;
 	using System.Threading;
 	using System.Threading.Tasks;
-	using GarriZo.Controls;
 	using GarriZo.Core;
-	using GarriZo.Core.Extensions;
-	using GarriZo.Core.Extensions.Rhino;
-	using GarriZo.Core.UI;
-	using GarriZo.Core.UI.Extensions;
-	using GarriZo.Core.UI.Extensions.TextBoxExt;
-	using GarriZo.Core.UI.Models;
 	using GarriZo.DetailedMassing;
 	using GarriZo.Execution;
 	using GarriZo.Facade;

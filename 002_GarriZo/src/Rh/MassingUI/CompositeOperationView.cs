@@ -146,7 +146,7 @@ namespace GarriZo.Rh.MassingUI
             }
 
             // Visual-only row for render boundary UX; it does not participate in op execution.
-            _floorSplitPlaceholderView = new OperationView(this, "Floorplate Split", "Phase boundary marker for the always-included floor split stage.");
+            _floorSplitPlaceholderView = new OperationView(this, "Floorplate Split", "Phase boundary marker for the always-included floor split stage.", MoveFloorSplitBoundaryUp, MoveFloorSplitBoundaryDown);
         }
 
         /// <summary>
@@ -577,7 +577,7 @@ namespace GarriZo.Rh.MassingUI
 
             if (updatePreview)
             {
-                GarriZoPlugin.Instance.MassingDesigner.UpdatePreview(execute: true);
+                GarriZoPlugin.Instance.MassingDesigner.UpdatePreview(persistState: true);
             }
 
             FormUiHelpers.RefreshMassingOperationParameterDisplays(OperationViews);
@@ -597,7 +597,7 @@ namespace GarriZo.Rh.MassingUI
 
             Application.Instance.Invoke(() =>
             {
-                GarriZoPlugin.Instance.MassingDesigner.UpdatePreview(execute: true);
+                GarriZoPlugin.Instance.MassingDesigner.UpdatePreview(persistState: true);
             });
         }
 
@@ -1048,7 +1048,7 @@ namespace GarriZo.Rh.MassingUI
                 return;
             }
 
-            GarriZoPlugin.Instance?.MassingDesigner?.UpdatePreviewForBuildings(new[] { buildingId.Value }, execute: false);
+            GarriZoPlugin.Instance?.MassingDesigner?.UpdatePreviewForBuildings(new[] { buildingId.Value }, persistState: false);
         }
 
         /// <summary>

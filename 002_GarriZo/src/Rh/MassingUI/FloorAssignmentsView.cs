@@ -453,13 +453,13 @@ namespace GarriZo.Rh.MassingUI
             // the user's text until the solve or Refresh rewrites them.
             ForgetHelper.Forget(
                 MassingActionRunHelpers.EnqueueMassingUiMutationAsync(
-                    executionName: "FloorAssignmentsView.ApplyChanges",
-                    actionKey: MassingActionRunHelpers.BuildMassingViewActionKey(
+                    taskName: "FloorAssignmentsView.ApplyChanges",
+                    key: MassingActionRunHelpers.BuildMassingViewActionKey(
                         "FloorAssignmentsApply",
                         _massingView?.BuildingMassingView?.Model?.Name,
                         _massingView?.Model?.Name),
                     duplicatePolicy: DocumentActionDuplicatePolicy.CoalesceLatest,
-                    action: () =>
+                    uiBody: () =>
                     {
                         changed = apply(massing);
                         if (changed || solveEvenIfNoNumericChange)
@@ -475,7 +475,7 @@ namespace GarriZo.Rh.MassingUI
                         }
                         return System.Threading.Tasks.Task.CompletedTask;
                     },
-                    executionConfigurator: null),
+                    context: null),
                 "FloorAssignmentsView.ApplyChanges");
         }
         

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarriZo.Converters;
 using GarriZo.DetailedMassing;
 using GarriZo.Execution;
 using Eto.Drawing;
@@ -272,13 +271,13 @@ namespace GarriZo.Rh.MassingUI
             // building can collapse into the latest one.
             ForgetHelper.Forget(
                 MassingActionRunHelpers.EnqueueMassingUiMutationAsync(
-                    source: "FloorSystemView.ApplyChanges",
-                    actionKey: MassingActionRunHelpers.BuildMassingViewActionKey(
+                    taskName: "FloorSystemView.ApplyChanges",
+                    key: MassingActionRunHelpers.BuildMassingViewActionKey(
                         "FloorSystemApply",
                         _buildingView?.Model?.Name,
                         "FloorSystem"),
                     duplicatePolicy: DocumentActionDuplicatePolicy.CoalesceLatest,
-                    mutateAsync: () =>
+                    uiBody: () =>
                     {
                         // Runs when the queue dispatches, not at enqueue time, so the captured
                         // floorSystem may be replaced by then. The edit lands on the instance that
@@ -295,7 +294,7 @@ namespace GarriZo.Rh.MassingUI
 
                         return System.Threading.Tasks.Task.CompletedTask;
                     }),
-                source: "FloorSystemView.ApplyChanges");
+                name: "FloorSystemView.ApplyChanges");
         }
 
         private void RebuildTagRows(FloorSystemDefinition floorSystem)
