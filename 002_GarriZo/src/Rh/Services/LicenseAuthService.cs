@@ -28,7 +28,7 @@ namespace GarriZo.Rh.Services
 
         public LicenseAuthService()
         {
-            _poller = new EmailValidatorLongPoller(HttpHelpers.Client);
+            _poller = new EmailValidatorLongPoller(HttpHelpers.Client, LicenseServerConfig.GetBaseUrl());
         }
 
         public async Task<LongPollOutcome> AuthenticateAsync(
