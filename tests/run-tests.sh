@@ -4,6 +4,8 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
+# The plug-in keeps its Settings under the user's application-data folder: a fresh one for each run.
+export XDG_CONFIG_HOME="$(mktemp -d)"
 dotnet build GarriZo.sln -c Release -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)"
 out="$(mktemp)"

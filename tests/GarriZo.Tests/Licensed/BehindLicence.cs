@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Eto.Forms;
+using GarriZo.Persistence;
+using GarriZo.Rh;
+using Newtonsoft.Json;
+using Rhino;
+using Rhino.PlugIns;
+using Rhino.Runtime;
+using Command = Rhino.Commands.Command;
+using UiThread = Rhino.Runtime.RhinoHost;
+
+namespace GarriZo.Tests.Licensed
+{
+    /// <summary>
+    /// Starts as the host does (UI thread, headless Eto, the plug-in loaded, the GarriZo command on a new
+    /// document), then goes on where GarriZoPlugin.InitializeForDoc goes on after its licence check,
+    /// through the plug-in's public members. The licence check itself stays in force.
+    /// </summary>
+    public static class BehindLicence
+    {
+        private static readonly object Gate = new object();
+        private static GarriZoPlugin _plugin;
+
+        public static GarriZoPlugin Plugin => _plugin;
+
+        public static T Ui<T>(Func<T> work) => UiThread.Invoke(work);
+        public static void Ui(Action work) => UiThread.Invoke(work);
+        public static void Pump() => UiThread.RunUntilIdle(TimeSpan.FromSeconds(60));
+
+        public static RhinoDoc Open(Action<RhinoDoc> model = null, UnitSystem units = UnitSystem.Meters)
+        {
+            lock (Gate)
+            {
+                if (_plugin == null)
+                {
+                    HeadlessEto.Start();
+                    _plugin = Ui(() => new GarriZoPlugin());
+                    PlugIn.LoadPlugIn(_plugin);
+                }
+            }
+
+            var doc = Ui(() =>
+            {
+                RhinoDoc.ActiveDoc?.Dispose();
+                var created = RhinoDoc.Create(null);
+                created.ModelUnitSystem = units;
+                model?.Invoke(created);
+                return created;
+            });
+            Command.RunByName("GarriZo");
+            Pump();
+            Ui(() =>
+            {
+                var p = _plugin;
+                p.LayerUtils = new LayerUtils();
+                p.LayerUtils.InitializeForDoc(doc);
+                var data = JsonConvert.DeserializeObject<PluginData>(doc.Strings.GetValue("GarriZo", "PluginData"));
+                p.MassingDesigner = DetailedMassing.MassingDesigner.MassingDesignerFromSaveData(data.MassingPluginData, p.LayerUtils);
+                p.FacadeDesigner = Facade.FacadeDesigner.FacadeDesignerFromSaveData(data.FacadePluginData);
+                p.MassingDesigner.InitializeForDoc(doc);
+                p.FacadeDesigner.InitializeForDoc(doc);
+                p.DocumentSerialNumber = doc.RuntimeSerialNumber;
+                p.MassingPanel.InitializeMassingForm();
+                p.FacadeForm.InitializeFacadeForm();
+                p.MassingActions = new Testing.MassingActions(p.MassingPanel, p.MassingDesigner);
+                p.FacadeActions = new Testing.FacadeActions(p.FacadeForm, p.FacadeDesigner);
+            });
+            Pump();
+            return doc;
+        }
+
+        /// <summary>The visible buttons under a control, as a person sees them.</summary>
+        public static List<Button> Buttons(Control root) =>
+            Ui(() => Descendants(root).OfType<Button>().Where(b => b.Visible).ToList());
+
+        public static IEnumerable<Control> Descendants(Control root)
+        {
+            yield return root;
+            if (root is Container container)
+                foreach (var child in container.VisualControls.Concat(container.Controls).Where(c => c != null).Distinct())
+                    foreach (var control in Descendants(child))
+                        yield return control;
+        }
+
+        public static void Click(Control root, string text)
+        {
+            Ui(() => Buttons(root).First(b => b.Text == text).PerformClick());
+            Pump();
+        }
+
+        public static PluginData SavedData(RhinoDoc doc) =>
+            JsonConvert.DeserializeObject<PluginData>(Ui(() => doc.Strings.GetValue("GarriZo", "PluginData")));
+    }
+}
