@@ -16,5 +16,5 @@ for _ in $(seq 100); do
     [ -n "$url" ] && break
     sleep 0.1
 done
-export GARRIZO_LICENSE_BASE_URL="$url"
+export GARRIZO_LICENSE_BASE_URL="${GARRIZO_LICENSE_BASE_URL:-$url}"
 mono examples/RhinoHost/bin/Release/net48/RhinoHost.exe GarriZo "$@"

@@ -91,7 +91,7 @@ namespace RhinoHost
                         Add(depth++, "— " + OneLine(gb.Text) + " —");
                     Walk(gb.Content, depth, enabled);
                     return;
-                case Container container:
+                case Container container when !(container is Drawable) || Children(container).Any():
                     foreach (var child in Children(container))
                         Walk(child, depth, enabled);
                     return;
