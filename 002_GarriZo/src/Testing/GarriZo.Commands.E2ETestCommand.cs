@@ -416,7 +416,7 @@ namespace GarriZo.Testing
         }
 
         /// <summary>
-        /// An explicit baseline wins; otherwise takes the newest "RhinoV{major}_" folder other than
+        /// An explicit baseline wins; otherwise takes the newest "R{major}_" folder other than
         /// the current run, or empty when there is none.
         /// </summary>
         public string ResolveBaselineSnapshotId(string timestamp)
@@ -427,9 +427,8 @@ namespace GarriZo.Testing
             }
 
             int rhinoMajor = RhinoApp.Version.Major;
-            // This prefix differs from the "R{major}_" form built in ActionsBase, so only folders
-            // named with "RhinoV" are found here.
-            string folderPrefix = $"RhinoV{rhinoMajor}_";
+            // The same "R{major}_" form as the snapshot folders built in ActionsBase.
+            string folderPrefix = $"R{rhinoMajor}_";
             string currentSnapshotFolder = folderPrefix + timestamp;
             if (!Directory.Exists(OutputRoot)) return string.Empty;
 
@@ -474,5 +473,135 @@ namespace GarriZo.Testing
         public string BaselineSnapshotId { get; private set; } = string.Empty;
         public string ReportPath { get; private set; } = DefaultReportPath;
         public int PixelTolerance { get; private set; } = 50;
+    }
+}
+
+namespace GarriZo.Commands
+{
+    using GarriZo.Rh;
+    using GarriZo.Testing;
+
+    /// <summary>
+    /// Runs the end-to-end tests that the fixture named by GARRIZO_E2E_FIXTURE_PATH calls for, on
+    /// the fixture's document, and writes the report to the settings' report path. The tests run
+    /// on the UI thread after the command returns.
+    /// </summary>
+    public sealed class E2ETestCommand : Command
+    {
+        public override string EnglishName => "GarriZoE2ETest";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            RunTests();
+            return Result.Success;
+        }
+
+        private static async void RunTests()
+        {
+            var plugin = GarriZoPlugin.Instance;
+            var settings = E2ETestSettings.Load();
+            string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            var results = new JArray();
+            var report = new JObject { ["timestamp"] = timestamp, ["outputRoot"] = settings.OutputRoot };
+            plugin.IsInScriptedMode = true;
+            try
+            {
+                settings.EnsureOutputDirectories();
+                var fixture = E2EFixture.LoadFromEnvironment();
+                string name = E2EFixture.GetFixtureNameFromPath(fixture.Path);
+                // The document is the fixture's namesake beside it unless GARRIZO_E2E_TEST_FILE
+                // names one; OpenDocPanelTest then finds that document open.
+                string docPath = Environment.GetEnvironmentVariable("GARRIZO_E2E_TEST_FILE")
+                    ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(fixture.Path)), name + ".3dm");
+                Environment.SetEnvironmentVariable("GARRIZO_E2E_TEST_FILE", docPath);
+                report["fixture"] = fixture.Path;
+                report["document"] = docPath;
+                RhinoDoc.Open(docPath, out bool _);
+                fixture.ValidateAgainstActiveDocument();
+                string baseline = settings.ResolveBaselineSnapshotId(timestamp);
+                report["baseline"] = baseline;
+                string baselineDir = Path.Combine(settings.OutputRoot, baseline);
+                string outDir = ActionsBase.GetSnapshotDirectory(settings.OutputRoot, RhinoApp.Version.Major.ToString(), timestamp);
+                foreach (var test in PlanTests(fixture.Options, name, timestamp, settings.OutputRoot, fixture.SavedViewName))
+                {
+                    RhinoDoc.Open(docPath, out bool _);
+                    var entry = new JObject { ["name"] = test.Name };
+                    results.Add(entry);
+                    Snapshot snapshot;
+                    try
+                    {
+                        snapshot = await test.RunAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        entry["error"] = ex.Message;
+                        snapshot = test.PanelActions.TakeSnapshot(test);
+                    }
+                    // Geometry, screenshot and model state come from the designers of the tab
+                    // shown, which exist only once the plug-in is initialized for the document.
+                    if (plugin.IsInitialized && plugin.UnifiedMassingPanel?.Tabs?.SelectedIndex == 1)
+                        plugin.FacadeActions.TakeSnapshot(test);
+                    else if (plugin.IsInitialized)
+                        plugin.MassingActions.TakeSnapshot(test);
+                    var files = Directory.GetFiles(outDir, ActionsBase.GetSnapshotFileStem(test.Name) + "_*").Select(Path.GetFileName).ToList();
+                    var mismatches = files.Where(f => baseline.Length > 0 && File.Exists(Path.Combine(baselineDir, f))
+                        && !MatchesBaseline(Path.Combine(outDir, f), Path.Combine(baselineDir, f), settings.PixelTolerance)).ToList();
+                    entry["files"] = new JArray(files);
+                    entry["baselineMismatches"] = new JArray(mismatches);
+                    entry["formData"] = snapshot?.FormDataModel == null ? null : JToken.FromObject(snapshot.FormDataModel);
+                    entry["passed"] = entry["error"] == null && mismatches.Count == 0;
+                    if (test.CloseDocumentAfterTest)
+                        RhinoDoc.ActiveDoc?.Dispose();
+                    // A test that throws leaves the next ones without what they start from.
+                    if (entry["error"] != null)
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                report["error"] = ex.Message;
+            }
+            finally
+            {
+                plugin.IsInScriptedMode = false;
+            }
+            bool passed = report["error"] == null && results.Count > 0 && results.All(t => (bool)t["passed"]);
+            report["tests"] = results;
+            report["passed"] = passed;
+            File.WriteAllText(settings.ReportPath, report.ToString(Formatting.Indented));
+            RhinoApp.WriteLine($"GarriZo E2E {(passed ? "passed" : "failed")}: {settings.ReportPath}");
+        }
+
+        /// <summary>
+        /// The preflight UI flow (unless skipped), the licence test the fixture expects, the panel
+        /// once licensed (unless only the licence is tested), and closing the panel.
+        /// </summary>
+        private static List<TestBase> PlanTests(E2EOptions options, string fixtureName, string timestamp, string root, string viewName)
+        {
+            var tests = new List<TestBase>();
+            if (!options.SkipPreflightUiFlow)
+            {
+                tests.Add(new DoNothingTest("DoNothing_" + fixtureName, timestamp, root, viewName));
+                tests.Add(new OpenDocPanelTest("OpenDocPanel_" + fixtureName, timestamp, root, viewName));
+            }
+            tests.Add(options.ExpectLicenseDenied
+                ? new EnsureLicenseDeniedTest("EnsureLicenseDenied_" + fixtureName, timestamp, root, viewName)
+                : (TestBase)new EnsureLicensedTest("EnsureLicensed_" + fixtureName, timestamp, root, viewName));
+            if (!options.ExpectLicenseDenied && !options.RunLicenseOnly)
+                tests.Add(new RunGarriZoTest("RunGarriZo_" + fixtureName, timestamp, root, viewName));
+            tests.Add(new CloseGarriZoTest("CloseGarriZo_" + fixtureName, timestamp, root, viewName));
+            return tests;
+        }
+
+        /// <summary>
+        /// Screenshots match within the pixel tolerance; JSON snapshots must hold equal values.
+        /// </summary>
+        private static bool MatchesBaseline(string file, string baselineFile, int tolerance)
+        {
+            if (!file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                return JToken.DeepEquals(JToken.Parse(File.ReadAllText(file)), JToken.Parse(File.ReadAllText(baselineFile)));
+            using (var bitmap = new System.Drawing.Bitmap(file))
+                return BitmapComparer.ComparePngs(bitmap, baselineFile, tolerance);
+        }
     }
 }
