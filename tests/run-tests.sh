@@ -6,6 +6,8 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 # The plug-in keeps its Settings under the user's application-data folder: a fresh one for each run.
 export XDG_CONFIG_HOME="$(mktemp -d)"
+# No test reaches past this machine: the licence server address defaults to a closed loopback port.
+export GARRIZO_LICENSE_BASE_URL="${GARRIZO_LICENSE_BASE_URL:-http://127.0.0.1:9}"
 dotnet build GarriZo.sln -c Release -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 runner="$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)"
 out="$(mktemp)"

@@ -769,6 +769,8 @@ namespace GarriZo.Facade
                 {
                     return;
                 }
+
+                GarriZo.Rh.FormUiHelpers.InvokeOnUiThreadSafe("FacadeDesigner.ProcessPendingBrokenLinks", ProcessPendingBrokenLinks);
             });
         }
 
@@ -821,7 +823,8 @@ namespace GarriZo.Facade
             }
 
             // Object ids are processed in batches of 200.
-            UnlinkManagedPreviewObjects(objectIds, originalTransformsById, 200, null, false);
+            if (UnlinkManagedPreviewObjects(objectIds, originalTransformsById, 200, null, false) > 0)
+                GarriZoPlugin.Instance.SaveStateToDocument();
         }
 
         private static UnlinkPlan BuildUnlinkPlan(IEnumerable<Guid> objectIds, int batchSize)

@@ -627,11 +627,14 @@ namespace GarriZo.Rh
                 headerControls.AddRange(_extraHeaderControls);
             }
 
-            // The set-inputs button is shown only for BlockBreps, Prune and Ignore, and always
+            // The set-inputs button is shown only for BlockBreps, Prune, Ignore, facade zones (Mass) and massings, always
             // before the remove button, which stays last.
             if (Type == SectionType.BlockBreps
                 || Type == SectionType.Prune
-                || Type == SectionType.Ignore)
+                || Type == SectionType.Ignore
+                || Type == SectionType.Mass
+                || Type == SectionType.PodiumMassing
+                || Type == SectionType.TowerMassing)
             {
                 headerControls.Add(SetInputBrepsButton);
             }

@@ -2809,6 +2809,7 @@ namespace GarriZo.Rh
 
                 MassingPanel?.UpdateForm();
                 FacadeForm?.UpdateForm();
+                if (UnifiedMassingPanel?.Tabs?.SelectedIndex == 1) MassingDesigner?.Conduit?.Hide();
             }
             catch (Exception ex)
             {
@@ -3100,6 +3101,7 @@ namespace GarriZo.Rh
 
                 MassingPanel?.UpdateForm();
                 FacadeForm?.UpdateForm();
+                if (UnifiedMassingPanel?.Tabs?.SelectedIndex == 1) MassingDesigner?.Conduit?.Hide();
 
                 // Recompute only after the conversion pass and refreshed UI state are both complete.
                 MassingDesigner?.SolveMassing();

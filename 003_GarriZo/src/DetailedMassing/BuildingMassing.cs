@@ -222,6 +222,7 @@ namespace GarriZo.DetailedMassing
                 FloorHeight = DocumentUnitUtils.ConvertActiveDocumentUnitsToMillimeters(building.FloorHeight),
                 FloorSystem = FloorSystemDefinition.ToSaveData(building.FloorSystem),
                 Name = building.Name,
+                IsVisible = building.IsVisible,
                 BaseVector = building.BaseVector,
                 PodiumSaveData = PodiumMassing.PodiumToSaveData(building.PodiumMassing),
                 TowerSaveData = building.TowerMassing
@@ -235,7 +236,8 @@ namespace GarriZo.DetailedMassing
         {
             var building = new BuildingMassing(save.Id)
             {
-                Name = save.Name
+                Name = save.Name,
+                IsVisible = save.IsVisible
             };
 
             // A non-positive saved height falls back to the current default, converted to

@@ -38,6 +38,7 @@ namespace GarriZo.DetailedMassing
             return new StateManagement.PodiumSaveData
             {
                 Name = podium.Name,
+                IsVisible = podium.IsVisible,
 
                 LastSplitDirection = podium.LastSplitDirection,
                 DoubleHeightLobby = podium.DoubleHeightLobby,
@@ -107,6 +108,7 @@ namespace GarriZo.DetailedMassing
                                            building)
             {
                 Name = save.Name,
+                IsVisible = save.IsVisible,
 
                 LastSplitDirection = save.LastSplitDirection,
                 DoubleHeightLobby = false,
@@ -224,6 +226,7 @@ namespace GarriZo.DetailedMassing
             return new StateManagement.TowerSaveData
             {
                 Name = tower.Name,
+                IsVisible = tower.IsVisible,
                 Id = tower.Id,
 
                 LastSplitDirection = tower.LastSplitDirection,
@@ -294,6 +297,7 @@ namespace GarriZo.DetailedMassing
                                         building)
             {
                 Name = save.Name,
+                IsVisible = save.IsVisible,
 
                 LastSplitDirection = save.LastSplitDirection,
                 DoubleHeightLobby = save.DoubleHeightLobby,

@@ -1092,6 +1092,12 @@ namespace GarriZo.DetailedMassing
                 for (var j = 0; j < validAssignments.Count; j++)
                 {
                     var assignment = validAssignments[j];
+                    // A spec naming "last" sets the top storey only, as the floor bands read it.
+                    if (UsesLastToken(assignment.IndexSetSpec))
+                    {
+                        overriddenIndexHeights[maxIndex] = assignment.Height;
+                        continue;
+                    }
                     var template = new IndexSetParameter(
                         name: "indexSet",
                         label: "Index Set",

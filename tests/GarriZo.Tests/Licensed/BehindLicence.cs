@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Eto.Forms;
 using GarriZo.Persistence;
 using GarriZo.Rh;
@@ -29,7 +30,8 @@ namespace GarriZo.Tests.Licensed
         public static void Ui(Action work) => UiThread.Invoke(work);
         public static void Pump() => UiThread.RunUntilIdle(TimeSpan.FromSeconds(60));
 
-        public static RhinoDoc Open(Action<RhinoDoc> model = null, UnitSystem units = UnitSystem.Meters)
+        /// <summary>A new document (or <paramref name="existing"/>, one the host already opened) taken behind the licence.</summary>
+        public static RhinoDoc Open(Action<RhinoDoc> model = null, UnitSystem units = UnitSystem.Meters, RhinoDoc existing = null)
         {
             lock (Gate)
             {
@@ -41,7 +43,7 @@ namespace GarriZo.Tests.Licensed
                 }
             }
 
-            var doc = Ui(() =>
+            var doc = existing ?? Ui(() =>
             {
                 RhinoDoc.ActiveDoc?.Dispose();
                 var created = RhinoDoc.Create(null);
@@ -66,6 +68,7 @@ namespace GarriZo.Tests.Licensed
                 p.FacadeForm.InitializeFacadeForm();
                 p.MassingActions = new Testing.MassingActions(p.MassingPanel, p.MassingDesigner);
                 p.FacadeActions = new Testing.FacadeActions(p.FacadeForm, p.FacadeDesigner);
+                AfterLicenceCheck(p, doc);
             });
             Pump();
             return doc;
@@ -92,5 +95,28 @@ namespace GarriZo.Tests.Licensed
 
         public static PluginData SavedData(RhinoDoc doc) =>
             JsonConvert.DeserializeObject<PluginData>(Ui(() => doc.Strings.GetValue("GarriZo", "PluginData")));
+
+        /// <summary>
+        /// The rest of InitializeForDoc after its licence check, which only its private members reach: the
+        /// session bound to the document, layer events, the initialized flag (teardown on close, unit
+        /// monitoring), the startup refresh (run at once, as if the person waited for it) and the history's
+        /// initial state. The tab selection is left to the tests that switch tabs.
+        /// </summary>
+        private static void AfterLicenceCheck(GarriZoPlugin p, RhinoDoc doc)
+        {
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            var type = typeof(GarriZoPlugin);
+            type.GetProperty(nameof(GarriZoPlugin.CurrentDocument)).SetValue(p, doc);
+            type.GetField("_lastObservedUnitDocSerial", Private).SetValue(p, doc.RuntimeSerialNumber);
+            type.GetField("_lastObservedModelUnitSystem", Private).SetValue(p, doc.ModelUnitSystem);
+            RhinoDoc.LayerTableEvent += (EventHandler<Rhino.DocObjects.Tables.LayerTableEventArgs>)Delegate.CreateDelegate(
+                typeof(EventHandler<Rhino.DocObjects.Tables.LayerTableEventArgs>), p, type.GetMethod("OnLayerTableEvent", Private));
+            type.GetMethod("RaiseInitialized", Private).Invoke(p, null);
+            type.GetField("_isDocInitialized", Private).SetValue(p, true);
+            type.GetMethod("QueueStartupUiRefresh", Private).Invoke(p, new object[] { doc, 1 });
+            System.Threading.Thread.Sleep(2);
+            type.GetMethod("ProcessPendingStartupUiRefresh", Private).Invoke(p, null);
+            type.GetMethod("ResetHistoryFromCurrentState", Private).Invoke(p, new object[] { "Initial State" });
+        }
     }
 }

@@ -123,6 +123,7 @@ namespace GarriZo.Rh.FacadeUI
                     () =>
                     {
                         ApplySectionTitle(title);
+                        GarriZoPlugin.Instance.SaveStateToDocument();
                         return Task.CompletedTask;
                     }),
                 "BuildingFacadeView.SetTitle");

@@ -172,12 +172,13 @@ namespace GarriZo.Rh.FacadeUI
             FacadeZoneSubview.ZoneView.SolveFacade(true);
         }
 
-        private Task RebuildFacadeAsync(CancellationToken token)
+        private async Task RebuildFacadeAsync(CancellationToken token)
         {
             var zoneView = FacadeZoneSubview?.ZoneView;
             if (zoneView == null || token.IsCancellationRequested)
-                return Task.CompletedTask;
-            return zoneView.SolveFacadeAsync(true, token);
+                return;
+            await zoneView.SolveFacadeAsync(true, token).ConfigureAwait(false);
+            GarriZoPlugin.Instance?.SaveStateToDocument();
         }
 
         /// <summary>

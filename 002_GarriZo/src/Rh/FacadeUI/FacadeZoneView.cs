@@ -1287,7 +1287,7 @@ namespace GarriZo.Rh.FacadeUI
 
                 // This await has no ConfigureAwait, so it resumes on the UI context that
                 // ApplySolveResults and later UI work need.
-                await sectionViewBase.ApplyComposite(compositeFacadeOperation);
+                await sectionViewBase.ApplyComposite(compositeFacadeOperation, solve);
             }
 
             if (solve)
@@ -1453,6 +1453,7 @@ namespace GarriZo.Rh.FacadeUI
             // The solve runs on the same cancellation token as the input reset, so a cancelled
             // action does not go on to rebuild geometry.
             await SolveFacadeAsync(true, token).ConfigureAwait(true);
+            GarriZoPlugin.Instance.SaveStateToDocument();
         }
 
         private void CaptureSetInputsSolveBaseline()
@@ -1922,6 +1923,7 @@ namespace GarriZo.Rh.FacadeUI
                         {
                             BuildingView.Section.Rebuild();
                             GarriZoPlugin.Instance.FacadeDesigner.UpdateText();
+                            GarriZoPlugin.Instance.SaveStateToDocument();
                         });
                         return Task.CompletedTask;
                     }),

@@ -284,6 +284,7 @@ namespace GarriZo.Rh.MassingUI
 					() =>
 					{
 						ApplySectionTitle(title);
+						GarriZoPlugin.Instance.SaveStateToDocument();
 						return Task.CompletedTask;
 					}),
 				"BuildingMassingView.SetTitle");
@@ -1671,7 +1672,7 @@ namespace GarriZo.Rh.MassingUI
                     var ar = GarriZoPlugin.Instance?.ActionRunner;
                     if (ar != null)
                     {
-                        ar.RunAsync(
+                        ForgetHelper.Forget(ar.RunAsync(
                             "BuildingMassingView.ApplyManagedZoneState",
                             async () =>
                             {
@@ -1679,7 +1680,7 @@ namespace GarriZo.Rh.MassingUI
                                               .ConfigureAwait(true);
                             },
                             ActionRunOptionPresets.OtherNoUserError()
-                        ).GetAwaiter().GetResult();
+                        ), "BuildingMassingView.ApplyManagedZoneState");
                         return;
                     }
                 }

@@ -954,6 +954,7 @@ namespace GarriZo.Rh.MassingUI
                                 GarriZoPlugin.Instance
                                     .MassingDesigner
                                     .UpdateText();
+                                GarriZoPlugin.Instance.SaveStateToDocument();
                             });
                         return Task.CompletedTask;
                     }),

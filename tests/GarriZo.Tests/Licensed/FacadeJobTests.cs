@@ -1,0 +1,469 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Eto.Forms;
+using GarriZo.Facade;
+using GarriZo.Rh.FacadeUI;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using static GarriZo.Tests.Licensed.BehindLicence;
+
+namespace GarriZo.Tests.Licensed
+{
+    /// <summary>
+    /// The Facade tab's jobs (F1–F13), begun behind the licence on a document holding five stacked
+    /// 30 × 20 floor solids of 3.5 m, driven through the panel's buttons and views.
+    /// </summary>
+    public class FacadeJobTests
+    {
+        private const string Scope = "GarriZo::Facade::Tower";
+        private RhinoDoc _doc;
+        private List<Guid> _floors;
+
+        private static FacadeForm Form => Plugin.FacadeForm;
+        private static FacadeDesigner Designer => Plugin.FacadeDesigner;
+
+        private void OpenWithFloors()
+        {
+            var ids = new List<Guid>();
+            _doc = Open(d =>
+            {
+                for (var i = 0; i < 5; i++)
+                    ids.Add(d.Objects.AddBrep(new BoundingBox(new Point3d(0, 0, i * 3.5), new Point3d(30, 20, (i + 1) * 3.5)).ToBrep()));
+            });
+            _floors = ids;
+            // The person opens the Facade tab, which shows the facade preview; the panel's startup
+            // refresh (600 ms after initialising) keeps the preview of the tab shown.
+            Ui(() => Plugin.UnifiedMassingPanel.Tabs.SelectedIndex = 1);
+            System.Threading.Thread.Sleep(700);
+            Settle();
+        }
+
+        /// <summary>Pumps until the UI thread, the document action queue and the action runner are idle,
+        /// and the document has stopped changing (the designer places a zone's blocks after a short
+        /// debounce off the queue).</summary>
+        private static void Settle()
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            var last = -1;
+            for (var quiet = 0; quiet < 3 && DateTime.UtcNow < deadline;)
+            {
+                Pump();
+                System.Threading.Thread.Sleep(60);
+                var objects = Plugin.CurrentDocument?.Objects.Aggregate(0, (h, o) => h ^ o.Id.GetHashCode()) ?? 0;
+                var idle = Plugin.DocumentActionQueue.IsIdle && Plugin.ActionRunner.GetRunningTasks().Count == 0
+                    && Plugin.FacadeDesigner?.IsFacadeBusy != true && objects == last;
+                last = objects;
+                quiet = idle ? quiet + 1 : 0;
+            }
+        }
+
+        private static void Press(Control root, Func<Button, bool> which)
+        {
+            Ui(() => Buttons(root).First(which).PerformClick());
+            Settle();
+        }
+
+        private static void Press(Button button)
+        {
+            Ui(() => button.PerformClick());
+            Settle();
+        }
+
+        private void Select(IEnumerable<Guid> ids) => Ui(() =>
+        {
+            _doc.Objects.UnselectAll();
+            foreach (var id in ids)
+                _doc.Objects.Select(id);
+        });
+
+        /// <summary>+ Building, then + Facade Zone from the picked floor solids.</summary>
+        private FacadeZoneView NewZone()
+        {
+            OpenWithFloors();
+            Press(Form, b => b.Text.Contains("Building"));
+            Select(_floors);
+            Press(Form, b => b.Text.Contains("Facade Zone"));
+            return Designer.BuildingFacadeViews.Single().FacadeZoneViews.Single();
+        }
+
+        /// <summary>Clicks Apply on the saved design card of that name under a saved-design list.</summary>
+        private static void ApplySaved(Expander list, string name)
+        {
+            Ui(() => list.Expanded = true);
+            Settle();
+            Ui(() =>
+            {
+                var card = Descendants(list).OfType<GroupBox>().First(g => Descendants(g).OfType<Label>().Any(l => l.Text == name));
+                Buttons(card).First(b => b.Text == "Apply").PerformClick();
+            });
+            Settle();
+        }
+
+        private List<InstanceObject> Blocks() => Ui(() => _doc.Objects.OfType<InstanceObject>().ToList());
+
+        private List<InstanceObject> ManagedBlocks() => Ui(() => Blocks().Where(Designer.IsManagedPreviewObject).ToList());
+
+        private string LayerOf(RhinoObject o) => Ui(() => _doc.Layers[o.Attributes.LayerIndex].FullPath);
+
+        private static string Definition(InstanceObject o) => o.InstanceDefinition.Name;
+
+        [Fact]
+        public void F1_AddBuilding_AddsAnEmptyFacadeBuilding()
+        {
+            OpenWithFloors();
+
+            Press(Form, b => b.Text.Contains("Building"));
+
+            var building = Assert.Single(Designer.BuildingFacadeViews);
+            Assert.Empty(building.Model.FacadeZones);
+            Assert.Contains(Buttons(Form), b => b.Text.Contains("Facade Zone"));
+            Assert.Empty(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones);
+        }
+
+        [Fact]
+        public void F2_AddFacadeZone_MakesAZoneOfThePickedFloorSolids()
+        {
+            var zone = NewZone().Model;
+
+            Assert.Equal(5, zone.InputBreps.Count);
+            Assert.Equal(_floors, zone.InputBrepGuids);
+            Assert.Equal(17.5, zone.InputBoundingBox.Max.Z, 6);
+            var saved = Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones);
+            Assert.Equal(_floors, saved.InputBrepGuids);
+            // With no operations yet, the solved zone previews its floors as managed wire solids.
+            var wires = Ui(() => _doc.Objects.Where(o => o.ObjectType == ObjectType.Brep && Designer.IsManagedPreviewObject(o)).ToList());
+            Assert.Equal(5, wires.Count);
+            Assert.All(wires, w => Assert.Equal(Scope + "::Unassigned", LayerOf(w)));
+        }
+
+        [Fact]
+        public void F5_ApplySavedZoneDesign_SolvesTheZoneIntoBlocksOnTheFacadeLayers()
+        {
+            var zoneView = NewZone();
+
+            ApplySaved(zoneView.SavedDesignExpander, "Balconies and Glazing");
+
+            var zone = zoneView.Model;
+            Assert.Equal(new[] { 4, 3, 0 }, zone.CompositeOperations.Select(c => c.Operations.Count));
+            Assert.DoesNotContain(zone.GetAllOperations(), op => op.HasIssue);
+            var blocks = ManagedBlocks();
+            Assert.NotEmpty(blocks);
+            Assert.All(blocks, b => Assert.Equal(Scope, LayerOf(b)));
+            // One floor plate per storey, each 200 mm thick at the storey's foot.
+            var plates = blocks.Where(b => Definition(b).Contains("FloorPlates")).Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Z).ToList();
+            Assert.Equal(new[] { 0, 3.5, 7, 10.5, 14 }, plates.Select(b => Math.Round(b.Min.Z, 6)));
+            // Every definition's geometry lies on an element layer under the Tower scope.
+            var elementLayers = Ui(() => blocks.Select(b => b.InstanceDefinition).Distinct()
+                .SelectMany(d => d.GetObjects()).Select(LayerOf).Distinct().ToList());
+            Assert.Contains(Scope + "::Floor Plates", elementLayers);
+            Assert.All(elementLayers, l => Assert.StartsWith(Scope + "::", l));
+            var saved = Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones);
+            Assert.Contains(saved.FacadeOperations, c => c.Tag == GarriZo.UI.SectionType.Glazing);
+        }
+
+        [Fact]
+        public void F6_ApplySavedPlateGlazingAndOffsetDesigns_SolvesEachSection()
+        {
+            var zoneView = NewZone();
+
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Alternating Width");
+            ApplySaved(zoneView.OffsetSubview.SavedDesignExpander, "Offset Grid");
+
+            var zone = zoneView.Model;
+            Assert.Equal(new[] { 1, 1, 4 }, zone.CompositeOperations.Select(c => c.Operations.Count));
+            Assert.DoesNotContain(zone.GetAllOperations(), op => op.HasIssue);
+            var blocks = ManagedBlocks();
+            Assert.All(blocks, b => Assert.Equal(Scope, LayerOf(b)));
+            var layersByOperation = Ui(() => blocks.GroupBy(b => Definition(b).Split('_')[2])
+                .ToDictionary(g => g.Key, g => g.Select(b => b.InstanceDefinition).Distinct().SelectMany(d => d.GetObjects()).Select(LayerOf).Distinct().OrderBy(l => l).ToList()));
+            Assert.Equal(new[] { Scope + "::Floor Plates" }, layersByOperation["CreateFloorPlatesBlockOperation"]);
+            Assert.Equal(new[] { Scope + "::Offset Panels" }, layersByOperation["OffsetSimplePanelOperation"]);
+            Assert.Equal(new[] { Scope + "::Offset Vertical Elements" }, layersByOperation["OffsetVerticalColumns"]);
+            Assert.Equal(new[] { Scope + "::Offset Horizontal Elements" }, layersByOperation["OffsetHorizontalElements"]);
+            Assert.Contains(Scope + "::Window Glass", layersByOperation["DivideWidthAlternatingOperation"]);
+            var saved = Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones);
+            Assert.Equal(3, saved.FacadeOperations.Count);
+        }
+
+        /// <summary>The 21 facade operations, as the registry names them.</summary>
+        private static readonly string[] AllOperations =
+        {
+            "CreateFloorPlateBlockOperation", "PlateOffsetBlockBalcony", "SimpleRailingBlockOperation", "PicketRailingOperation",
+            "PicketRailingTopRailOperation", "CreateRoofBlockOperation", "MultiBalconyOperation", "DivideWidthBlockOperation",
+            "DivideWidthAlternatingOperation", "DivideWidthDynamicOperation", "PlanDynamicGlazingGridOperation",
+            "GenerateWindowFramesFromGridPlanOperation", "GenerateSolidExtrusionFromGridPlanOperation", "SimpleMullionsBlockOperation",
+            "SimpleFinOperation", "OffsetGridOperation", "OffsetGridCumulativeShiftOperation", "OffsetDynamicGridOperation",
+            "OffsetSimplePanelOperation", "OffsetVerticalColumns", "OffsetHorizontalElements",
+        };
+
+        [Fact]
+        public void SavedDesignLibrary_RunsAll21OperationsOnARealZone_EachEmittingItsElements()
+        {
+            var zoneView = NewZone();
+            var emitted = new HashSet<string>();
+            var sections = new[] { ("Mass", zoneView.SavedDesignExpander), ("Plate", zoneView.PlateSubview.SavedDesignExpander),
+                ("Glazing", zoneView.GlazingSubview.SavedDesignExpander), ("Offset", zoneView.OffsetSubview.SavedDesignExpander) };
+
+            foreach (var (folder, list) in sections)
+            {
+                foreach (var file in System.IO.Directory.GetFiles(System.IO.Path.Combine(Plugin.Path, "Data", folder), "*.json"))
+                {
+                    ApplySaved(list, System.IO.Path.GetFileNameWithoutExtension(file));
+                    var operations = zoneView.Model.GetAllOperations();
+                    Assert.DoesNotContain(operations, op => op.HasIssue);
+                    emitted.UnionWith(operations.Where(op => op.FacadeBlockInstances.Count > 0
+                        || (op as GarriZo.Facade.Operations.PlanDynamicGlazingGridOperation)?.PlanSet.Plans.Sum(p => p.Cells.Count) > 0)
+                        .Select(op => op.GetType().Name));
+                }
+            }
+
+            Assert.Equal(AllOperations.OrderBy(n => n), emitted.OrderBy(n => n));
+            // The grid plan's cells are what the two grid-plan operations build their frames and panels on.
+            var glazing = zoneView.Model.GlazingOperations;
+            ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Planned Grid");
+            var cells = ((GarriZo.Facade.Operations.PlanDynamicGlazingGridOperation)glazing.Operations[1]).PlanSet.Plans.Sum(p => p.Cells.Count);
+            Assert.Equal(cells, glazing.Operations[2].FacadeBlockInstances.Count);
+            Assert.Equal(cells, glazing.Operations[3].FacadeBlockInstances.Count);
+        }
+
+        [Fact]
+        public void F7_EditingAnOperationParameter_ResolvesTheZoneAndTheBlocksFollow()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            var stack = zoneView.PlateSubview.ManualControlsExpander;
+            Ui(() => stack.Expanded = true);
+            Settle();
+
+            // Type 0.35 into the plate's Thickness box (0.20 m) and move the focus on, as a person would.
+            Ui(() =>
+            {
+                var box = Descendants(stack).OfType<TextBox>().Distinct().Single(t => t.Text == "0.20");
+                box.Focus();
+                box.Text = "0.35";
+                Buttons(Form).First().Focus();
+            });
+            Settle();
+
+            var plates = ManagedBlocks().Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Z).ToList();
+            Assert.Equal(5, plates.Count);
+            Assert.All(plates, b => Assert.Equal(0.35, b.Max.Z - b.Min.Z, 6));
+            var plate = Assert.Single(Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones).FacadeOperations
+                .Where(c => c.Tag == GarriZo.UI.SectionType.Plate));
+            Assert.Contains("\"Thickness\":{\"Value\":350.0}", Newtonsoft.Json.JsonConvert.SerializeObject(plate));
+        }
+
+        private static void Rename(GarriZo.Rh.DynamicUISection section, string title) => Ui(() =>
+        {
+            section.TitleTextBox.Focus();
+            section.TitleTextBox.Text = title;
+            section.RemoveButton.Focus();
+        });
+
+        private List<string> FacadeDefinitions() => Ui(() => _doc.InstanceDefinitions
+            .Where(d => d != null && !d.IsDeleted && d.Name.StartsWith("GarriZo_Facade_")).Select(d => d.Name).ToList());
+
+        [Fact]
+        public void F4_RenameShowHideAndRemove_BuildingsAndZones()
+        {
+            var first = NewZone();
+            var building = first.BuildingView;
+            Select(_floors.Take(2));
+            Press(Form, b => b.Text.Contains("Facade Zone"));
+            var second = building.FacadeZoneViews[1];
+            ApplySaved(first.PlateSubview.SavedDesignExpander, "Floor Plates");
+            ApplySaved(second.PlateSubview.SavedDesignExpander, "Floor Plates");
+            Assert.Equal(7, ManagedBlocks().Count);
+
+            Rename(building.Section, "Tower A");
+            Settle();
+            Rename(first.Section, "North");
+            Settle();
+            var saved = Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades);
+            Assert.Equal("Tower A", saved.Title);
+            Assert.Equal(new[] { "North", second.Model.Name }, saved.FacadeZones.Select(z => z.Title));
+
+            // The zone's and then the building's 👁 take their blocks out of the document and put them back.
+            Press(first.Section.VisibilityButton);
+            Assert.Equal(2, ManagedBlocks().Count);
+            Assert.False(SavedData(_doc).FacadePluginData.BuildingFacades[0].FacadeZones[0].IsVisible);
+            Press(first.Section.VisibilityButton);
+            Assert.Equal(7, ManagedBlocks().Count);
+            Press(building.Section.VisibilityButton);
+            Assert.Empty(ManagedBlocks());
+            Press(building.Section.VisibilityButton);
+            Assert.Equal(7, ManagedBlocks().Count);
+
+            // Removing a zone purges its blocks; removing the building purges the rest, definitions too.
+            Press(first.Section.RemoveButton);
+            Assert.Equal(2, ManagedBlocks().Count);
+            Assert.Equal(new[] { second.Model }, building.Model.FacadeZones);
+            Press(building.Section.RemoveButton);
+            Assert.Empty(Designer.BuildingFacadeViews);
+            Assert.Empty(Blocks());
+            Assert.Empty(FacadeDefinitions());
+            Assert.Empty(SavedData(_doc).FacadePluginData.BuildingFacades);
+        }
+
+        [Fact]
+        public void F8_FacadePreviewEye_DeletesAndRecreatesTheManagedBlocks()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            Assert.Equal(5, ManagedBlocks().Count);
+
+            Press(Form.ToggleConduitButton);
+
+            Assert.False(Designer.IsPreviewVisible);
+            Assert.Empty(Blocks());
+            Assert.Equal("○", Ui(() => Form.ToggleConduitButton.Text));
+
+            Press(Form.ToggleConduitButton);
+
+            Assert.True(Designer.IsPreviewVisible);
+            Assert.Equal(new[] { 0, 3.5, 7, 10.5, 14 }, ManagedBlocks().Select(b => Math.Round(b.Geometry.GetBoundingBox(true).Min.Z, 6)).OrderBy(z => z));
+            Assert.Equal("👁", Ui(() => Form.ToggleConduitButton.Text));
+        }
+
+        [Fact]
+        public void F3_ReplacingAZonesInputs_ResolvesOnTheNewSolids()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            var moved = Ui(() => Enumerable.Range(0, 3).Select(i => _doc.Objects.AddBrep(
+                new BoundingBox(new Point3d(50, 0, i * 4.0), new Point3d(70, 10, (i + 1) * 4.0)).ToBrep())).ToList());
+            Select(moved);
+
+            Press(zoneView.Section.SetInputBrepsButton);
+
+            Assert.Equal(moved, zoneView.Model.InputBrepGuids);
+            var plates = ManagedBlocks().Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Z).ToList();
+            Assert.Equal(new[] { 0.0, 4, 8 }, plates.Select(b => Math.Round(b.Min.Z, 6)));
+            Assert.All(plates, b => Assert.True(b.Min.DistanceTo(new Point3d(50, 0, b.Min.Z)) < 1e-6 && Math.Abs(b.Max.X - 70) < 1e-6, b.ToString()));
+            Assert.Equal(moved, Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones).InputBrepGuids);
+        }
+
+        private List<InstanceObject> Detached() => Ui(() => Blocks().Where(b => b.Attributes.GetUserString("GarriZo_FacadeLinkState") == "broken").ToList());
+
+        private static string ZoneKey(FacadeZoneView zoneView) => zoneView.Model.Building.Name + "_Zone" + zoneView.Model.Id;
+
+        [Fact]
+        public void F9_F10_UnlinkSelectedBlocks_ThenRelinkQueuedZones()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            var picked = ManagedBlocks().OrderBy(b => b.Geometry.GetBoundingBox(true).Min.Z).Take(2).ToList();
+            Select(picked.Select(b => b.Id));
+
+            Press(Form.UnlinkSelectedButton);
+
+            // The picked blocks are now detached copies on their own definition, left where they were.
+            var detached = Detached();
+            Assert.Equal(2, detached.Count);
+            Assert.All(detached, d => Assert.Contains("__detached_", Definition(d)));
+            Assert.Equal(new[] { 0, 3.5 }, detached.Select(d => Math.Round(d.Geometry.GetBoundingBox(true).Min.Z, 6)).OrderBy(z => z));
+            Assert.Equal(3, ManagedBlocks().Count);
+            Assert.Equal(1, Designer.PendingRelinkZoneCount);
+            Assert.True(Ui(() => Form.RelinkQueuedButton.Enabled));
+            Assert.Equal(new[] { ZoneKey(zoneView) }, SavedData(_doc).FacadePluginData.PendingRelinkZoneKeys);
+
+            Press(Form.RelinkQueuedButton);
+
+            Assert.Equal(0, Designer.PendingRelinkZoneCount);
+            Assert.Equal(5, ManagedBlocks().Count);
+            Assert.Equal(2, Detached().Count);
+            Assert.False(Ui(() => Form.RelinkQueuedButton.Enabled));
+            Assert.Empty(SavedData(_doc).FacadePluginData.PendingRelinkZoneKeys);
+        }
+
+        [Fact]
+        public void F11_AWholeZoneUnlinksAndRelinks()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            var toggle = Buttons(zoneView.Section.View).First(b => b.Text == "⊘" && b != zoneView.Section.RemoveButton);
+
+            Press(toggle);
+
+            Assert.True(Designer.IsZoneFullyUnlinked(zoneView.Model));
+            Assert.Empty(ManagedBlocks());
+            Assert.Equal(5, Detached().Count);
+            Assert.Equal("↻", Ui(() => toggle.Text));
+            Assert.Equal(new[] { ZoneKey(zoneView) }, SavedData(_doc).FacadePluginData.FullyUnlinkedZoneKeys);
+
+            Press(toggle);
+
+            Assert.False(Designer.IsZoneFullyUnlinked(zoneView.Model));
+            Assert.Equal(5, ManagedBlocks().Count);
+            Assert.Equal("⊘", Ui(() => toggle.Text));
+            Assert.Empty(SavedData(_doc).FacadePluginData.FullyUnlinkedZoneKeys);
+        }
+
+        [Fact]
+        public void F12_ReplacingAManagedBlockInTheDocument_DetachesIt()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            var top = ManagedBlocks().OrderBy(b => b.Geometry.GetBoundingBox(true).Min.Z).Last();
+
+            // The person moves the top plate up by a metre.
+            Ui(() => _doc.Objects.Transform(top.Id, Transform.Translation(0, 0, 1), true));
+            System.Threading.Thread.Sleep(300);
+            Settle();
+
+            var detached = Assert.Single(Detached());
+            Assert.Equal(15, detached.Geometry.GetBoundingBox(true).Min.Z, 6);
+            Assert.Equal(4, ManagedBlocks().Count);
+            Assert.DoesNotContain(ManagedBlocks(), b => b.Geometry.GetBoundingBox(true).Min.Z > 14.5);
+            Assert.Equal(1, Designer.PendingRelinkZoneCount);
+            Assert.Equal(new[] { ZoneKey(zoneView) }, SavedData(_doc).FacadePluginData.PendingRelinkZoneKeys);
+        }
+
+        [Fact]
+        public void F13_ASolveThatWouldMoveDetachedBlocks_AsksFirst()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.SavedDesignExpander, "Balconies and Glazing");
+            var panel = ManagedBlocks().First(b => Definition(b).Contains("DivideWidthBlockOperation"));
+            Select(new[] { panel.Id });
+            Press(Form.UnlinkSelectedButton);
+            Assert.Single(Detached());
+            Assert.True(Designer.GetZoneDetachedInstanceCount(zoneView.Model) > 0);
+            var stack = zoneView.GlazingSubview.ManualControlsExpander;
+            Ui(() => stack.Expanded = true);
+            Settle();
+
+            // Widening the glass panels from 1 m to 1.5 m would move the detached panel's siblings.
+            var said = new System.IO.StringWriter();
+            var console = Console.Out;
+            Console.SetOut(said);
+            try
+            {
+                Ui(() =>
+                {
+                    var width = Descendants(stack).OfType<TextBox>().Distinct().First(t => t.Text == "1.00");
+                    width.Focus();
+                    width.Text = "1.5";
+                    Buttons(Form).First().Focus();
+                });
+                Settle();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            // The dialog asked; answered Yes, the zone is relinked and the change applied.
+            Assert.Contains("This change would alter managed block transforms for zone(s) with detached edits.", said.ToString());
+            Assert.Equal(0, Designer.GetZoneDetachedInstanceCount(zoneView.Model));
+            Assert.Equal(0, Designer.PendingRelinkZoneCount);
+            var widths = ManagedBlocks().Where(b => Definition(b).Contains("DivideWidthBlockOperation"))
+                .Select(b => b.Geometry.GetBoundingBox(true)).Select(b => Math.Round(Math.Max(b.Max.X - b.Min.X, b.Max.Y - b.Min.Y), 3)).Distinct().ToList();
+            Assert.DoesNotContain(1.0, widths);
+        }
+    }
+}
