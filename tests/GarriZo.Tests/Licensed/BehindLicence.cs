@@ -28,7 +28,16 @@ namespace GarriZo.Tests.Licensed
 
         public static T Ui<T>(Func<T> work) => UiThread.Invoke(work);
         public static void Ui(Action work) => UiThread.Invoke(work);
-        public static void Pump() => UiThread.RunUntilIdle(TimeSpan.FromSeconds(60));
+        /// <summary>Until the UI thread is idle and the plug-in's action queue and runner have settled.</summary>
+        public static void Pump()
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            for (int quiet = 0; quiet < 2 && DateTime.UtcNow < deadline;)
+            {
+                UiThread.RunUntilIdle(TimeSpan.FromSeconds(60));
+                quiet = Ui(() => _plugin?.DocumentActionQueue?.IsIdle != false && (_plugin?.ActionRunner?.GetRunningTasks().Count ?? 0) == 0) ? quiet + 1 : 0;
+            }
+        }
 
         /// <summary>A new document (or <paramref name="existing"/>, one the host already opened) taken behind the licence.</summary>
         public static RhinoDoc Open(Action<RhinoDoc> model = null, UnitSystem units = UnitSystem.Meters, RhinoDoc existing = null)
@@ -43,6 +52,11 @@ namespace GarriZo.Tests.Licensed
                 }
             }
 
+            // Work still running or debounced for the previous document ends before it closes, as it
+            // would while a person moves on to the next document.
+            Pump();
+            System.Threading.Thread.Sleep(500);
+            Pump();
             var doc = existing ?? Ui(() =>
             {
                 RhinoDoc.ActiveDoc?.Dispose();
