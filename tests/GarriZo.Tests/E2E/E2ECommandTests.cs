@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using GarriZo.Tests.Host;
 using Newtonsoft.Json.Linq;
 using Rhino;
@@ -14,7 +13,7 @@ namespace GarriZo.Tests.E2E
     public class E2ECommandTests
     {
         [Fact]
-        public async Task E2ETestCommand_FromTheHost_PassesADeniedLicenceFixtureAndWritesReportAndSnapshots()
+        public void E2ETestCommand_FromTheHost_PassesADeniedLicenceFixtureAndWritesReportAndSnapshots()
         {
             string dir = HostRun.NewSettingsHome();
             string output = Path.Combine(dir, "out");
@@ -43,14 +42,7 @@ namespace GarriZo.Tests.E2E
                 Environment.SetEnvironmentVariable("GARRIZO_E2E_REPORT_PATH", reportPath);
                 try
                 {
-                    using (var host = HostRun.StartMono("RhinoHost.exe", "GarriZoE2ETest", server.Url))
-                    {
-                        var error = host.StandardError.ReadToEndAsync();
-                        host.StandardInput.Close();
-                        var stdout = host.StandardOutput.ReadToEndAsync();
-                        Assert.True(host.WaitForExit(120000), "the host did not finish");
-                        printed = await stdout + await error;
-                    }
+                    printed = HostRun.RunCommand("GarriZoE2ETest", server.Url, null);
                 }
                 finally
                 {

@@ -62,9 +62,13 @@ namespace GarriZo.Tests.Host
         public static string NewSettingsHome() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "garrizo-tests", Guid.NewGuid().ToString("N"))).FullName;
 
         /// <summary>Starts the host with the GarriZo command, types the lines, and returns all it printed.</summary>
-        public static string Run(string licenseUrl, string settingsHome, params string[] lines)
+        public static string Run(string licenseUrl, string settingsHome, params string[] lines) =>
+            RunCommand("GarriZo", licenseUrl, settingsHome, lines);
+
+        /// <summary>Starts the host with the given command, types the lines, and returns all it printed.</summary>
+        public static string RunCommand(string command, string licenseUrl, string settingsHome, params string[] lines)
         {
-            using (var host = StartMono("RhinoHost.exe", "GarriZo", licenseUrl, settingsHome))
+            using (var host = StartMono("RhinoHost.exe", command, licenseUrl, settingsHome))
             {
                 var error = host.StandardError.ReadToEndAsync();
                 foreach (var line in lines)

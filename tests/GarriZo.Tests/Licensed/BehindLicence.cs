@@ -28,6 +28,10 @@ namespace GarriZo.Tests.Licensed
 
         public static T Ui<T>(Func<T> work) => UiThread.Invoke(work);
         public static void Ui(Action work) => UiThread.Invoke(work);
+        /// <summary>Whether the plug-in's action queue and runner have no work (solves run off the UI thread).</summary>
+        public static bool PluginIdle() =>
+            Ui(() => _plugin?.DocumentActionQueue?.IsIdle != false && (_plugin?.ActionRunner?.GetRunningTasks().Count ?? 0) == 0);
+
         /// <summary>Until the UI thread is idle and the plug-in's action queue and runner have settled.</summary>
         public static void Pump()
         {
@@ -35,7 +39,7 @@ namespace GarriZo.Tests.Licensed
             for (int quiet = 0; quiet < 2 && DateTime.UtcNow < deadline;)
             {
                 UiThread.RunUntilIdle(TimeSpan.FromSeconds(60));
-                quiet = Ui(() => _plugin?.DocumentActionQueue?.IsIdle != false && (_plugin?.ActionRunner?.GetRunningTasks().Count ?? 0) == 0) ? quiet + 1 : 0;
+                quiet = PluginIdle() ? quiet + 1 : 0;
             }
         }
 

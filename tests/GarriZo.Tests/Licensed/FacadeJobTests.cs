@@ -53,8 +53,7 @@ namespace GarriZo.Tests.Licensed
                 Pump();
                 System.Threading.Thread.Sleep(60);
                 var objects = Plugin.CurrentDocument?.Objects.Aggregate(0, (h, o) => h ^ o.Id.GetHashCode()) ?? 0;
-                var idle = Plugin.DocumentActionQueue.IsIdle && Plugin.ActionRunner.GetRunningTasks().Count == 0
-                    && Plugin.FacadeDesigner?.IsFacadeBusy != true && objects == last;
+                var idle = PluginIdle() && Plugin.FacadeDesigner?.IsFacadeBusy != true && objects == last;
                 last = objects;
                 quiet = idle ? quiet + 1 : 0;
             }

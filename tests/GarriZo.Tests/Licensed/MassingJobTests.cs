@@ -601,7 +601,7 @@ namespace GarriZo.Tests.Licensed
             for (int quiet = 0; quiet < 3 && DateTime.UtcNow < deadline; Thread.Sleep(60))
             {
                 Pump();
-                quiet = Ui(() => Plugin.DocumentActionQueue.IsIdle && Plugin.ActionRunner.GetRunningTasks().Count == 0) ? quiet + 1 : 0;
+                quiet = PluginIdle() ? quiet + 1 : 0;
             }
             if (DateTime.UtcNow >= deadline)
                 throw new TimeoutException("Still busy: " + Ui(() => string.Join("; ", Plugin.ActionRunner.GetRunningTasks().Select(t => t.Name)) + " | queue " + string.Join("; ", Plugin.DocumentActionQueue.GetSnapshot().Running.Concat(Plugin.DocumentActionQueue.GetSnapshot().Queued).Select(x => x.Name + ":" + x.State))));
