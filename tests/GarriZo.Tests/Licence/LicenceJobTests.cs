@@ -208,6 +208,9 @@ namespace GarriZo.Tests.Licence
             string before = Environment.GetEnvironmentVariable("GARRIZO_LICENSE_BASE_URL");
             var instance = GarriZoPlugin.Instance;
             Environment.SetEnvironmentVariable("GARRIZO_LICENSE_BASE_URL", url);
+            // Rhino's Eto platform is up before any plug-in is made; a thread that asked for it
+            // earlier would keep finding none.
+            Rhino.Runtime.HeadlessEto.Start();
             plugin = new GarriZoPlugin();
             return new Restore(() =>
             {
