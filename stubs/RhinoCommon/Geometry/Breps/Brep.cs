@@ -182,22 +182,8 @@ namespace Rhino.Geometry
         /// <summary>Moves points closer than the tolerance onto one location.</summary>
         internal static void WeldPoints(List<FaceData> faces, double tol)
         {
-            var reps = new List<Point3d>();
-            var grid = new Dictionary<(long, long, long), List<int>>();
-            Func<Point3d, Point3d> snap = p =>
-            {
-                var k = ((long)Math.Floor(p.X / tol), (long)Math.Floor(p.Y / tol), (long)Math.Floor(p.Z / tol));
-                for (long i = -1; i <= 1; i++)
-                    for (long j = -1; j <= 1; j++)
-                        for (long m = -1; m <= 1; m++)
-                            if (grid.TryGetValue((k.Item1 + i, k.Item2 + j, k.Item3 + m), out var list))
-                                foreach (int r in list)
-                                    if (reps[r].DistanceTo(p) <= tol) return reps[r];
-                if (!grid.TryGetValue(k, out var l)) grid[k] = l = new List<int>();
-                l.Add(reps.Count);
-                reps.Add(p);
-                return p;
-            };
+            var welded = new PointWeld(tol);
+            Func<Point3d, Point3d> snap = p => welded.Points[welded.IndexOf(p)];
             foreach (var f in faces)
             {
                 f.Apply(snap);

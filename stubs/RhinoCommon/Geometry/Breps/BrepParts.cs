@@ -13,6 +13,36 @@ namespace Rhino.Geometry
         internal bool Forward;
     }
 
+    /// <summary>Points within a tolerance of each other kept once, found through a grid of tolerance-sized cells.</summary>
+    internal sealed class PointWeld
+    {
+        private readonly Dictionary<(long, long, long), List<int>> _grid = new Dictionary<(long, long, long), List<int>>();
+        private readonly double _tol;
+        internal readonly List<Point3d> Points;
+
+        internal PointWeld(double tol, List<Point3d> points = null)
+        {
+            _tol = tol;
+            Points = points ?? new List<Point3d>();
+        }
+
+        /// <summary>The index of the kept point within the tolerance of p, keeping p when there is none.</summary>
+        internal int IndexOf(Point3d p)
+        {
+            var k = ((long)Math.Floor(p.X / _tol), (long)Math.Floor(p.Y / _tol), (long)Math.Floor(p.Z / _tol));
+            for (long i = -1; i <= 1; i++)
+                for (long j = -1; j <= 1; j++)
+                    for (long m = -1; m <= 1; m++)
+                        if (_grid.TryGetValue((k.Item1 + i, k.Item2 + j, k.Item3 + m), out var list))
+                            foreach (int r in list)
+                                if (Points[r].DistanceTo(p) <= _tol) return r;
+            if (!_grid.TryGetValue(k, out var l)) _grid[k] = l = new List<int>();
+            l.Add(Points.Count);
+            Points.Add(p);
+            return Points.Count - 1;
+        }
+    }
+
     /// <summary>Vertices welded from the face loops, edges shared by loop segments, and who uses them.</summary>
     internal sealed class Topology
     {
@@ -27,22 +57,8 @@ namespace Rhino.Geometry
 
         internal Topology(Brep brep)
         {
-            var grid = new Dictionary<(long, long, long), List<int>>();
-            const double tol = PolyMath.Weld;
-            Func<Point3d, int> vertex = p =>
-            {
-                var k = ((long)Math.Floor(p.X / tol), (long)Math.Floor(p.Y / tol), (long)Math.Floor(p.Z / tol));
-                for (long i = -1; i <= 1; i++)
-                    for (long j = -1; j <= 1; j++)
-                        for (long m = -1; m <= 1; m++)
-                            if (grid.TryGetValue((k.Item1 + i, k.Item2 + j, k.Item3 + m), out var list))
-                                foreach (int r in list)
-                                    if (V[r].DistanceTo(p) <= tol) return r;
-                if (!grid.TryGetValue(k, out var l)) grid[k] = l = new List<int>();
-                l.Add(V.Count);
-                V.Add(p);
-                return V.Count - 1;
-            };
+            var welded = new PointWeld(PolyMath.Weld, V);
+            Func<Point3d, int> vertex = welded.IndexOf;
             var edgeOf = new Dictionary<(int, int), int>();
             for (int f = 0; f < brep.Data.Count; f++)
             {
