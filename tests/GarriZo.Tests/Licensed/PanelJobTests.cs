@@ -181,7 +181,7 @@ namespace GarriZo.Tests.Licensed
             var failing = queue.EnqueueAsync("MassingDesigner.SolveMassing", new DocumentActionOptions { DisplayName = "Solve massing" },
                 token => throw new InvalidOperationException("No input geometry."));
             Pump();
-            Assert.True(failing.IsFaulted);
+            Assert.IsType<InvalidOperationException>(failing.Exception?.InnerException);
             Assert.Equal("Queue: 1 failed", Header(strip));
             var banner = Ui(() => Descendants(strip).OfType<GarriZo.Shared_Elements.ErrorBanner>().Single());
             Assert.True(Ui(() => banner.Visible));
