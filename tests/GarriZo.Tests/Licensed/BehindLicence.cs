@@ -43,6 +43,24 @@ namespace GarriZo.Tests.Licensed
             }
         }
 
+        /// <summary>
+        /// Until three passes 60 ms apart find the plug-in idle and <paramref name="quiet"/> true (it is asked on
+        /// every pass); false when the timeout passes first.
+        /// </summary>
+        public static bool Settle(TimeSpan timeout, Func<bool> quiet = null)
+        {
+            var deadline = DateTime.UtcNow + timeout;
+            int passes = 0;
+            while (passes < 3 && DateTime.UtcNow < deadline)
+            {
+                Pump();
+                System.Threading.Thread.Sleep(60);
+                bool settled = quiet?.Invoke() ?? true;
+                passes = PluginIdle() && settled ? passes + 1 : 0;
+            }
+            return passes >= 3;
+        }
+
         /// <summary>A new document (or <paramref name="existing"/>, one the host already opened) taken behind the licence.</summary>
         public static RhinoDoc Open(Action<RhinoDoc> model = null, UnitSystem units = UnitSystem.Meters, RhinoDoc existing = null)
         {

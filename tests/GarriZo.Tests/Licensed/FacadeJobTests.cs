@@ -46,17 +46,14 @@ namespace GarriZo.Tests.Licensed
         /// debounce off the queue).</summary>
         private static void Settle()
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
             var last = -1;
-            for (var quiet = 0; quiet < 3 && DateTime.UtcNow < deadline;)
+            BehindLicence.Settle(TimeSpan.FromSeconds(60), () =>
             {
-                Pump();
-                System.Threading.Thread.Sleep(60);
                 var objects = Plugin.CurrentDocument?.Objects.Aggregate(0, (h, o) => h ^ o.Id.GetHashCode()) ?? 0;
-                var idle = PluginIdle() && Plugin.FacadeDesigner?.IsFacadeBusy != true && objects == last;
+                var unchanged = objects == last;
                 last = objects;
-                quiet = idle ? quiet + 1 : 0;
-            }
+                return Plugin.FacadeDesigner?.IsFacadeBusy != true && unchanged;
+            });
         }
 
         private static void Press(Control root, Func<Button, bool> which)

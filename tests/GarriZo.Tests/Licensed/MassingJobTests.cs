@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Eto.Forms;
 using GarriZo.DetailedMassing;
 using GarriZo.DetailedMassing.Operations;
@@ -597,13 +596,7 @@ namespace GarriZo.Tests.Licensed
         /// <summary>Pumps until the plug-in's action queue and runner have stayed idle for a few passes (solves run off the UI thread).</summary>
         internal static void Settle()
         {
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            for (int quiet = 0; quiet < 3 && DateTime.UtcNow < deadline; Thread.Sleep(60))
-            {
-                Pump();
-                quiet = PluginIdle() ? quiet + 1 : 0;
-            }
-            if (DateTime.UtcNow >= deadline)
+            if (!BehindLicence.Settle(TimeSpan.FromSeconds(30)))
                 throw new TimeoutException("Still busy: " + Ui(() => string.Join("; ", Plugin.ActionRunner.GetRunningTasks().Select(t => t.Name)) + " | queue " + string.Join("; ", Plugin.DocumentActionQueue.GetSnapshot().Running.Concat(Plugin.DocumentActionQueue.GetSnapshot().Queued).Select(x => x.Name + ":" + x.State))));
         }
 
