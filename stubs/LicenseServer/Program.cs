@@ -40,7 +40,8 @@ namespace LicenseServer
             }
         }
 
-        private static int FreePort()
+        /// <summary>A loopback port nothing listens on now.</summary>
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

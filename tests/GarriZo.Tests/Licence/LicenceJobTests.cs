@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -119,7 +117,7 @@ namespace GarriZo.Tests.Licence
         {
             // Rhino starts while the licence server is down: the stored session stays pending. The
             // server comes back, the person closes Rhino: the seat is released on the held token.
-            int port = FreePort();
+            int port = LicenseServer.Program.FreePort();
             string home = SeedStoredSession();
             using (var host = HostRun.StartMono("RhinoHost.exe", "GarriZo", $"http://127.0.0.1:{port}", home))
             {
@@ -153,7 +151,7 @@ namespace GarriZo.Tests.Licence
         [Fact]
         public void L6_NothingListening_ShowsTheServerUnavailable()
         {
-            var output = HostRun.Run($"http://127.0.0.1:{FreePort()}", null, "type 1 someone@example.com", "click Sign In");
+            var output = HostRun.Run($"http://127.0.0.1:{LicenseServer.Program.FreePort()}", null, "type 1 someone@example.com", "click Sign In");
 
             var first = output.Substring(0, output.IndexOf("Plug-in data:", StringComparison.Ordinal));
             Assert.Contains("License server unavailable", first);
@@ -188,15 +186,6 @@ namespace GarriZo.Tests.Licence
             while (!server.Log.Contains(text) && DateTime.UtcNow < deadline)
                 Thread.Sleep(50);
             Assert.Contains(text, server.Log);
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         /// <summary>
