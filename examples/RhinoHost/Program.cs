@@ -116,6 +116,11 @@ namespace RhinoHost
                         UiThread.Invoke(() => Type(n, parts.Length > 1 ? parts[1] : string.Empty));
                         break;
                     case "click":
+                        if (rest.Length == 0)
+                        {
+                            Console.WriteLine("usage: click <text>");
+                            return false;
+                        }
                         UiThread.Invoke(() => Click(rest));
                         break;
                     case "select":

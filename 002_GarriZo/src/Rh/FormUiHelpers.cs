@@ -257,8 +257,9 @@ namespace GarriZo.Rh
             {
                 return InvokeOnUiThreadAsync(func, actionName).GetAwaiter().GetResult();
             }
-            catch
+            catch (Exception ex)
             {
+                CrashReporter.TryWriteReport(actionName, ex, ActionRunOptionPresets.OtherNoUserError());
                 return default!;
             }
         }

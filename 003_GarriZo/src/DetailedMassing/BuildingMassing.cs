@@ -222,7 +222,6 @@ namespace GarriZo.DetailedMassing
                 FloorHeight = DocumentUnitUtils.ConvertActiveDocumentUnitsToMillimeters(building.FloorHeight),
                 FloorSystem = FloorSystemDefinition.ToSaveData(building.FloorSystem),
                 Name = building.Name,
-                IsVisible = building.IsVisible,
                 BaseVector = building.BaseVector,
                 PodiumSaveData = PodiumMassing.PodiumToSaveData(building.PodiumMassing),
                 TowerSaveData = building.TowerMassing
@@ -236,8 +235,7 @@ namespace GarriZo.DetailedMassing
         {
             var building = new BuildingMassing(save.Id)
             {
-                Name = save.Name,
-                IsVisible = save.IsVisible
+                Name = save.Name
             };
 
             // A non-positive saved height falls back to the current default, converted to

@@ -38,7 +38,6 @@ namespace GarriZo.DetailedMassing
             return new StateManagement.PodiumSaveData
             {
                 Name = podium.Name,
-                IsVisible = podium.IsVisible,
 
                 LastSplitDirection = podium.LastSplitDirection,
                 DoubleHeightLobby = podium.DoubleHeightLobby,
@@ -108,7 +107,6 @@ namespace GarriZo.DetailedMassing
                                            building)
             {
                 Name = save.Name,
-                IsVisible = save.IsVisible,
 
                 LastSplitDirection = save.LastSplitDirection,
                 DoubleHeightLobby = false,
@@ -226,7 +224,6 @@ namespace GarriZo.DetailedMassing
             return new StateManagement.TowerSaveData
             {
                 Name = tower.Name,
-                IsVisible = tower.IsVisible,
                 Id = tower.Id,
 
                 LastSplitDirection = tower.LastSplitDirection,
@@ -297,7 +294,6 @@ namespace GarriZo.DetailedMassing
                                         building)
             {
                 Name = save.Name,
-                IsVisible = save.IsVisible,
 
                 LastSplitDirection = save.LastSplitDirection,
                 DoubleHeightLobby = save.DoubleHeightLobby,

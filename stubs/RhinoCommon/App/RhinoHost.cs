@@ -23,8 +23,6 @@ namespace Rhino.Runtime
         private static long _idleGeneration;
         private static bool _idleRequested = true;
 
-        public static bool IsStarted => _thread != null;
-
         public static bool IsOnUiThread => _thread != null && Thread.CurrentThread == _thread;
 
         public static void Start()

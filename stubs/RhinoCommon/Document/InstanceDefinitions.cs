@@ -182,15 +182,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry, IEnumerable<ObjectAttributes> newAttributes)
-        {
-            InstanceDefinition definition = this[idefIndex];
-            if (definition == null || definition.IsDeleted || newGeometry == null) return false;
-            definition.SetObjects(Document, newGeometry.Select(g => g?.Duplicate()).ToList(), newAttributes);
-            Document.Modified = true;
-            return true;
-        }
-
         public IEnumerator<InstanceDefinition> GetEnumerator() => ((IEnumerable<InstanceDefinition>)GetList(true)).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

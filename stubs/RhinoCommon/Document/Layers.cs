@@ -199,16 +199,6 @@ namespace Rhino.DocObjects.Tables
 
         public int CurrentLayerIndex { get; private set; }
 
-        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
-        {
-            Layer layer = FindIndex(layerIndex);
-            if (layer == null || layer.IsDeleted) return false;
-            if (CurrentLayerIndex == layerIndex) return true;
-            CurrentLayerIndex = layerIndex;
-            RaiseEvent(LayerTableEventType.Current, layer, null);
-            return true;
-        }
-
         public int Add(string layerName, Color layerColor) => Add(new Layer { Name = layerName, Color = layerColor });
 
         /// <summary>
@@ -261,18 +251,6 @@ namespace Rhino.DocObjects.Tables
         public Layer[] GetList(bool ignoreDeleted)
         {
             lock (m_layers) return m_layers.Where(l => !ignoreDeleted || !l.IsDeleted).ToArray();
-        }
-
-        /// <summary>Copies the settings onto the document's layer at the index.</summary>
-        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
-        {
-            Layer layer = FindIndex(layerIndex);
-            if (newSettings == null || layer == null || layer.IsDeleted || !newSettings.IsValid) return false;
-            if (newSettings == layer) return true;
-            Layer old = layer.Copy();
-            layer.CopySettingsFrom(newSettings);
-            RaiseEvent(LayerTableEventType.Modified, layer, old);
-            return true;
         }
 
         /// <summary>Deletes a layer with its sublayers and the objects on them; the current layer can't be deleted.</summary>

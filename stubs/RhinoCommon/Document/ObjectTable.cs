@@ -60,10 +60,6 @@ namespace Rhino.DocObjects.Tables
 
         public Guid AddCurve(Curve curve, ObjectAttributes attributes) => Add(curve, attributes);
 
-        public Guid AddMesh(Mesh mesh) => Add(mesh, null);
-
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
-
         public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform) =>
             AddInstanceObject(instanceDefinitionIndex, instanceXform, null);
 

@@ -87,8 +87,6 @@ namespace Rhino.DocObjects
             return result;
         }
 
-        public bool DeleteUserString(string key) => key != null && m_userStrings.Remove(key);
-
         public ObjectAttributes Duplicate()
         {
             var copy = (ObjectAttributes)MemberwiseClone();

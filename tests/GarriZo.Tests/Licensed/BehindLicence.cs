@@ -43,9 +43,12 @@ namespace GarriZo.Tests.Licensed
             }
         }
 
+        /// <summary>The pause between settle passes: three quiet passes outlast the facade designer's 200 ms debounce.</summary>
+        private const int QuietPassMs = 100;
+
         /// <summary>
-        /// Until three passes 60 ms apart find the plug-in idle and <paramref name="quiet"/> true (it is asked on
-        /// every pass); false when the timeout passes first.
+        /// Until three passes <see cref="QuietPassMs"/> apart find the plug-in idle and <paramref name="quiet"/> true
+        /// (it is asked on every pass); false when the timeout passes first.
         /// </summary>
         public static bool Settle(TimeSpan timeout, Func<bool> quiet = null)
         {
@@ -54,7 +57,7 @@ namespace GarriZo.Tests.Licensed
             while (passes < 3 && DateTime.UtcNow < deadline)
             {
                 Pump();
-                System.Threading.Thread.Sleep(60);
+                System.Threading.Thread.Sleep(QuietPassMs);
                 bool settled = quiet?.Invoke() ?? true;
                 passes = PluginIdle() && settled ? passes + 1 : 0;
             }

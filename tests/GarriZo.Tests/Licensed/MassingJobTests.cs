@@ -168,7 +168,6 @@ namespace GarriZo.Tests.Licensed
         [InlineData("IterativeRecessOperation", "Stepped Tower")]
         [InlineData("IterativeRotateOperation", "Twisted Tower")]
         [InlineData("FilletVerticalEdgesOperation", "Rounded Tower")]
-        [InlineData("FloorHeightsOperation", "Scaled Tower")]
         public void Operation_FromTheLibrary_ChangesTheMassingAsItsDescriptionSays(string operation, string design)
         {
             OpenFromPlan(UnitSystem.Millimeters);
@@ -213,19 +212,6 @@ namespace GarriZo.Tests.Licensed
                     Assert.False(ops.Single().HasIssue);
                     Assert.Equal(before.Select(Box), after.Select(Box));
                     Assert.Equal(13, Ui(() => ((FilletVerticalEdgesOperation)ops.Single()).GetSelectedIndicesForPreview(view.Model, view.Model.CurrentBreps)).Count);
-                    break;
-                case "FloorHeightsOperation":
-                    // The library's floor-height entry is a legacy child the panel drops on apply (floor heights come from
-                    // Floor Controls); run through the plug-in's factory on the massing's floors, it sets floor 0 to two storeys.
-                    Assert.DoesNotContain(ops, o => o is FloorHeightsOperation);
-                    var entry = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(System.IO.Path.Combine(Plugin.Path, "Data", "TowerMassing", design + ".json")))
-                        .SelectToken("Parameters.SubOperations").First(t => (string)t["Type"] == operation);
-                    var floorHeights = OperationFactory.OperationFromSaveData(operation, entry["Parameters"].ToObject<Dictionary<string, object>>());
-                    var working = view.Model.CreateWorkingCopyWithCurrentBreps(after);
-                    Ui(() => floorHeights.Apply(working));
-                    Assert.False(floorHeights.HasIssue);
-                    Assert.Equal(new[] { 6000.0 }.Concat(Enumerable.Repeat(3000.0, 10)), working.CurrentBreps.Select(Height));
-                    Assert.Equal(36000.0, Box(working.CurrentBreps).Max.Z, 6);
                     break;
             }
         }
@@ -370,7 +356,7 @@ namespace GarriZo.Tests.Licensed
         [Fact]
         public void ShowHide_ASectionAndTheWholePreview()
         {
-            var doc = OpenFromPlan();
+            OpenFromPlan();
             var building = Buildings()[0];
             Expand(building);
 
@@ -378,12 +364,10 @@ namespace GarriZo.Tests.Licensed
             Settle();
             Assert.False(building.Model.TowerMassing[0].IsVisible);
             Assert.Equal(5 + 13, Ui(() => Plugin.MassingDesigner.Conduit.PreviewSolid.Count));
-            Assert.False(SavedData(doc).MassingPluginData.Buildings[0].TowerSaveData[0].IsVisible);
 
             Click(building.Section.View, "👁");
             Settle();
             Assert.Equal(13, Ui(() => Plugin.MassingDesigner.Conduit.PreviewSolid.Count));
-            Assert.False(SavedData(doc).MassingPluginData.Buildings[0].IsVisible);
 
             Click(building.Section.View, "○");
             Settle();

@@ -40,7 +40,6 @@ namespace GarriZo.DetailedMassing.StateManagement
 
         public FloorSystemSaveData FloorSystem { get; set; }
         public string Name { get; set; }
-        public bool IsVisible { get; set; } = true;
         public Vector3d BaseVector { get; set; }
 
         public PodiumSaveData PodiumSaveData { get; set; }
@@ -65,7 +64,6 @@ namespace GarriZo.DetailedMassing.StateManagement
     public class MassingSaveData
     {
         public string Name { get; set; }
-        public bool IsVisible { get; set; } = true;
         public Vector3d LastSplitDirection { get; set; }
         public Plane BasePlane { get; set; }
         public List<Guid> InputBrepGuids { get; set; } = new List<Guid>();

@@ -104,7 +104,6 @@ namespace Rhino.Geometry
         internal override FaceData Patch => Brep.Data[FaceIndex];
         public bool OrientationIsReversed => Patch.Rev;
         public BrepLoopList Loops => new BrepLoopList(Brep.Topo.Loops.Where(l => l.Face.FaceIndex == FaceIndex));
-        public BrepLoop OuterLoop => Loops.FirstOrDefault(l => l.LoopType == BrepLoopType.Outer);
 
         public Brep DuplicateFace(bool duplicateMeshes) => new Brep(new[] { Patch.Copy() });
         public override Brep ToBrep() => DuplicateFace(false);

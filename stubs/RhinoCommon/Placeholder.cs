@@ -1,2 +1,0 @@
-// Stand-in for Rhino (RhinoCommon): placeholder namespace.
-namespace Rhino { }
