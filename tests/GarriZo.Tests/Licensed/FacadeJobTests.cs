@@ -330,6 +330,16 @@ namespace GarriZo.Tests.Licensed
         {
             var zoneView = NewZone();
             ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            // A second building's zone 0 carries the same design (so the zones share definitions) and a detached copy.
+            Press(Form, b => b.Text.Contains("Building"));
+            Select(_floors);
+            Press(Designer.BuildingFacadeViews[1].Section.View, b => b.Text.Contains("Facade Zone"));
+            var other = Designer.BuildingFacadeViews[1].FacadeZoneViews.Single();
+            ApplySaved(other.PlateSubview.SavedDesignExpander, "Floor Plates");
+            Select(new[] { ZoneBlocks(other).First() });
+            Press(Form.UnlinkSelectedButton);
+            var kept = ZoneBlocks(other).Concat(Detached().Select(d => d.Id)).ToList();
+            Assert.Equal(5, kept.Count);
             var moved = Ui(() => Enumerable.Range(0, 3).Select(i => _doc.Objects.AddBrep(
                 new BoundingBox(new Point3d(50, 0, i * 4.0), new Point3d(70, 10, (i + 1) * 4.0)).ToBrep())).ToList());
             Select(moved);
@@ -337,11 +347,15 @@ namespace GarriZo.Tests.Licensed
             Press(zoneView.Section.SetInputBrepsButton);
 
             Assert.Equal(moved, zoneView.Model.InputBrepGuids);
-            var plates = ManagedBlocks().Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Z).ToList();
+            var plates = ManagedBlocks().Where(b => !kept.Contains(b.Id)).Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => b.Min.Z).ToList();
             Assert.Equal(new[] { 0.0, 4, 8 }, plates.Select(b => Math.Round(b.Min.Z, 6)));
             Assert.All(plates, b => Assert.True(b.Min.DistanceTo(new Point3d(50, 0, b.Min.Z)) < 1e-6 && Math.Abs(b.Max.X - 70) < 1e-6, b.ToString()));
-            Assert.Equal(moved, Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones).InputBrepGuids);
+            Assert.Equal(moved, Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades[0].FacadeZones).InputBrepGuids);
+            Assert.All(kept, id => Assert.NotNull(Ui(() => _doc.Objects.FindId(id))));
         }
+
+        private List<Guid> ZoneBlocks(FacadeZoneView zoneView) =>
+            ManagedBlocks().Where(b => b.Attributes.GetUserString("GarriZo_FacadeZoneKey") == ZoneKey(zoneView)).Select(b => b.Id).ToList();
 
         private List<InstanceObject> Detached() => Ui(() => Blocks().Where(b => b.Attributes.GetUserString("GarriZo_FacadeLinkState") == "broken").ToList());
 

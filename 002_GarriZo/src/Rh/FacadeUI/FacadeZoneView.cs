@@ -1552,7 +1552,7 @@ namespace GarriZo.Rh.FacadeUI
             {
                 // This catches managed objects that the block purge missed, matching them by tag,
                 // by name alias, or by the definition indices that were recorded before the reset.
-                cleanupStats = ForceDeleteAllManagedZoneObjects(doc, zoneKeyAliases, zoneId, priorDefinitionIndices);
+                cleanupStats = ForceDeleteAllManagedZoneObjects(doc, zoneKeyAliases, zoneId, Model?.Building?.Name, priorDefinitionIndices);
                 LogZoneResetDeep(
                     $"after_force_delete {logSignature} toDelete={cleanupStats.total} ok={cleanupStats.deletedOk} fail={cleanupStats.deletedFail}");
             }
@@ -1618,7 +1618,7 @@ namespace GarriZo.Rh.FacadeUI
         }
 
         private static (int total, int tagMatches, int nameMatches, int priorDefMatches, int deletedOk, int deletedFail)
-            ForceDeleteAllManagedZoneObjects(RhinoDoc doc, HashSet<string> zoneKeyAliases, int zoneId, HashSet<int> priorDefinitionIndices)
+            ForceDeleteAllManagedZoneObjects(RhinoDoc doc, HashSet<string> zoneKeyAliases, int zoneId, string buildingName, HashSet<int> priorDefinitionIndices)
         {
             if (doc == null || zoneKeyAliases == null || zoneKeyAliases.Count == 0)
                 return (0, 0, 0, 0, 0, 0);
@@ -1637,10 +1637,12 @@ namespace GarriZo.Rh.FacadeUI
                 var ownerZoneIdTag = LayerUtils.GetAttributeTag(obj.Attributes, "garrizo.facade.owner.zone_id");
                 // A tag match is any of three things: a zone-key tag that equals an alias, an
                 // owner-key tag that equals an alias, or an owner-id tag that parses to this
-                // zone's id.
+                // zone's id together with an owner-building tag that equals this zone's building
+                // name (zone ids count within a building, so the id alone is not this zone's).
                 var tagMatched = zoneKeyAliases.Contains(zoneTag ?? string.Empty)
                                  || zoneKeyAliases.Contains(ownerZoneTag ?? string.Empty)
-                                 || (!string.IsNullOrWhiteSpace(ownerZoneIdTag) && int.TryParse(ownerZoneIdTag, out var parsedZoneId) && parsedZoneId == zoneId);
+                                 || (!string.IsNullOrWhiteSpace(ownerZoneIdTag) && int.TryParse(ownerZoneIdTag, out var parsedZoneId) && parsedZoneId == zoneId
+                                     && !string.IsNullOrWhiteSpace(buildingName) && string.Equals(LayerUtils.GetAttributeTag(obj.Attributes, "garrizo.facade.owner.building"), buildingName, StringComparison.OrdinalIgnoreCase));
                 if (tagMatched)
                     deletedByTag.Add(obj.Id);
 
@@ -1666,7 +1668,11 @@ namespace GarriZo.Rh.FacadeUI
 
                     // The prior-definition-index match is checked only when the name did not
                     // match. Its count therefore includes only objects found by index alone.
+                    // Definitions are shared by content across zones, so it takes only instances
+                    // that carry no zone tag or this zone's.
                     if (!nameMatched &&
+                        (string.IsNullOrWhiteSpace(zoneTag) || zoneKeyAliases.Contains(zoneTag)) &&
+                        (string.IsNullOrWhiteSpace(ownerZoneTag) || zoneKeyAliases.Contains(ownerZoneTag)) &&
                         priorDefinitionIndices != null &&
                         priorDefinitionIndices.Count > 0)
                     {
