@@ -27,6 +27,7 @@ namespace RhinoHost
     {
         private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);
         private static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan HandWait = TimeSpan.FromSeconds(6);
         private static RhinoDoc _doc;
 
         private static int Main(string[] args)
@@ -140,7 +141,7 @@ namespace RhinoHost
             {
                 Console.WriteLine($"{verb} failed: {ex}");
             }
-            Pump();
+            Pump(true);
             return true;
         }
 
@@ -160,12 +161,16 @@ namespace RhinoHost
         /// <summary>
         /// Lets the UI thread run until it is idle, then a little longer while what the panels show
         /// still changes (answers from the licence server arrive after the queue first empties).
+        /// After a hand's act a person waits a few seconds (longer than the plug-in's 4 s licence poll)
+        /// for what it started; a handler still running then (a sign-in pending on the emailed link)
+        /// leaves the hand free.
         /// </summary>
-        private static void Pump()
+        private static void Pump(bool hand = false)
         {
-            if (!UiThread.RunUntilIdle(IdleTimeout))
+            if (!UiThread.RunUntilIdle(hand ? HandWait : IdleTimeout))
             {
-                Console.WriteLine($"(the UI thread is still busy after {IdleTimeout.TotalSeconds:0} s)");
+                if (!hand)
+                    Console.WriteLine($"(the UI thread is still busy after {IdleTimeout.TotalSeconds:0} s)");
                 return;
             }
             var until = DateTime.UtcNow + SettleTime;

@@ -14,16 +14,21 @@ namespace LicenseServer
     public static class Program
     {
         private static readonly HashSet<string> CancelledPolls = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, DateTime> HandedOutPolls = new Dictionary<string, DateTime>(StringComparer.Ordinal);
+        private static TimeSpan _confirmationWindow = TimeSpan.FromSeconds(10);
         private static readonly Encoding StrictUtf8 = new UTF8Encoding(false, true);
 
         public static int Main(string[] args)
         {
             int port = 0;
-            if (args.Length > 0 && (!int.TryParse(args[0], out port) || port < 0 || port > 65535))
+            double window = _confirmationWindow.TotalSeconds;
+            if ((args.Length > 0 && (!int.TryParse(args[0], out port) || port < 0 || port > 65535))
+                || (args.Length > 1 && (!double.TryParse(args[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out window) || window < 0)))
             {
-                Console.Error.WriteLine("usage: LicenseServer.exe [port]");
+                Console.Error.WriteLine("usage: LicenseServer.exe [port [confirmation window in seconds]]");
                 return 2;
             }
+            _confirmationWindow = TimeSpan.FromSeconds(window);
             if (port == 0)
                 port = FreePort();
 
@@ -108,20 +113,34 @@ namespace LicenseServer
             {
                 if (!IsSignInPayload(argument))
                     return Answer(400, out status, "error", "invalid_request");
-                status = 403;
-                return new JObject { ["exists"] = false, ["error"] = "no_seats_available" };
+                // The sign-in stays pending until the emailed link is confirmed, which never happens here.
+                string pollId = Guid.NewGuid().ToString("N");
+                lock (CancelledPolls)
+                    HandedOutPolls[pollId] = DateTime.UtcNow;
+                status = 200;
+                return new JObject { ["exists"] = true, ["poll_id"] = pollId };
             }
             if (method == "GET" && name == "check_longpull_status" && hasArgument)
             {
-                bool cancelled;
                 lock (CancelledPolls)
-                    cancelled = CancelledPolls.Contains(argument);
-                return Answer(409, out status, "status", cancelled ? "cancelled" : "failed");
+                {
+                    if (!HandedOutPolls.TryGetValue(argument, out DateTime handedOut))
+                        return Answer(404, out status, "error", "not_found");
+                    if (CancelledPolls.Contains(argument))
+                        return Answer(409, out status, "status", "cancelled");
+                    if (DateTime.UtcNow - handedOut < _confirmationWindow)
+                        return Answer(202, out status, "status", "pending");
+                    return Answer(410, out status, "status", "expired");
+                }
             }
             if (method == "POST" && name == "cancel_longpull" && hasArgument)
             {
                 lock (CancelledPolls)
+                {
+                    if (!HandedOutPolls.ContainsKey(argument))
+                        return Answer(404, out status, "error", "not_found");
                     CancelledPolls.Add(argument);
+                }
                 return Answer(200, out status, "status", "cancelled");
             }
             if (method == "POST" && (name == "validate_token" || name == "renew_token") && parts.Length == 1)

@@ -35,18 +35,19 @@ namespace GarriZo.Tests.E2E
             }.ToString());
 
             string printed;
-            using (var server = new LicenseServerProcess())
+            using (var server = new LicenseServerProcess(window: 1))
             {
                 Environment.SetEnvironmentVariable("GARRIZO_E2E_FIXTURE_PATH", fixture);
                 Environment.SetEnvironmentVariable("GARRIZO_E2E_OUTPUT_ROOT", output);
                 Environment.SetEnvironmentVariable("GARRIZO_E2E_REPORT_PATH", reportPath);
+                Environment.SetEnvironmentVariable("GARRIZO_E2E_EXPECT_LICENSE_ERROR", "License confirmation expired. Please try again.");
                 try
                 {
                     printed = HostRun.RunCommand("GarriZoE2ETest", server.Url, null);
                 }
                 finally
                 {
-                    foreach (var name in new[] { "GARRIZO_E2E_FIXTURE_PATH", "GARRIZO_E2E_OUTPUT_ROOT", "GARRIZO_E2E_REPORT_PATH" })
+                    foreach (var name in new[] { "GARRIZO_E2E_FIXTURE_PATH", "GARRIZO_E2E_OUTPUT_ROOT", "GARRIZO_E2E_REPORT_PATH", "GARRIZO_E2E_EXPECT_LICENSE_ERROR" })
                         Environment.SetEnvironmentVariable(name, null);
                 }
                 Assert.Contains("GET /user_exists/", server.Log);
@@ -60,7 +61,7 @@ namespace GarriZo.Tests.E2E
             var tests = report["tests"].Select(t => ((string)t["name"]).Split('_')[0]).ToArray();
             Assert.Equal(new[] { "DoNothing", "OpenDocPanel", "EnsureLicenseDenied", "CloseGarriZo" }, tests);
             var denied = report["tests"][2];
-            Assert.Contains("No license seats are currently available.", (string)denied["formData"]["LicensePrompt"]);
+            Assert.Contains("License confirmation expired. Please try again.", (string)denied["formData"]["LicensePrompt"]);
             // Each test's snapshot lies in the run's folder under the output root.
             string runDir = Path.Combine(output, "R7_" + (string)report["timestamp"]);
             foreach (var test in report["tests"])

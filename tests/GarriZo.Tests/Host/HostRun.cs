@@ -14,9 +14,9 @@ namespace GarriZo.Tests.Host
         private readonly Process _process;
         private readonly StringBuilder _log = new StringBuilder();
 
-        public LicenseServerProcess(int port = 0)
+        public LicenseServerProcess(int port = 0, int? window = null)
         {
-            _process = HostRun.StartMono("LicenseServer.exe", port.ToString());
+            _process = HostRun.StartMono("LicenseServer.exe", window == null ? port.ToString() : $"{port} {window}");
             _process.OutputDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
             var deadline = DateTime.UtcNow.AddSeconds(30);

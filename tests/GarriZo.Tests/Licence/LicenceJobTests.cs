@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using AuthClient;
 using GarriZo.Rh;
 using GarriZo.Tests.Host;
 using Xunit;
@@ -13,8 +13,8 @@ namespace GarriZo.Tests.Licence
     /// <summary>
     /// The licence jobs L1-L6 against the licence server stand-in, which refuses every licence.
     /// Where a person reaches a job, it runs through the host's start with lines on its standard
-    /// input; L2 and L4 need a sign-in or session the stand-in never grants, so they run on the
-    /// plug-in's own cancel and sign-out calls.
+    /// input; L4 needs a session the stand-in never grants, so it runs on the plug-in's own sign-out
+    /// call.
     /// </summary>
     public class LicenceJobTests
     {
@@ -23,46 +23,40 @@ namespace GarriZo.Tests.Licence
         private static readonly BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
         [Fact]
-        public void L1_SignInByEmail_EndsRefusedWithTheServersReason()
+        public void L1_SignInByEmail_StaysPendingUntilTheConfirmationWindowPasses()
         {
-            using (var server = new LicenseServerProcess())
+            using (var server = new LicenseServerProcess(window: 1))
             {
                 string home = HostRun.NewSettingsHome();
-                var output = HostRun.Run(server.Url, home, "click Sign In", "type 1 someone@example.com", "click Sign In");
+                var output = HostRun.Run(server.Url, home, "click Sign In", "type 1 someone", "click Sign In", "type 1 someone@example.com", "click Sign In");
 
                 Assert.Contains("Enter a valid email address.", output);
+                Assert.Contains("License sign-in request was rejected by the server.", output);
                 var last = output.Substring(output.LastIndexOf("» click Sign In", StringComparison.Ordinal));
-                Assert.Contains("No license seats are currently available.", last);
+                Assert.Contains("License confirmation expired. Please try again.", last);
                 Assert.Contains("[Sign In]", last);
                 WaitForLog(server, "GET /license/");
-                WaitForLog(server, " -> 403");
                 Assert.Contains("GET /user_exists/", server.Log);
+                string pollId = Regex.Match(server.Log, @"GET /check_longpull_status/(\w+) -> 202").Groups[1].Value;
+                Assert.NotEmpty(pollId);
+                WaitForLog(server, $"GET /check_longpull_status/{pollId} -> 410");
                 Assert.DoesNotContain("LicenseToken", ReadSettings(home));
             }
         }
 
         [Fact]
-        public async Task L2_CancelAPendingSignIn_PostsCancelLongpullAndThePollEndsCancelled()
+        public void L2_CancelAPendingSignIn_PostsCancelLongpullAndThePollEndsCancelled()
         {
             using (var server = new LicenseServerProcess())
-            using (PluginAt(server.Url, out var plugin))
             {
-                object service = typeof(GarriZoPlugin).GetField("_licenseAuthService", Private).GetValue(plugin);
-                // What AuthenticateAsync holds once the server has answered user_exists with a poll id.
-                string pollId = Guid.NewGuid().ToString("N");
-                service.GetType().GetField("_activePollId", Private).SetValue(service, pollId);
-                var poller = (EmailValidatorLongPoller)service.GetType().GetField("_poller", Private).GetValue(service);
+                var output = HostRun.Run(server.Url, null, "type 1 someone@example.com", "click Sign In", "click Cancel");
 
-                await plugin.CancelPendingLicenseAuthenticationAsync(CancellationToken.None);
-                WaitForLog(server, $"POST /cancel_longpull/{pollId} -> 200");
-                var outcome = await poller.PollLongPollOutcomeAsync(pollId, TimeSpan.FromMilliseconds(50), 3, 1, CancellationToken.None);
-
-                Assert.Equal(LongPollOutcomeState.Cancelled, outcome.State);
-                Assert.False(outcome.IsCompleted);
+                var last = output.Substring(output.LastIndexOf("» click Cancel", StringComparison.Ordinal));
+                Assert.Contains("License sign-in cancelled.", last);
+                Assert.Contains("<1: someone@example.com>", last);
+                string pollId = Regex.Match(server.Log, @"POST /cancel_longpull/(\w+) -> 200").Groups[1].Value;
+                Assert.NotEmpty(pollId);
                 WaitForLog(server, $"GET /check_longpull_status/{pollId} -> 409");
-                // Nothing is left to cancel: a second Cancel posts nothing.
-                await plugin.CancelPendingLicenseAuthenticationAsync(CancellationToken.None);
-                Assert.Equal(2, server.Log.Split(new[] { "POST /cancel_longpull/" }, StringSplitOptions.None).Length);
             }
         }
 
