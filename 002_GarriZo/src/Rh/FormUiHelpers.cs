@@ -257,9 +257,8 @@ namespace GarriZo.Rh
             {
                 return InvokeOnUiThreadAsync(func, actionName).GetAwaiter().GetResult();
             }
-            catch (Exception ex)
+            catch
             {
-                CrashReporter.TryWriteReport(actionName, ex, ActionRunOptionPresets.OtherNoUserError());
                 return default!;
             }
         }
