@@ -235,7 +235,7 @@ namespace GarriZo.DetailedMassing
             // property defaults.
             designer.EnableDiffPreview = save?.EnableDiffPreview == true;
             designer.EnableDimensionPreview = save?.EnableDimensionPreview ?? true;
-            designer.SharedFloorTags = save.SharedFloorTags?
+            designer.SharedFloorTags = save?.SharedFloorTags?
                 .Where(x => x != null && !string.IsNullOrWhiteSpace(x.Key))
                 .Select(x => new BuildingFloorTagDefinition
                 {
@@ -248,6 +248,11 @@ namespace GarriZo.DetailedMassing
             if (designer.SharedFloorTags.Count == 0)
             {
                 designer.SharedFloorTags = FloorSystemDefinition.CreateDefault(DocumentUnitUtils.ConvertMillimetersToActiveDocumentUnits(3000)).Tags;
+            }
+
+            if (save == null)
+            {
+                return designer;
             }
 
             foreach (var data in save.Buildings)
