@@ -63,6 +63,9 @@ namespace GarriZo.DetailedMassing
                 return;
             }
 
+            // Views with no section control are left out here, as in the full rebuild above, so
+            // index means the same position in both lists.
+            buildingViews = buildingViews.Where(v => v?.Section?.View != null).ToList();
             var index = 0;
             // Walks both lists together until both are used up. Each pass either accepts a match,
             // moves or inserts the wanted view at index, or drops a surplus rendered entry.
@@ -120,8 +123,7 @@ namespace GarriZo.DetailedMassing
                     }
                     else
                     {
-                        // The view has never been rendered, so its control is inserted here. A
-                        // view without a control is skipped by advancing index without inserting.
+                        // The view has never been rendered, so its control is inserted here.
                         var control = target?.Section?.View;
                         if (control != null)
                         {
