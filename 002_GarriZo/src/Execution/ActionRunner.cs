@@ -200,7 +200,7 @@ namespace GarriZo.Execution
 						{
 							_isBackgroundExecutionContext.Value = previous;
 						}
-					}, token).ConfigureAwait(false);
+					}, token).ConfigureAwait(true);
 				}
 				else
 				{
