@@ -162,7 +162,7 @@ namespace GarriZo.Execution
             {
                 // Example: name "Save" becomes a key like "Save:" followed by 32 hex digits,
                 // unique per call.
-                options.Key = name + ":" + Guid.NewGuid().ToString("N");
+                options = CopyWithKey(options, name + ":" + Guid.NewGuid().ToString("N"));
             }
 
             // Requests made from inside a queued action run inline instead of
@@ -558,6 +558,26 @@ namespace GarriZo.Execution
                 CurrentQueue.Value = previous;
                 try { item.Cts.Dispose(); } catch { /* best effort */ }
             }
+        }
+
+        private static DocumentActionOptions CopyWithKey(DocumentActionOptions source, string key)
+        {
+            var copy = new DocumentActionOptions
+            {
+                Key = key,
+                DuplicatePolicy = source.DuplicatePolicy,
+                ShowInBackgroundDialog = source.ShowInBackgroundDialog,
+                DisplayName = source.DisplayName,
+                TargetLabel = source.TargetLabel,
+                GroupLabel = source.GroupLabel,
+                Kind = source.Kind
+            };
+            foreach (var pair in source.Context)
+            {
+                copy.Context[pair.Key] = pair.Value;
+            }
+
+            return copy;
         }
 
         private static bool KeysMatch(string left, string right)
