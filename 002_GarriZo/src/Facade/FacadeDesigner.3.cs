@@ -746,9 +746,17 @@ namespace GarriZo.Facade
                         return;
                     }
 
-                    // This runs on a thread-pool thread, not the UI thread. State is not persisted
+                    // The document changes are marshalled to the UI thread. State is not persisted
                     // for these background refreshes.
-                    ApplyPreviewDelta(zonesToUpdate, null, persistState: false);
+                    FormUiHelpers.InvokeOnUiThreadSafe("FacadeDesigner.RequestUpdatePreviewForZone.Apply", () =>
+                    {
+                        if (_isTornDown || DocumentIsDestructing || !IsPreviewVisible)
+                        {
+                            return;
+                        }
+
+                        ApplyPreviewDelta(zonesToUpdate, null, persistState: false);
+                    });
                 }
                 catch
                 {
