@@ -210,7 +210,14 @@ namespace GarriZo.Facade
                 return;
             }
 
-            var buildingViews = GarriZoPlugin.Instance.FacadeDesigner.BuildingFacadeViews ?? new List<BuildingFacadeView>();
+            // Buildings without a section view never get a row, so they are left out of the merge
+            // and the desired and rendered lists share the same indices.
+            var buildingViews = new List<BuildingFacadeView>();
+            foreach (BuildingFacadeView candidate in GarriZoPlugin.Instance.FacadeDesigner.BuildingFacadeViews ?? new List<BuildingFacadeView>())
+            {
+                if (candidate?.Section?.View != null)
+                    buildingViews.Add(candidate);
+            }
             // The index-by-index merge below assumes that row i of the stack shows
             // _renderedBuildingViews[i]. When the counts disagree, that pairing cannot hold, so
             // every row is rebuilt from scratch instead.
@@ -560,9 +567,13 @@ namespace GarriZo.Facade
 
         private void CreateButtons(StackLayout stack, UITooltip tooltip)
         {
+            ConfigureColorProfileDropDown(tooltip);
+            stack.Items.Add(ColorProfileDropDown);
             ConfigureDiffZoneDropDowns(tooltip);
             stack.Items.Add(DiffBaseZoneDropDown);
             stack.Items.Add(DiffCompareZoneDropDown);
+            ConfigureSolveButton(tooltip);
+            stack.Items.Add(SolveFacadeButton);
 
             ToggleConduitButton.Text = GarriZoPlugin.Instance.FacadeDesigner.IsPreviewVisible ? "👁" : "○";
             ButtonStyleHelpers.ApplyIconButtonStyle(ToggleConduitButton, 38, 25, 11f);
@@ -782,6 +793,10 @@ namespace GarriZo.Facade
                 DiffBaseZoneDropDown.SelectedIndexChanged += _onDiffBaseZoneChanged;
                 _onDiffCompareZoneChanged = OnDiffCompareZoneChanged;
                 DiffCompareZoneDropDown.SelectedIndexChanged += _onDiffCompareZoneChanged;
+                _onColorProfileChanged = OnColorProfileChanged;
+                ColorProfileDropDown.SelectedIndexChanged += _onColorProfileChanged;
+                _onSolveFacadeClick = OnSolveFacadeClick;
+                SolveFacadeButton.Click += _onSolveFacadeClick;
 
                 // The colour is ARGB with alpha 230, a mostly opaque yellow.
                 _onToggleConduitEnter = (s, e) => HighlightAllFacadeBuildings(System.Drawing.Color.FromArgb(230, 255, 220, 0));
@@ -977,6 +992,16 @@ namespace GarriZo.Facade
                 if (DiffCompareZoneDropDown != null)
                     DiffCompareZoneDropDown.SelectedIndexChanged -= h;
             });
+            FormUiHelpers.DetachHandler<EventArgs>(ref _onColorProfileChanged, h =>
+            {
+                if (ColorProfileDropDown != null)
+                    ColorProfileDropDown.SelectedIndexChanged -= h;
+            });
+            FormUiHelpers.DetachHandler<EventArgs>(ref _onSolveFacadeClick, h =>
+            {
+                if (SolveFacadeButton != null)
+                    SolveFacadeButton.Click -= h;
+            });
 
             _initializedButtons = false;
             RebuildCallback = null;
@@ -1147,6 +1172,7 @@ namespace GarriZo.Facade
                     return;
                 RefreshUnlinkSelectedButtonVisuals();
                 RefreshRelinkButtonText();
+                UpdateSolveButtonVisuals();
             });
         }
 
