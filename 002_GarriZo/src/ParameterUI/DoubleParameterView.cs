@@ -81,7 +81,7 @@ namespace GarriZo.ParameterUI
             {
                 RunUiGuarded($"{nameof(DoubleParameterView)}.Commit", () =>
                 {
-                    if (double.TryParse(_inputBox.Text, out double value))
+                    if (_inputBox.Text != parameter.Value.ToString("F2") && double.TryParse(_inputBox.Text, out double value))
                     {
                         // Out-of-range input is clamped, not rejected, e.g. with Max 10 an input
                         // of 25 stores 10.
