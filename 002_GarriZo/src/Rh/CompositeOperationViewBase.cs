@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Eto.Drawing;
 using Eto.Forms;
@@ -469,6 +470,9 @@ namespace GarriZo.Rh
             var wrapRows = BuildWrapRows(widths, heights, available);
             var sb = new StringBuilder(128);
             sb.Append("a=").Append(available).Append(";v=").Append(views.Count).Append(";r=").Append(wrapRows.Count).Append(";");
+            for (var i = 0; i < views.Count; i++)
+                sb.Append(RuntimeHelpers.GetHashCode(views[i])).Append(',');
+            sb.Append(';');
             for (var i = 0; i < wrapRows.Count; i++)
             {
                 var row = wrapRows[i];
