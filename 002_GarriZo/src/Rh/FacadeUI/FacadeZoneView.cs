@@ -1655,11 +1655,10 @@ namespace GarriZo.Rh.FacadeUI
                     var defName = instance.InstanceDefinition?.Name ?? string.Empty;
                     foreach (var alias in zoneKeyAliases)
                     {
-                        // The bare-alias test already covers the alias-plus-underscore test.
-                        // Because it is substring-based, "Tower_Zone1" also matches objects of
-                        // "Tower_Zone10".
+                        // The alias must be followed by "_" or end the name, so "Tower_Zone1"
+                        // does not match objects of "Tower_Zone10".
                         if (defName.IndexOf(alias + "_", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            defName.IndexOf(alias, StringComparison.OrdinalIgnoreCase) >= 0)
+                            defName.EndsWith(alias, StringComparison.OrdinalIgnoreCase))
                         {
                             nameMatched = true;
                             break;
@@ -1690,7 +1689,7 @@ namespace GarriZo.Rh.FacadeUI
                     foreach (var alias in zoneKeyAliases)
                     {
                         if (objName.IndexOf(alias + "_", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            objName.IndexOf(alias, StringComparison.OrdinalIgnoreCase) >= 0)
+                            objName.EndsWith(alias, StringComparison.OrdinalIgnoreCase))
                         {
                             nameMatched = true;
                             break;
