@@ -467,6 +467,7 @@ namespace GarriZo.Rh
                 ExpandContentWidth = false
             };
             panel.Content = nextScrollable;
+            _themeStamps.Remove(panel);
             ApplyThemeIfVersionChanged(panel);
             try
             {
