@@ -468,7 +468,7 @@ namespace GarriZo.Rh.Forms
         /// Runs once; _disposed is set before teardown so a finalizer pass after an explicit
         /// Dispose does nothing.
         /// </summary>
-        private void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (_disposed) return;
             _disposed = true;
@@ -533,6 +533,8 @@ namespace GarriZo.Rh.Forms
             {
                 if (Current == this) Current = null;
             }
+
+            base.Dispose(disposing);
         }
 
         /// <summary>
