@@ -2159,7 +2159,7 @@ namespace GarriZo.Rh.MassingUI
 		{
 			if (facadeBuilding is null || massing is null || doc is null) return;
 
-			var breps = massing.GetEffectiveFloorBrepsForOutput() ?? new List<Brep>();
+			var breps = CollapseFloorBrepsForFacadeExport(massing, massing.GetEffectiveFloorBrepsForOutput(), doc, out _);
 			var guids = new List<Guid>(breps.Count);
 			var attrs = new ObjectAttributes
 			{
