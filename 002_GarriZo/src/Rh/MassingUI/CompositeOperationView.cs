@@ -324,7 +324,9 @@ namespace GarriZo.Rh.MassingUI
             _pendingRebuildFromOperation = null;
             _dimensionColorByOperation.Clear();
 
-            ClearOps(false);
+            StackView.Items.Clear();
+            TearDownViewsAll(v => v?.TearDown());
+            OperationViews.Clear();
 
             if (_floorSplitPlaceholderView != null)
             {
