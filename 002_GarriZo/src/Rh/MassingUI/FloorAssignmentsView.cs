@@ -433,10 +433,9 @@ namespace GarriZo.Rh.MassingUI
         }
 
         /// <summary>
-        /// Queues a model mutation as a document action instead of applying it inline. Because of
-        /// CoalesceLatest, a rapid series of edits on the same massing may collapse into the last
-        /// one, so each apply delegate must read its own captured values rather than depend on an
-        /// earlier queued edit having run. When nothing changed and no solve is forced, the UI is
+        /// Queues a model mutation as a document action instead of applying it inline. Queued
+        /// edits are all kept (Allow), not collapsed into one another, and each apply delegate
+        /// reads its own captured values. When nothing changed and no solve is forced, the UI is
         /// refreshed so the text fields show the model values again.
         /// </summary>
         private void ApplyChanges(Func<Massing, bool> apply, bool solveEvenIfNoNumericChange = false)
@@ -458,7 +457,7 @@ namespace GarriZo.Rh.MassingUI
                         "FloorAssignmentsApply",
                         _massingView?.BuildingMassingView?.Model?.Name,
                         _massingView?.Model?.Name),
-                    duplicatePolicy: DocumentActionDuplicatePolicy.CoalesceLatest,
+                    duplicatePolicy: DocumentActionDuplicatePolicy.Allow,
                     uiBody: () =>
                     {
                         changed = apply(massing);
