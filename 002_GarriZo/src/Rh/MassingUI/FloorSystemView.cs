@@ -267,8 +267,7 @@ namespace GarriZo.Rh.MassingUI
 
             bool changed = false;
             // Fire-and-forget; the calling handler returns before the mutation runs.
-            // CoalesceLatest with a per-building key means a burst of edits queued for the same
-            // building can collapse into the latest one.
+            // Queued edits are all kept (Allow), so no edit is collapsed into a later one.
             ForgetHelper.Forget(
                 MassingActionRunHelpers.EnqueueMassingUiMutationAsync(
                     taskName: "FloorSystemView.ApplyChanges",
@@ -276,7 +275,7 @@ namespace GarriZo.Rh.MassingUI
                         "FloorSystemApply",
                         _buildingView?.Model?.Name,
                         "FloorSystem"),
-                    duplicatePolicy: DocumentActionDuplicatePolicy.CoalesceLatest,
+                    duplicatePolicy: DocumentActionDuplicatePolicy.Allow,
                     uiBody: () =>
                     {
                         // Runs when the queue dispatches, not at enqueue time, so the captured
