@@ -380,6 +380,11 @@ namespace GarriZo.Rh
                 {
                     // Keep theme-specific status colors
                 }
+                else if (TryGetOtherThemeStatusColor(fg, out var statusColor))
+                {
+                    // Status colour from the other theme: use the current theme's value
+                    label.TextColor = statusColor;
+                }
                 else
                 {
                     // Update default/standard text colors
@@ -530,6 +535,23 @@ namespace GarriZo.Rh
         /// Fully transparent counts as unset, meaning no text colour was chosen.
         /// </summary>
         private static bool IsUnset(Color c) => c.A <= 0.0;
+
+        /// <summary>
+        /// Matches a warning, error or success colour of the other theme and returns the current one.
+        /// </summary>
+        private static bool TryGetOtherThemeStatusColor(Color fg, out Color statusColor)
+        {
+            statusColor = fg;
+            if (IsNear(fg, _isDark ? Colors.DarkOrange : Color.FromArgb(255, 190, 90, 255)))
+                statusColor = WarningText;
+            else if (IsNear(fg, _isDark ? Colors.DarkRed : Color.FromArgb(255, 140, 140, 255)))
+                statusColor = ErrorText;
+            else if (IsNear(fg, _isDark ? Colors.DarkGreen : Color.FromArgb(140, 225, 160, 255)))
+                statusColor = SuccessText;
+            else
+                return false;
+            return true;
+        }
 
         /// <summary>
         /// tol is given in 0..255 steps, so the default 6 allows about 0.0235 per channel on Eto's
