@@ -110,7 +110,7 @@ namespace GarriZo.DetailedMassing
 
                 LastSplitDirection = save.LastSplitDirection,
                 DoubleHeightLobby = false,
-                DoubleHeightMechanical = false,
+                DoubleHeightMechanical = save.DoubleHeightMechanical,
                 UseStoreyHeightOverride = save.UseStoreyHeightOverride,
                 OverrideStoreyCount = Math.Max(0, save.OverrideStoreyCount),
                 StandardStoreyHeight = save.StandardStoreyHeight > 0.0
