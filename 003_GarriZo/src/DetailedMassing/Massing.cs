@@ -303,6 +303,7 @@ namespace GarriZo.DetailedMassing
         private Plane ComputeBasePlane()
         {
             var modelAbsoluteTolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? RhinoMath.SqrtEpsilon;
+            var modelAngleTolerance = RhinoDoc.ActiveDoc?.ModelAngleToleranceRadians ?? RhinoMath.DefaultAngleTolerance;
             // With no usable input breps, the plane falls back to world XY, and the split point to
             // the world origin.
             if (InputBreps == null || InputBreps.Count == 0)
@@ -413,8 +414,8 @@ namespace GarriZo.DetailedMassing
                     {
                         var direction = edge.PointAtEnd - edge.PointAtStart;
                         // Vertical edges are skipped because they cannot define a plan direction.
-                        if (Vector3d.VectorAngle(Vector3d.ZAxis, direction) < modelAbsoluteTolerance
-                            || Vector3d.VectorAngle(-Vector3d.ZAxis, direction) < modelAbsoluteTolerance)
+                        if (Vector3d.VectorAngle(Vector3d.ZAxis, direction) < modelAngleTolerance
+                            || Vector3d.VectorAngle(-Vector3d.ZAxis, direction) < modelAngleTolerance)
                         {
                             continue;
                         }
@@ -422,8 +423,15 @@ namespace GarriZo.DetailedMassing
                         var line = new Line(edge.PointAtStart, edge.PointAtEnd);
                         if (line.Length > bestSegmentLength)
                         {
+                            var planDirection = line.Direction;
+                            planDirection.Z = 0.0;
+                            if (!planDirection.IsValid || planDirection.IsTiny())
+                            {
+                                continue;
+                            }
+
                             bestSegmentLength = line.Length;
-                            xAxis = line.Direction;
+                            xAxis = planDirection;
                         }
                     }
                 }
@@ -1950,7 +1958,7 @@ namespace GarriZo.DetailedMassing
                     // unchanged.
                     if (!hasFrozenPodiumTopBrepIndex && op.Phase == MassingOperationPhase.PostFloorSplit)
                     {
-                        var postSplitCrossSection = SplitBrepsByCanonicalFloors(working.CurrentBreps);
+                        var postSplitCrossSection = working.SplitBrepsByCanonicalFloors(working.CurrentBreps);
                         if (postSplitCrossSection.Count > 0)
                         {
                             working.CurrentBreps = postSplitCrossSection;
@@ -2015,7 +2023,7 @@ namespace GarriZo.DetailedMassing
                 // from a post-split operation skips this, because its seed was already split.
                 if (!hasFrozenPodiumTopBrepIndex)
                 {
-                    var finalCrossSection = SplitBrepsByCanonicalFloors(working.CurrentBreps);
+                    var finalCrossSection = working.SplitBrepsByCanonicalFloors(working.CurrentBreps);
                     if (finalCrossSection.Count > 0)
                     {
                         working.CurrentBreps = finalCrossSection;

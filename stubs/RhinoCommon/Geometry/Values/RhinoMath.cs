@@ -8,6 +8,7 @@ namespace Rhino
         public const double UnsetValue = -1.23432101234321e+308;
         public const double ZeroTolerance = 1.0e-12;
         public const double SqrtEpsilon = 1.490116119385e-8;
+        public const double DefaultAngleTolerance = Math.PI / 180.0;
 
         public static bool IsValidDouble(double x)
         {
