@@ -177,7 +177,7 @@ namespace GarriZo.DetailedMassing.Operations
                 // which is 4500 after conversion.
                 double scaledHeight = currentHeight / context.FloorHeight;
 
-                if (_relativeTo.Value == RelativeTo.Top) desiredHeight = scaledHeight - _height.Value;
+                if (_relativeTo.Value == RelativeTo.Top) desiredHeight = (_heightUnits.Value == HeightUnit.Storeys ? scaledHeight : currentHeight) - _height.Value;
                 if(_heightUnits.Value == HeightUnit.Storeys) desiredHeight *= context.FloorHeight;
 
                 double deltaH = desiredHeight - currentHeight;
