@@ -54,7 +54,7 @@ namespace GarriZo.DetailedMassing.Operations
                 return;
             }
 
-            InputBreps = context.CurrentBreps.Select(b => b.DuplicateBrep()).ToList();
+            InputBreps = context.CurrentBreps.Select(b => b?.DuplicateBrep()).ToList();
 
             // An end index of 0 is treated as unset and replaced by the last index. The same rule
             // is repeated in both preview methods so that preview matches Apply.
@@ -166,6 +166,11 @@ namespace GarriZo.DetailedMassing.Operations
             double scaleEnd = (axisLength + _endScaleFactor.Value) / axisLength;
 
             Plane scalePlane = new Plane(originPt, scaleAxis, Vector3d.CrossProduct(Vector3d.ZAxis, scaleAxis));
+            if (context.CurrentBreps[minIndex] == null || context.CurrentBreps[maxIndex] == null)
+            {
+                ReportIssue(RebuildErrorCode.InvalidInput, "Iterative recess: start or end mass is missing.");
+                return;
+            }
             // Height is normalised between the base Z of the start mass and the end mass. Example:
             // reference 0 and zRange 30 put a mass at Z 15 at 0.5, and the graph maps that to the
             // blend weight.
