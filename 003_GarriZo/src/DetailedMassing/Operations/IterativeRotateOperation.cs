@@ -69,7 +69,7 @@ namespace GarriZo.DetailedMassing.Operations
                 return;
             }
 
-            InputBreps = context.CurrentBreps.Select(b => b.DuplicateBrep()).ToList();
+            InputBreps = context.CurrentBreps.Select(b => b?.DuplicateBrep()).ToList();
             
             _startIndex.SetMax(context.CurrentBreps.Count-1);
             _endIndex.SetMax(context.CurrentBreps.Count-1);
@@ -137,7 +137,7 @@ namespace GarriZo.DetailedMassing.Operations
             #endregion
 
             #region Set up vectors
-            Point3d rotPoint = context.BasePlane.Origin;
+            Point3d rotPoint = context.BasePlane.PointAt(combined_bounds.Center.X, combined_bounds.Center.Y, combined_bounds.Min.Z);
 
             Vector3d dimVec_X = context.BasePlane.XAxis;
             dimVec_X.Unitize();
@@ -147,7 +147,7 @@ namespace GarriZo.DetailedMassing.Operations
             dimVec_Y.Unitize();
             dimVec_Y *= combined_bounds.Max.Y - combined_bounds.Min.Y;
 
-            // The base-plane origin is moved back by half the footprint in X and Y, then forward
+            // The footprint centre is moved back by half the footprint in X and Y, then forward
             // by origin times the X span plus half the Y span. For example, with a 20 by 10
             // footprint and origin 1.0, the net shift is +10 in X and 0 in Y.
             rotPoint += -0.5 * dimVec_X;
@@ -168,8 +168,10 @@ namespace GarriZo.DetailedMassing.Operations
             double modelTolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 1e-9;
             // The graph input comes from the bottom Z of the first and last masses in the range.
             // This assumes the masses are stacked so that Z rises with the index.
-            double sortMinZ = context.CurrentBreps[startIndex].GetBoundingBox(true).Min.Z;
-            double sortMaxZ = context.CurrentBreps[endIndex].GetBoundingBox(true).Min.Z;
+            double? startZ = context.CurrentBreps[startIndex]?.GetBoundingBox(true).Min.Z;
+            double? endZ = context.CurrentBreps[endIndex]?.GetBoundingBox(true).Min.Z;
+            double sortMinZ = startZ ?? endZ ?? 0.0;
+            double sortMaxZ = endZ ?? startZ ?? 0.0;
             double sortRange = sortMaxZ - sortMinZ;
             // When the range has no height, every mass gets graph input 0, which avoids dividing
             // by zero.
