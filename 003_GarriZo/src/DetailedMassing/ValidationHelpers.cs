@@ -105,9 +105,12 @@ namespace GarriZo.DetailedMassing
             var touchTolerance = Math.Max(tolerance, 0.5);
 
             var disconnectedBreps = new List<Brep>();
+            if (model?.CurrentBreps == null)
+                return MassingRebuildResult.Fail(RebuildErrorCode.InvalidInput, "Continuity validation failed: working geometry is missing.", "", null, null, null, null, null, null, null);
+
             var floorGroups = GroupBrepsByFloorZ(model.CurrentBreps, zTolerance);
             // An empty or null-only list gives no groups and fails here. A null CurrentBreps list
-            // is not checked and reaches the grouping loop.
+            // fails before the grouping loop.
             if (floorGroups.Count == 0)
                 return MassingRebuildResult.Fail(RebuildErrorCode.ContinuityViolation, "Continuity validation failed: no floor groups could be formed.", "", null, null, null, null, null, null, null);
 
