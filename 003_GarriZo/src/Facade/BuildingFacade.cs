@@ -52,7 +52,9 @@ namespace GarriZo.Facade
             {
                 Name = save.Title
             };
-            building.FloorHeight = DocumentUnitUtils.ConvertMillimetersToActiveDocumentUnits(save.FloorHeight);
+            building.FloorHeight = docOverride != null
+                ? save.FloorHeight * RhinoMath.UnitScale(UnitSystem.Millimeters, docOverride.ModelUnitSystem)
+                : DocumentUnitUtils.ConvertMillimetersToActiveDocumentUnits(save.FloorHeight);
             building.BaseVector = save.BaseVector;
             // A save without export link data still yields a non-null link object.
             building.ManagedExportLink = save.ManagedExportLink?.Clone() ?? new FacadeManagedExportLinkData();

@@ -24,5 +24,10 @@ namespace Rhino
         {
             return degrees * Math.PI / 180.0;
         }
+
+        public static double UnitScale(UnitSystem from, UnitSystem to)
+        {
+            return UnitSystemScale.Scale(from, to);
+        }
     }
 }
