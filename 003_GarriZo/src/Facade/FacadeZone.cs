@@ -266,7 +266,7 @@ namespace GarriZo.Facade
 
             // The constructor assigns its own Id and name; the initializer then overwrites them
             // with the saved values.
-            FacadeZone zone = new FacadeZone(breps, save.InputBrepGuids, building)
+            FacadeZone zone = new FacadeZone(breps, save.InputBrepGuids ?? new List<Guid>(), building)
             {
                 Name = save.Title,
                 IsVisible = save.IsVisible,
@@ -826,11 +826,12 @@ namespace GarriZo.Facade
 
         private static void EnsureCounterClockwise(Polyline poly, double tolerance)
         {
-            double signedArea = AreaMassProperties.Compute(
-                poly.ToNurbsCurve())?.Area ?? 0.0;
+            NurbsCurve loop = poly.ToNurbsCurve();
+            double signedArea = (AreaMassProperties.Compute(loop)?.Area ?? 0.0)
+                * (loop?.ClosedCurveOrientation(Vector3d.ZAxis) == CurveOrientation.Clockwise ? -1.0 : 1.0);
             double areaTol = Math.Max(tolerance * tolerance, 1e-9);
 
-            // The signed area from AreaMassProperties is negative for a clockwise loop in the XY
+            // The area is given a negative sign for a clockwise loop in the XY
             // plane; values within the area tolerance are left alone rather than reversed on
             // noise.
             if (signedArea < -areaTol)

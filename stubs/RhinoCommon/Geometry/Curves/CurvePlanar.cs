@@ -112,6 +112,11 @@ namespace Rhino.Geometry
                 : area < -RhinoMath.ZeroTolerance ? CurveOrientation.Clockwise : CurveOrientation.Undefined;
         }
 
+        public CurveOrientation ClosedCurveOrientation(Vector3d upDirection)
+        {
+            return Points.Count > 0 ? ClosedCurveOrientation(new Plane(Points[0], upDirection)) : CurveOrientation.Undefined;
+        }
+
         private static double SegmentDistance(PointD p, PointD a, PointD b)
         {
             double dx = b.x - a.x, dy = b.y - a.y, l2 = dx * dx + dy * dy;
