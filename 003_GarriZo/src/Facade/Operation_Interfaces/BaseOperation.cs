@@ -78,7 +78,7 @@ namespace GarriZo.Facade.Operation_Interfaces
             double q = Math.Max(quantum, RhinoMath.SqrtEpsilon);
             // This uses default banker's rounding, unlike QuantizeValue in the plate helpers, so
             // the two keys are not interchangeable.
-            return ((Math.Round(value / q) * q).ToString("F6", CultureInfo.InvariantCulture));
+            return ((Math.Round(value / q) * q + 0.0).ToString("F6", CultureInfo.InvariantCulture));
         }
 
 
