@@ -1011,10 +1011,9 @@ namespace GarriZo.Facade.Operations
         }
 
         /// <summary>
-        /// Builds the cache key from each brep's rounded bounding box plus its face and edge
-        /// counts. The step is at least 1.0. With tolerance 0.05 the step is max(1, 50) = 50, so a
-        /// Min.X of 123.4 becomes round(2.468) × 50 = 100. Two different inputs whose boxes round
-        /// alike and whose face and edge counts match share one cache entry.
+        /// Builds the cache key from each brep's exact bounding box, its face and edge counts, its
+        /// vertex locations and its edge midpoints. Inputs share one cache entry only when all of
+        /// these match.
         /// </summary>
         private static string BuildInputBrepsCacheKey(List<Brep> inputs, double tolerance)
         {
@@ -1023,7 +1022,6 @@ namespace GarriZo.Facade.Operations
                 return null;
             }
 
-            var quantum = Math.Max(1.0, Math.Max(tolerance * 1000.0, 1.490116119385e-08));
             var signatures = new List<string>(inputs.Count);
             foreach (var brep in inputs)
             {
@@ -1035,16 +1033,27 @@ namespace GarriZo.Facade.Operations
                 var bbox = brep.GetBoundingBox(accurate: true);
                 var sig = string.Format(
                     CultureInfo.InvariantCulture,
-                    "{0:F6},{1:F6},{2:F6},{3:F6},{4:F6},{5:F6}|f={6}|e={7}",
-                    Math.Round(bbox.Min.X / quantum) * quantum,
-                    Math.Round(bbox.Min.Y / quantum) * quantum,
-                    Math.Round(bbox.Min.Z / quantum) * quantum,
-                    Math.Round(bbox.Max.X / quantum) * quantum,
-                    Math.Round(bbox.Max.Y / quantum) * quantum,
-                    Math.Round(bbox.Max.Z / quantum) * quantum,
+                    "{0:R},{1:R},{2:R},{3:R},{4:R},{5:R}|f={6}|e={7}",
+                    bbox.Min.X,
+                    bbox.Min.Y,
+                    bbox.Min.Z,
+                    bbox.Max.X,
+                    bbox.Max.Y,
+                    bbox.Max.Z,
                     brep.Faces.Count,
                     brep.Edges.Count);
-                signatures.Add(sig);
+                var detail = new StringBuilder(sig);
+                foreach (var vertex in brep.Vertices)
+                {
+                    var p = vertex.Location;
+                    detail.Append(string.Format(CultureInfo.InvariantCulture, "|v={0:R},{1:R},{2:R}", p.X, p.Y, p.Z));
+                }
+                foreach (var edge in brep.Edges)
+                {
+                    var m = edge.PointAt(edge.Domain.Mid);
+                    detail.Append(string.Format(CultureInfo.InvariantCulture, "|m={0:R},{1:R},{2:R}", m.X, m.Y, m.Z));
+                }
+                signatures.Add(detail.ToString());
             }
 
             if (signatures.Count == 0)
