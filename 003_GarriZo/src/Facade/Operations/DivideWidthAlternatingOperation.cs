@@ -174,7 +174,7 @@ namespace GarriZo.Facade.Operations
                 // Floors alternate which width sits at the centre of each edge, so panel joints
                 // are staggered between neighbouring floors.
                 bool odd = (i % 2 == 0);
-                var segments = DivideAlternating(simplifiedCurve, _width1.Value, _width2.Value, odd);
+                var segments = DivideAlternating(simplifiedCurve, _width1.Value, _width2.Value, odd, odd ? _shift.Value : 0.0);
 
                 for (int j = 0; j < segments.Item1.Count; j++)
                 {
@@ -302,6 +302,9 @@ namespace GarriZo.Facade.Operations
         /// <param name="lengthB">Width of panel g</param>
         /// <param name="odd">Current panel isn't the same as the starting curve (start with g panel if true)</param>
         public static Tuple<List<Curve>, List<bool>> DivideAlternating(Curve curve, double lengthA, double lengthB, bool odd)
+            => DivideAlternating(curve, lengthA, lengthB, odd, 0.0);
+
+        private static Tuple<List<Curve>, List<bool>> DivideAlternating(Curve curve, double lengthA, double lengthB, bool odd, double shift)
         {
             var panelCurves = new List<Curve>();
             var oddTags = new List<bool>();
@@ -335,7 +338,7 @@ namespace GarriZo.Facade.Operations
 
                 // The centre panel takes the floor's flag and both side scans start from the
                 // opposite flag, so the panels touching the centre always have the other width.
-                AddCenterPanel(seg, segLen, odd, safeLengthA, safeLengthB, geometryTol, panelCurves, oddTags, out var startS, out var endS);
+                AddCenterPanel(seg, segLen, odd, safeLengthA, safeLengthB, geometryTol, panelCurves, oddTags, shift, out var startS, out var endS);
                 AddPanelsToLeft(seg, segLen, !odd, safeLengthA, safeLengthB, geometryTol, panelCurves, oddTags, startS);
                 AddPanelsToRight(seg, segLen, !odd, safeLengthA, safeLengthB, geometryTol, panelCurves, oddTags, endS);
             }
@@ -352,11 +355,12 @@ namespace GarriZo.Facade.Operations
             double tol,
             List<Curve> panelCurves,
             List<bool> oddTags,
+            double shift,
             out double startS,
             out double endS)
         {
             double len = odd ? oddLength : evenLength;
-            double mid = 0.5 * segLen;
+            double mid = Math.Min(segLen, Math.Max(0.0, 0.5 * segLen + shift));
             // The centre panel is clamped to the segment. For example, segLen 3000 and len 1000
             // give a centre panel from 1000 to 2000; the side scans then fill the ranges 0 to 1000
             // and 2000 to 3000.
