@@ -145,10 +145,9 @@ namespace GarriZo.Facade.Operations
             if (floorplateOp != null && !_ignorePlate.Value)
                 height -= floorplateOp.PlateThickness;
 
-            // If the plate thickness is zero, or there is no floor plate operation, the vector is
-            // zero and unitizing it leaves it zero. The extrusion direction then has no length
-            // even though the height is nonzero.
-            direction.Unitize();
+            // The direction is reset to the Z axis and scaled to the panel height, so it keeps a
+            // length even when the plate thickness is zero or there is no floor plate operation.
+            direction = Vector3d.ZAxis;
             direction *= height;
             return true;
         }
@@ -824,6 +823,10 @@ namespace GarriZo.Facade.Operations
                 // Dividing by count with ends included gives divisionCount + 1 points, so the
                 // pairs below form divisionCount panels.
                 segment.DivideByCount(divisionCount, true, out var divisionPoints);
+                // A closed segment gives no point at its end, so its end is added to close the last
+                // panel.
+                if (segment.IsClosed && divisionPoints != null)
+                    divisionPoints = divisionPoints.Concat(new[] { segment.PointAtEnd }).ToArray();
                 if (divisionPoints == null || divisionPoints.Length < 2)
                     continue;
 
@@ -834,6 +837,9 @@ namespace GarriZo.Facade.Operations
                     if (!segment.ClosestPoint(divisionPoints[i], out var t0) ||
                         !segment.ClosestPoint(divisionPoints[i + 1], out var t1))
                         continue;
+
+                    if (segment.IsClosed && i + 1 == divisionPoints.Length - 1)
+                        t1 = segment.Domain.Max;
 
                     // This also drops pairs whose parameters run backwards, which can happen when
                     // a closest-point lookup lands on the wrong end of a closed segment.
