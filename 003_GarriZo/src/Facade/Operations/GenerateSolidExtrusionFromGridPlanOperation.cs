@@ -269,7 +269,7 @@ namespace GarriZo.Facade.Operations
                 return false;
 
             var point = bottomEdge.PointAt(t0);
-            var plane = new Plane(point, t0Tangent, Vector3d.CrossProduct(t0Tangent, Vector3d.ZAxis));
+            var plane = new Plane(point, t0Tangent, Vector3d.CrossProduct(Vector3d.YAxis, t0Tangent));
             angle = Vector3d.VectorAngle(t0Tangent, t1Tangent, plane);
             midAngle = Vector3d.VectorAngle(t0Tangent, tmidTangent);
             return true;
