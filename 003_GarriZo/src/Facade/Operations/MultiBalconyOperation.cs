@@ -660,7 +660,7 @@ namespace GarriZo.Facade.Operations
             var swSelf = System.Diagnostics.Stopwatch.StartNew();
             // A self-intersecting loop usually means the offset folded over short end segments.
             // That case takes the retry below.
-            CurveIntersections selfIntersections = Intersection.CurveSelf(finalJoin, tolerance);
+            CurveIntersections selfIntersections = finalJoin == null ? null : Intersection.CurveSelf(finalJoin, tolerance);
             swSelf.Stop();
             stats.SelfIntersectMsTotal += swSelf.ElapsedMilliseconds;
             TraceToFile(debugLogPath,
@@ -691,6 +691,13 @@ namespace GarriZo.Facade.Operations
                 // Without a tolerance argument the join uses the library default. JoinCurves on an
                 // empty list gives no curve.
                 simplifiedCurve = Curve.JoinCurves(tempCurves).FirstOrDefault();
+                if (simplifiedCurve == null)
+                {
+                    ReportRecoverableIssue(
+                        GarriZo.Core.Validation.RebuildErrorCode.OperationFailed,
+                        "Multi balcony: failed to build joined balcony profile.");
+                    return false;
+                }
 
                 var swRetry = System.Diagnostics.Stopwatch.StartNew();
                 offsetCurvesA = simplifiedCurve.Offset(plane, _offsetDistance.Value, tolerance, CurveOffsetCornerStyle.Sharp);
@@ -1355,8 +1362,8 @@ namespace GarriZo.Facade.Operations
                 plane.Flip();
 
             string key = BuildSegmentBoundaryInvariantSignature(simpleTrimmed, plane, tolerance);
-            // The emitter key uses only stretch length, offset depth and plate thickness.
-            // Stretches that match in these values share one definition, whatever their shape.
+            // The emitter key uses stretch length, offset depth, plate thickness and the shape
+            // signature. Stretches that match in these values share one definition.
             string canonicalKey = FacadeSignatureService.BuildKey(
                 Name,
                 new[]
@@ -1364,7 +1371,7 @@ namespace GarriZo.Facade.Operations
                     new FacadeSignatureParam("len", simpleTrimmed.GetLength()),
                     new FacadeSignatureParam("offset", _offsetDistance?.Value ?? 0.0),
                     new FacadeSignatureParam("thk", floorplateOp?.PlateThickness ?? 0.0)
-                });
+                }) + "|shape=" + (ComputeTokenHashHex(key) ?? key);
             string signature = canonicalKey;
             // Groups all instances from one floor under one source id.
             string semanticSourceId = string.Format("multibalcony_floor_{0}", floorIndex);
