@@ -195,7 +195,8 @@ namespace GarriZo.Facade.Operations
                     new FacadeSignatureParam("top", topFloor ? 1 : 0),
                     new FacadeSignatureParam("mk", makeHorizontal ? 1 : 0),
                     new FacadeSignatureParam("curved", isCurvedSource ? 1 : 0),
-                    new FacadeSignatureParam("radius", sourceArcRadius)
+                    new FacadeSignatureParam("radius", sourceArcRadius),
+                    new FacadeSignatureParam("side", localFloorReference.Y < 0.0 ? -1 : 1)
                 });
                 var emission = FacadeEmissionPipeline.EmitRawDefinitionInstance(
                     emissionService,
@@ -470,7 +471,7 @@ namespace GarriZo.Facade.Operations
             Curve sourceCurve = localLowestEdge;
             double sourceLen = sourceCurve?.GetLength() ?? 0.0;
 
-            if (makeHorizontal)
+            if (makeHorizontal && targetLength > tolerance)
             {
                 Curve mainCurve = TrimCurveCenteredByLength(sourceCurve, targetLength, tolerance);
                 // Returns null when the trimmed curve is unusable, which also drops the top cap
