@@ -101,14 +101,15 @@ namespace GarriZo.Facade.Operations
                 var plane = localPlacementPlane;
                 plane.Transform(blockInstance.Transform);
                 var operationName = Name;
-                // Only length and radius make up the key, so edges of equal length share one
-                // definition whatever their shape.
+                // Length, radius and the edge's curve signature in its placement frame make up the
+                // key, so only edges of the same shape share one definition.
                 var topRailPayloadSignature = FacadeSignatureService.BuildKey(
                     operationName,
                     new[]
                     {
                         new FacadeSignatureParam("len", shifted.GetLength()),
-                        new FacadeSignatureParam("r", topRailRadius)
+                        new FacadeSignatureParam("r", topRailRadius),
+                        new FacadeSignatureParam("shape", FacadeBlockEmissionService.BuildDeterministicCurveSignature(shifted, localPlacementPlane, tolerance))
                     });
                 var emitResult = FacadeEmissionPipeline.EmitRawDefinitionInstance(
                     emitter,
