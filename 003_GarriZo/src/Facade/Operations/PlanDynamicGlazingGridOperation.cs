@@ -682,7 +682,8 @@ namespace GarriZo.Facade.Operations
         /// <summary>
         /// Height is the larger of the bounding box's Y and Z extents. Width is the longest joined
         /// bottom edge, where a bottom edge is one whose midpoint lies within max(2·tolerance,
-        /// 1e-6) of the box's minimum Y. If no usable bottom edge exists, width falls back to the
+        /// 1e-6) of the box's minimum along the height axis (Z when the Z extent is larger,
+        /// otherwise Y). If no usable bottom edge exists, width falls back to the
         /// larger of X and Z.
         /// </summary>
         private static bool TryGetPanelMetrics(Brep panel, double tolerance, out double panelWidth, out double panelHeight, out PanelMetricDiagnostics diagnostics)
@@ -704,7 +705,8 @@ namespace GarriZo.Facade.Operations
             double dz = Math.Abs(bb.Max.Z - bb.Min.Z);
             double dx = Math.Abs(bb.Max.X - bb.Min.X);
             panelHeight = Math.Max(dy, dz);
-            double minY = bb.Min.Y;
+            bool heightAlongZ = dz > dy;
+            double minY = heightAlongZ ? bb.Min.Z : bb.Min.Y;
             var bottomCandidates = new List<Curve>();
             for (int i = 0; i < panel.Edges.Count; i++)
             {
@@ -714,7 +716,8 @@ namespace GarriZo.Facade.Operations
                     continue;
                 }
 
-                double midY = edgeCurve.PointAtNormalizedLength(0.5).Y;
+                Point3d midPoint = edgeCurve.PointAtNormalizedLength(0.5);
+                double midY = heightAlongZ ? midPoint.Z : midPoint.Y;
                 if (Math.Abs(midY - minY) > Math.Max(tolerance * 2.0, 1e-6))
                 {
                     continue;
