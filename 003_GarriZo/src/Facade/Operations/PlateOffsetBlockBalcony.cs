@@ -592,19 +592,6 @@ namespace GarriZo.Facade.Operations
             roofCurves = BuildRoofCurves(state, i, plane);
             hasRoofCurves = roofCurves != null && roofCurves.Length > 0;
             noRoofKey = BuildNoRoofCacheKey(curve, sourcePlacementPlane, _offsetDistance.Value, state.Tolerance);
-            // No-roof edges that share a key all take the first seen plane's orientation. This
-            // keeps identical shapes from being emitted with opposite X axes.
-            if (!hasRoofCurves && !string.IsNullOrWhiteSpace(noRoofKey))
-            {
-                if (state.NoRoofReferencePlaneCache.TryGetValue(noRoofKey, out Plane referencePlane))
-                {
-                    sourcePlacementPlane = AlignPlacementPlaneToReference(sourcePlacementPlane, referencePlane);
-                }
-                else
-                {
-                    state.NoRoofReferencePlaneCache[noRoofKey] = sourcePlacementPlane;
-                }
-            }
 
             return true;
         }
