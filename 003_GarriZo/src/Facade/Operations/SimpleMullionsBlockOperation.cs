@@ -131,14 +131,22 @@ namespace GarriZo.Facade.Operations
 		{
 			if (brep == null) return null;
 			var bb = brep.GetBoundingBox(true);
-			// The key holds width, tolerance, the bounding box rounded to 3 decimals, and the face
-			// and edge counts. Two breps that match on all of these get the same cached curve.
+			// The key holds width, tolerance, the bounding box rounded to 3 decimals, the face
+			// and edge counts, and the start, mid and end points of every edge rounded to 3
+			// decimals. Two breps that match on all of these get the same cached curve.
 			return string.Join("|",
 				Math.Round(width, 3),
 				Math.Round(tolerance, 6),
 				Math.Round(bb.Min.X, 3), Math.Round(bb.Min.Y, 3), Math.Round(bb.Min.Z, 3),
 				Math.Round(bb.Max.X, 3), Math.Round(bb.Max.Y, 3), Math.Round(bb.Max.Z, 3),
-				brep.Faces.Count, brep.Edges.Count);
+				brep.Faces.Count, brep.Edges.Count,
+				string.Join(";", brep.Edges.Select(e =>
+					RoundPointForKey(e.PointAtStart) + "/" + RoundPointForKey(e.PointAt(e.Domain.Mid)) + "/" + RoundPointForKey(e.PointAtEnd))));
+		}
+
+		private static string RoundPointForKey(Point3d p)
+		{
+			return $"{Math.Round(p.X, 3)},{Math.Round(p.Y, 3)},{Math.Round(p.Z, 3)}";
 		}
 
 		protected override void Execute(FacadeZone context)
@@ -220,15 +228,16 @@ namespace GarriZo.Facade.Operations
 				var quantizedSizeX = QuantizeStable(sizeX, nometricScale);
 				var quantizedSizeY = QuantizeStable(sizeY, nometricScale);
 				var quantizedSizeZ = QuantizeStable(sizeZ, nometricScale);
-				// The key is built only from the quantized width and the panel's bounding box
-				// size. Panels with matching keys can share one mullion definition, and depth is
-				// not part of the key.
+				// The key is built from the quantized width, the panel's bounding box size and the
+				// source definition, so only panels of one definition share a mullion definition;
+				// depth is not part of the key.
 				var defKey = FacadeSignatureService.BuildKey(Name, new[]
 				{
 					new FacadeSignatureParam("w", quantizedWidth),
 					new FacadeSignatureParam("sx", quantizedSizeX),
 					new FacadeSignatureParam("sy", quantizedSizeY),
-					new FacadeSignatureParam("sz", quantizedSizeZ)
+					new FacadeSignatureParam("sz", quantizedSizeZ),
+					new FacadeSignatureParam("src", FacadeParentIdentity.BuildSourceToken(sourceDefinition?.DefinitionKey, "def:", "idx:", sourceDefinitionIndex))
 				});
 				// The source key is unique per instance index, not per definition.
 				var sourceDefinitionKey = $"panel_instance_{i}";
