@@ -112,10 +112,10 @@ namespace GarriZo.Facade.Operations
                 {
                     curveIdentityCount++;
                 }
-                // The key holds only edge length and height, so edges of equal length share one
-                // definition whatever their shape.
+                // The key holds edge length, height and the edge's curve signature, so only edges
+                // of the same shape share one definition.
                 string sig = FacadeSignatureService.BuildKey(
-                    Name,
+                    $"{Name}|{curveSig}",
                     new FacadeSignatureParam("len", srcEdge.GetLength()),
                     new FacadeSignatureParam("h", _railingHeight.Value));
                 // The factory runs only when no definition exists for sig; srcEdge, dir and the
