@@ -553,10 +553,10 @@ namespace GarriZo
 
             if (cache.TryGetValue(layerName, out var cachedLayer) && cachedLayer != null)
             {
-                // Rebinding may fall back to any layer with that name, including one under a
-                // different parent.
+                // Rebinding may fall back to any layer with that name, so one under a different
+                // parent is not taken.
                 var rebound = RebindLayerReference(cachedLayer, layerName);
-                if (rebound != null)
+                if (rebound != null && rebound.ParentLayerId == FindFacadeScopeLayer(scopeName)?.Id)
                 {
                     cache[layerName] = rebound;
                     return rebound;
@@ -640,7 +640,7 @@ namespace GarriZo
         /// </summary>
         private void EnsureScopedFacadeHierarchyCore()
         {
-            var activeDoc = _doc ?? RhinoDoc.ActiveDoc;
+            var activeDoc = RhinoDoc.ActiveDoc ?? _doc;
             if (activeDoc == null)
             {
                 return;
@@ -661,9 +661,9 @@ namespace GarriZo
             }
 
             var podiumUnassignedUsable = _facadePodiumElementLayers.TryGetValue("Unassigned", out var podiumLayer)
-                                         && RebindLayerReference(podiumLayer, "Unassigned") != null;
+                                         && RebindLayerReference(podiumLayer, "Unassigned")?.ParentLayerId == FacadePodiumLayer.Id;
             var towerUnassignedUsable = _facadeTowerElementLayers.TryGetValue("Unassigned", out var towerLayer)
-                                        && RebindLayerReference(towerLayer, "Unassigned") != null;
+                                        && RebindLayerReference(towerLayer, "Unassigned")?.ParentLayerId == FacadeTowerLayer.Id;
 
             if (!podiumUnassignedUsable || !towerUnassignedUsable)
             {
