@@ -88,9 +88,9 @@ namespace GarriZo.Parameter_Interfaces
                 // later node, so returning the first anchor's Y here is the clamp for the whole
                 // curve.
                 if (x < A.P.X) return _nodes[0].P.Y; // clamp below first anchor
-                // On the last segment the test also passes for x beyond its end. Then t exceeds 1
-                // and the cubic extrapolates instead of clamping. This only happens when the last
-                // anchor sits below x = 1.
+                // On the last segment the test also passes for x beyond its end. Then t is held
+                // at 1, so the result clamps to the last anchor's Y. This only happens when the
+                // last anchor sits below x = 1.
                 if (x <= B.P.X || i == _nodes.Count - 2) // last segment clamps up
                 {
                     // local t in [0,1] with linear x mapping (x is 1D)
@@ -101,7 +101,7 @@ namespace GarriZo.Parameter_Interfaces
                     // t is a linear share of X and not a solved Bézier parameter. For x0 = 0.2, x1
                     // = 0.6 and x = 0.3, t = 0.25. The Y result follows the control points' Y,
                     // while any X bend the handles draw is ignored.
-                    double t = (x - x0) / (x1 - x0);
+                    double t = Math.Min(1.0, (x - x0) / (x1 - x0));
 
                     // Build *absolute* controls:
                     // P0 = A.P; C1 = A.P + A.Out (relative handle)
@@ -273,6 +273,8 @@ namespace GarriZo.Parameter_Interfaces
                 // reference.
                 _nodes = Sanitize(_nodes);   // will sort by X and keep validity
                 _selectedNode = _nodes.IndexOf(newNode);
+                _dragStartNorm = norm;
+                _dragStartAnchor = newNode.P;
 
                 // Setting Anchor means the same press goes straight into dragging the new node.
                 _hit = HitKind.Anchor;
@@ -379,7 +381,16 @@ namespace GarriZo.Parameter_Interfaces
 
                 // HitTol is measured in pixels and not in normalised units, so the grab radius
                 // stays the same whatever the canvas size.
-                if (Dist(mousePx, pA) < HitTol) { which = HitKind.Anchor; return i; }
+                if (Dist(mousePx, pA) < HitTol)
+                {
+                    // With Shift held, a handle whose tip sits on the anchor is grabbed instead.
+                    if ((Keyboard.Modifiers & Keys.Shift) == Keys.Shift)
+                    {
+                        if (i < _nodes.Count - 1 && Dist(pOut, pA) < HitTol) { which = HitKind.OutHandle; return i; }
+                        if (i > 0 && Dist(pIn, pA) < HitTol) { which = HitKind.InHandle; return i; }
+                    }
+                    which = HitKind.Anchor; return i;
+                }
                 if (Dist(mousePx, pIn) < HitTol) { which = HitKind.InHandle; return i; }
                 if (Dist(mousePx, pOut) < HitTol) { which = HitKind.OutHandle; return i; }
             }
