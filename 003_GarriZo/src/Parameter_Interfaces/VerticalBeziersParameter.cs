@@ -75,6 +75,7 @@ namespace GarriZo.Parameter_Interfaces
                 // SanitizeCurves clamps and reorders the caller's objects in place, so the
                 // caller's list becomes the live one.
                 _curves = SanitizeCurves(list);
+                CurveCount = ClampCount(list.Count);
                 Changed();
             }
         }
@@ -425,7 +426,7 @@ namespace GarriZo.Parameter_Interfaces
                 }
 
                 // fallback / clamp count
-                if (loaded.Count != CurveCount)
+                if (loaded.Count != desiredCount)
                     _curves = CreateVerticalLines(CurveCount);
                 else
                     _curves = SanitizeCurves(loaded);
