@@ -19,6 +19,8 @@ namespace GarriZo.Testing
 
             if (allowPreselection)
                 go.EnablePreSelect(true, true);
+            else
+                go.EnablePreSelect(false, true);
 
             // A maximum of 1 or less uses a single pick, so minCount is only enforced for multiple
             // selection.
