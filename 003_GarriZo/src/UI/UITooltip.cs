@@ -134,6 +134,7 @@ namespace GarriZo.UI
             _currentHost.ToolTip = null;
             // Empty provider text results in no tooltip at all, not a blank one.
             _currentHost.ToolTip = string.IsNullOrEmpty(text) ? null : text;
+            Stop();
         }
 
         private static IEnumerable<Eto.Forms.Control> EnumerateChildren(Eto.Forms.Control root)
