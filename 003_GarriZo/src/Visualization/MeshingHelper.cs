@@ -14,7 +14,7 @@ namespace GarriZo.Visualization
         /// Create display meshes for breps. Non-positive edge length or tolerance falls back to
         /// defaults converted to the active document units.
         /// </summary>
-        public static List<Mesh> CreateDisplayMeshes(List<Brep> breps, double maxEdgeLength = 10000.0, double tolerance = 10.0)
+        public static List<Mesh> CreateDisplayMeshes(List<Brep> breps, double maxEdgeLength = 0.0, double tolerance = 0.0)
         {
             var meshes = new List<Mesh>();
             // A zero or negative argument selects a 10000 mm default converted to document units;
