@@ -217,6 +217,51 @@ namespace GarriZo.Tests.Licensed
         }
 
         [Fact]
+        public void TwistedTower_OnAPlanTurnedOffTheAxes_TurnsAboutTheMiddleOfTheFootprintsFarSide()
+        {
+            // "Tower 12"'s L turned 30° about its first corner (in millimetres, the library's units); the base plane's X axis runs along its 18 m side.
+            var turn = Transform.Rotation(Math.PI / 6, Vector3d.ZAxis, new Point3d(60000, 0, 0));
+            Point3d Turned(double x, double y) { var p = new Point3d(x * 1000, y * 1000, 0); p.Transform(turn); return p; }
+            var corners = new[] { Turned(60, 0), Turned(72, 0), Turned(72, 8), Turned(66, 8), Turned(66, 18), Turned(60, 18) };
+            var doc = Open(d => AddLabelled(d, 1000, "Tower 12", corners.SelectMany(p => new[] { p.X / 1000, p.Y / 1000 }).ToArray()), UnitSystem.Millimeters);
+            Ui(() => { foreach (var o in doc.Objects.ToList()) doc.Objects.Select(o.Id); });
+            Click(Plugin.MassingPanel, "Create from Plan");
+            Settle();
+            var view = Buildings().Single().TowerMassingViews.Single();
+            var before = Floors(view.Model).Last();
+
+            ApplySavedDesign(view, "Twisted Tower");
+
+            // Rotation Origin 1.0 puts the pivot at the footprint's far end along X, midway across: the middle of the 12 m side.
+            var pivot = Turned(66, 0);
+            List<double> Distances(Brep floor) => Corners(floor).Select(c => Math.Round(c.DistanceTo(new Point3d(pivot.X, pivot.Y, c.Z)), 3)).OrderBy(d => d).ToList();
+            var after = Floors(view.Model).Last();
+            Assert.Equal(45.0, TurnDegrees(before, after), 6);
+            Assert.Equal(Distances(before), Distances(after));
+        }
+
+        [Fact]
+        public void PodiumFromAPickedShedSolid_IsCutIntoLevelStoreys()
+        {
+            // A 12 × 10 solid whose roof slopes from 36 m down to 30 m: the roof's edge is its longest non-vertical edge.
+            Guid shed = Guid.Empty;
+            var doc = Open(d =>
+            {
+                var side = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(12, 0, 0), new Point3d(12, 0, 30), new Point3d(0, 0, 36), new Point3d(0, 0, 0) });
+                shed = d.Objects.AddBrep(Extrusion.Create(side.ToNurbsCurve(), 10, true).ToBrep());
+            });
+            Click(Plugin.MassingPanel, Ui(() => Buttons(Plugin.MassingPanel).First(b => b.Text.Contains("Building")).Text));
+            var building = Buildings().Single();
+            Expand(building);
+            Pick(doc, shed);
+            Click(building.Section.View, "+ Podium");
+            Settle();
+
+            Assert.Equal(Enumerable.Repeat(3.0, 12), Heights(building.Model.PodiumMassing));
+            Assert.Equal(new BoundingBox(new Point3d(0, -10, 0), new Point3d(12, 0, 3)), Box(Floors(building.Model.PodiumMassing)[0]));
+        }
+
+        [Fact]
         public void OperationCard_EditingAParameter_ReSolves()
         {
             OpenFromPlan();
