@@ -826,14 +826,14 @@ namespace GarriZo.Facade
             // so the old instance is no longer the plugin's designer.
             GarriZoPlugin.Instance.FacadeDesigner = new FacadeDesigner();
             var designer = GarriZoPlugin.Instance.FacadeDesigner;
-            foreach (var facadeSaveData in save.BuildingFacades ?? Enumerable.Empty<BuildingFacadeSaveData>())
+            foreach (var facadeSaveData in save?.BuildingFacades ?? Enumerable.Empty<BuildingFacadeSaveData>())
             {
                 BuildingFacadeView facadeView = new BuildingFacadeView(BuildingFacade.BuildingFacadeFromSaveData(facadeSaveData, GarriZoPlugin.Instance.LayerUtils, GarriZoPlugin.Instance?.CurrentDocument ?? RhinoDoc.ActiveDoc));
                 designer.BuildingFacadeViews.Add(facadeView);
 
             }
 
-            designer.SolverEnabled = save.SolverEnabled;
+            designer.SolverEnabled = save?.SolverEnabled ?? true;
             // Link state is restored after all facades are added, since it depends on their zones
             // being present.
             designer.RestorePersistedLinkState(save, refreshUi: true);
