@@ -306,6 +306,21 @@ namespace GarriZo.Tests.Licensed
         }
 
         [Fact]
+        public void Solve_AppliesTheColourProfilePickedInTheDropDown_ThenIsReadyAgain()
+        {
+            OpenWithFloors();
+
+            foreach (var (index, profile) in new[] { (1, FacadeColorProfile.Unique), (0, FacadeColorProfile.Normal) })
+            {
+                Ui(() => Form.ColorProfileDropDown.SelectedIndex = index);
+                Press(Form, b => b.Text == "Solve*");
+
+                Assert.Equal(profile, FacadeColorProfileRuntime.CurrentProfile);
+                Assert.True(Ui(() => Buttons(Form).Single(b => b.Text == "Solve").Enabled));
+            }
+        }
+
+        [Fact]
         public void F8_FacadePreviewEye_DeletesAndRecreatesTheManagedBlocks()
         {
             var zoneView = NewZone();

@@ -50,6 +50,18 @@ namespace GarriZo.Tests.Licensed
         }
 
         [Fact]
+        public void P2_Initialize_PluginDataWithoutMassingOrFacadeData_StartsEmptyDesigners()
+        {
+            Open(d => d.Strings.SetString("GarriZo", "PluginData", "{\"IsPanelOpen\":true}"));
+
+            Assert.Empty(Plugin.MassingDesigner.BuildingViews);
+            Assert.Empty(Plugin.FacadeDesigner.BuildingFacadeViews);
+            Assert.NotEmpty(Plugin.MassingDesigner.SharedFloorTags);
+            Press(Plugin.MassingPanel, b => b.Text.Contains("Building"));
+            Assert.Single(Plugin.MassingDesigner.BuildingViews);
+        }
+
+        [Fact]
         public void P3_ClosingTearsDownTheDocumentState_NewAndOpenRebindTheSession()
         {
             var doc = Open();
@@ -190,6 +202,23 @@ namespace GarriZo.Tests.Licensed
             Click(strip, "Dismiss");
             Assert.DoesNotContain("failed", Header(strip));
             Assert.False(Ui(() => banner.Visible));
+        }
+
+        [Fact]
+        public void P7_OneOptionsObjectWithoutAKey_QueuesEachAction()
+        {
+            Open();
+            var queue = Plugin.DocumentActionQueue;
+            var options = new DocumentActionOptions { DisplayName = "Solve massing", DuplicatePolicy = DocumentActionDuplicatePolicy.RejectIfQueuedOrRunning };
+            var gate = new TaskCompletionSource<bool>();
+
+            var first = queue.EnqueueAsync("MassingDesigner.SolveMassing", options, token => gate.Task);
+            var second = queue.EnqueueAsync("MassingDesigner.SolveMassing", options, token => Task.CompletedTask);
+            gate.SetResult(true);
+
+            Assert.True(first.Result.Ok);
+            Assert.True(second.Result.Ok);
+            Pump();
         }
 
         [Fact]
