@@ -140,6 +140,11 @@ namespace GarriZo.Rh.MassingUI
 
         private void CommitDefaultFloorHeight()
         {
+            // The box shows the height with two decimals, so text that still shows the stored
+            // height, e.g. 3.456 as "3.46", is no edit and leaves the stored value alone.
+            if (_defaultFloorHeightInput.Text == _buildingView?.Model?.FloorSystem?.DefaultFloorHeight.ToString("F2"))
+                return;
+
             // Text that does not parse, and any value at or below zero, is rejected by redrawing
             // from the model. Parsing uses the current culture, the same culture that "F2" formats
             // with.
@@ -151,9 +156,7 @@ namespace GarriZo.Rh.MassingUI
 
             ApplyChanges(floorSystem =>
             {
-                // A tolerance of 1e-9 keeps the F2 round trip, e.g. 3.456 shown as "3.46", from
-                // counting as an edit just because focus left the box. Typing exactly "3.46" does
-                // overwrite it.
+                // A tolerance of 1e-9 keeps retyping the stored value from counting as an edit.
                 if (Math.Abs(floorSystem.DefaultFloorHeight - parsed) < 1e-9)
                     return false;
 
@@ -237,7 +240,8 @@ namespace GarriZo.Rh.MassingUI
 
         private void CommitTagHeight(BuildingFloorTagDefinition tag, TextBox input)
         {
-            if (_isRefreshing || tag == null || input == null)
+            // Text that still shows the stored height in "F2" is no edit.
+            if (_isRefreshing || tag == null || input == null || input.Text == tag.Height.ToString("F2"))
                 return;
 
             if (!double.TryParse(input.Text, out double parsed) || parsed <= 0.0)
