@@ -235,7 +235,8 @@ namespace GarriZo.Rh.MassingUI
 
         private void CommitStandardStoreyHeight()
         {
-            if (_isRefreshing) return;
+            // Text that still shows the stored height in "F2", e.g. 3.456 as "3.46", is no edit.
+            if (_isRefreshing || _standardStoreyHeightInput.Text == _massingView?.Model?.StandardStoreyHeight.ToString("F2")) return;
             // double.TryParse uses the current culture here, so the decimal separator depends on
             // the user's locale.
             if (!double.TryParse(_standardStoreyHeightInput.Text, out double parsed) || parsed <= 0.0)
@@ -417,7 +418,7 @@ namespace GarriZo.Rh.MassingUI
 
         private void CommitHeight(MassingFloorAssignment assignment, TextBox input)
         {
-            if (_isRefreshing || assignment == null || input == null) return;
+            if (_isRefreshing || assignment == null || input == null || input.Text == assignment.Height.ToString("F2")) return;
             if (!double.TryParse(input.Text, out double parsed) || parsed <= 0.0)
             {
                 Refresh();
