@@ -184,7 +184,8 @@ namespace GarriZo.Rh.MassingUI
 
         private void CommitTagHeight(BuildingFloorTagDefinition tag, TextBox input)
         {
-            if (_isRefreshing || tag == null || input == null)
+            // Text that still shows the stored height in "F2", e.g. 3.456 as "3.46", is no edit.
+            if (_isRefreshing || tag == null || input == null || input.Text == tag.Height.ToString("F2"))
             {
                 return;
             }
@@ -199,7 +200,7 @@ namespace GarriZo.Rh.MassingUI
 
             ApplyChanges(tags =>
             {
-                // Differences under 1e-9 are treated as unchanged so refocusing without editing
+                // Differences under 1e-9 are treated as unchanged so retyping the stored height
                 // does not trigger a re-solve.
                 if (Math.Abs(tag.Height - parsed) < 1e-9)
                 {
@@ -233,7 +234,7 @@ namespace GarriZo.Rh.MassingUI
                 MassingActionRunHelpers.EnqueueMassingUiMutationAsync(
                     nameof(SharedFloorTagsView) + "." + nameof(ApplyChanges),
                     MassingActionRunHelpers.BuildMassingDesignerActionKey("SharedFloorTagsApply"),
-                    DocumentActionDuplicatePolicy.CoalesceLatest,
+                    DocumentActionDuplicatePolicy.Allow,
                     () =>
                     {
                         // A snapshot is taken before the edit so the rename map can pair old names
