@@ -808,22 +808,22 @@ namespace GarriZo.Rh
                 return GarriZo.Execution.DocumentActionResult.Success(actionName, 0L);
             }
 
-            // The key holds the operation type, its name and its identity hash. With
-            // CoalesceLatest, rapid edits to the same operation instance can collapse into the
-            // latest queued one, while different instances never share a key.
+            // The key holds the operation type, its name and its identity hash. Edits of different
+            // parameters of one operation share it, so every queued edit is kept rather than
+            // collapsed into the latest one.
             var options = new GarriZo.Execution.DocumentActionOptions
             {
                 Key = BuildParameterActionKey(parent),
                 Kind = GarriZo.Execution.DocumentActionKind.Mutation,
-                DuplicatePolicy = GarriZo.Execution.DocumentActionDuplicatePolicy.CoalesceLatest,
+                DuplicatePolicy = GarriZo.Execution.DocumentActionDuplicatePolicy.Allow,
                 ShowInBackgroundDialog = false,
                 DisplayName = "Update parameter",
                 GroupLabel = parent is GarriZo.Facade.Operation_Interfaces.FacadeOperation ? "Facade" : "Massing"
             };
 
             // The queue runs the action on the UI thread because it mutates Eto-bound parameter
-            // state. The token is checked inside the UI callback, so an action cancelled or
-            // superseded before it reaches the UI thread never runs.
+            // state. The token is checked inside the UI callback, so an action cancelled before it
+            // reaches the UI thread never runs.
             return await queue.EnqueueAsync(actionName, options, token =>
                 FormUiHelpers.InvokeOnUiThreadAsync(() =>
                 {
