@@ -93,6 +93,31 @@ namespace GarriZo.Tests.Licensed
         }
 
         [Fact]
+        public void FloorControls_EditsCommittedBeforeTheQueueRuns_AreAllApplied()
+        {
+            OpenFromPlan();
+            var tower = OpenFloorControls(Buildings()[1].TowerMassingViews[0]);
+            var root = tower.Section.View;
+            var storeys = TextBoxAfter(root, "Total Storeys");
+            var height = TextBoxAfter(root, "Standard Storey Height");
+
+            // Count, height and Flip X are committed in one go, before the queue has run any of them.
+            Ui(() =>
+            {
+                storeys.Focus();
+                storeys.Text = "8";
+                height.Focus();
+                height.Text = "4";
+                new TextBox().Focus();
+                Descendants(root).OfType<CheckBox>().First(c => c.Text == "Flip X Axis (Base Plane)").Checked = true;
+            });
+            Settle();
+
+            Assert.Equal(Enumerable.Repeat(4.0, 9), Heights(tower.Model));
+            Assert.True(tower.Model.MirrorAcrossBaseXAxis);
+        }
+
+        [Fact]
         public void CustomFloorHeights_FloorCodes_ReSolveThoseFloors()
         {
             var doc = OpenFromPlan();
@@ -272,6 +297,24 @@ namespace GarriZo.Tests.Licensed
             Edit(CardBox(podium.Section.View, "Distance"), "-10");
 
             Assert.Equal(new BoundingBox(new Point3d(10, 0, 0), new Point3d(40, 30, 15)), Box(Floors(podium.Model)));
+        }
+
+        [Fact]
+        public void OperationCard_LeavingAParameterBoxUnedited_KeepsItsValue()
+        {
+            OpenFromPlan();
+            var podium = Buildings()[0].PodiumMassingView;
+            ApplySavedDesign(podium, "Recessed Podium");
+            OpenExpander(podium.Section.View, "Operation Stack");
+            Edit(CardBox(podium.Section.View, "Distance"), "-10.125");
+
+            // The box shows two decimals; the person clicks into it and leaves without typing.
+            var box = CardBox(podium.Section.View, "Distance");
+            Assert.Equal("-10.13", Ui(() => box.Text));
+            Ui(() => { box.Focus(); new TextBox().Focus(); });
+            Settle();
+
+            Assert.Equal(10.125, Box(Floors(podium.Model)).Min.X, 6);
         }
 
         [Fact]
