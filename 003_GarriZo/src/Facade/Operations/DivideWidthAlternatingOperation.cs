@@ -169,7 +169,7 @@ namespace GarriZo.Facade.Operations
                     panelHeight -= floorPlate.PlateThickness;
                 }
                 // Only the direction is kept here; the extrusion length becomes panelHeight.
-                extrusionDirection.Unitize();
+                extrusionDirection = Vector3d.ZAxis;
                 extrusionDirection *= panelHeight;
                 // Floors alternate which width sits at the centre of each edge, so panel joints
                 // are staggered between neighbouring floors.
