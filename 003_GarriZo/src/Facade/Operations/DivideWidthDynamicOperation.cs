@@ -266,7 +266,7 @@ namespace GarriZo.Facade.Operations
 
                 // Any thickness scaling is thrown away here, leaving a vertical vector whose
                 // length is the panel height.
-                direction.Unitize();
+                direction = Vector3d.ZAxis;
                 direction *= zSpan;
 
                 // Adding one makes the period at least 2, given the parameter minimum of 1, so
