@@ -868,10 +868,10 @@ namespace GarriZo.Facade.Operations
             if (!tan0.IsValid || !tan1.IsValid || !tanm.IsValid)
                 return false;
 
-            // The reference plane's normal is tan0 × Z, which makes VectorAngle return a signed
-            // angle in 0..2π. This separates left turns from right turns along the edge. midAngle
-            // is the unsigned angle.
-            var plane = new Plane(edge.PointAt(t0), tan0, Vector3d.CrossProduct(tan0, Vector3d.ZAxis));
+            // The reference plane holds tan0 and Y × tan0, so its normal is the panel's up axis Y
+            // and VectorAngle returns a signed angle in 0..2π. This separates left turns from
+            // right turns along the edge. midAngle is the unsigned angle.
+            var plane = new Plane(edge.PointAt(t0), tan0, Vector3d.CrossProduct(Vector3d.YAxis, tan0));
             angle = Vector3d.VectorAngle(tan0, tan1, plane);
             midAngle = Vector3d.VectorAngle(tan0, tanm);
             return true;
