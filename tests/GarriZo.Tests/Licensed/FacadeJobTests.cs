@@ -253,6 +253,34 @@ namespace GarriZo.Tests.Licensed
             Assert.Contains("\"Thickness\":{\"Value\":350.0}", Newtonsoft.Json.JsonConvert.SerializeObject(plate));
         }
 
+        [Fact]
+        public void F7_ShiftingAlternatingWidths_MovesTheOddFloorsPanelsAlongTheEdge()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Alternating Width");
+            // The panels of a storey stand on its 200 mm floor plate.
+            List<BoundingBox> Storey(int floor) => ManagedBlocks().Where(b => Definition(b).Contains("DivideWidthAlternatingOperation"))
+                .Select(b => b.Geometry.GetBoundingBox(true)).Where(b => Math.Abs(b.Min.Z - (floor * 3.5 + 0.2)) < 1e-6).OrderBy(b => b.Min.X).ThenBy(b => b.Min.Y).ToList();
+            var before = new[] { Storey(0), Storey(1) };
+            var stack = zoneView.GlazingSubview.ManualControlsExpander;
+            Ui(() => stack.Expanded = true);
+            Settle();
+
+            Ui(() =>
+            {
+                var box = Descendants(stack).OfType<TextBox>().Distinct().Single(t => t.Text == "0.00");
+                box.Focus();
+                box.Text = "0.25";
+                Buttons(Form).First().Focus();
+            });
+            Settle();
+
+            // The ground floor is the first odd floor: its panels move, the next floor's stay.
+            Assert.NotEqual(before[0].Select(b => Math.Round(b.Min.X, 6)), Storey(0).Select(b => Math.Round(b.Min.X, 6)));
+            Assert.Equal(before[1].Select(b => Math.Round(b.Min.X, 6)), Storey(1).Select(b => Math.Round(b.Min.X, 6)));
+        }
+
         private static void Rename(GarriZo.Rh.DynamicUISection section, string title) => Ui(() =>
         {
             section.TitleTextBox.Focus();
@@ -367,6 +395,22 @@ namespace GarriZo.Tests.Licensed
             Assert.All(plates, b => Assert.True(b.Min.DistanceTo(new Point3d(50, 0, b.Min.Z)) < 1e-6 && Math.Abs(b.Max.X - 70) < 1e-6, b.ToString()));
             Assert.Equal(moved, Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades[0].FacadeZones).InputBrepGuids);
             Assert.All(kept, id => Assert.NotNull(Ui(() => _doc.Objects.FindId(id))));
+        }
+
+        [Fact]
+        public void F3_ReplacingAZonesInputsWithSlightlyWiderSolids_TheRoofFollowsThem()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Picket Balconies");
+            var wider = Ui(() => Enumerable.Range(0, 5).Select(i => _doc.Objects.AddBrep(
+                new BoundingBox(new Point3d(0, 0, i * 3.5), new Point3d(30.4, 20, (i + 1) * 3.5)).ToBrep())).ToList());
+            Select(wider);
+
+            Press(zoneView.Section.SetInputBrepsButton);
+
+            var roof = ManagedBlocks().Where(b => Definition(b).Contains("CreateRoofBlockOperation")).Select(b => b.Geometry.GetBoundingBox(true)).ToList();
+            Assert.NotEmpty(roof);
+            Assert.Equal(30.4, roof.Max(b => b.Max.X), 6);
         }
 
         private List<Guid> ZoneBlocks(FacadeZoneView zoneView) =>
