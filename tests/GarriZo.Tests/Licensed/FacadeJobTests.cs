@@ -25,13 +25,16 @@ namespace GarriZo.Tests.Licensed
         private static FacadeForm Form => Plugin.FacadeForm;
         private static FacadeDesigner Designer => Plugin.FacadeDesigner;
 
-        private void OpenWithFloors()
+        private void OpenWithFloors(params Brep[] floors)
         {
             var ids = new List<Guid>();
             _doc = Open(d =>
             {
-                for (var i = 0; i < 5; i++)
-                    ids.Add(d.Objects.AddBrep(new BoundingBox(new Point3d(0, 0, i * 3.5), new Point3d(30, 20, (i + 1) * 3.5)).ToBrep()));
+                if (floors.Length > 0)
+                    ids.AddRange(floors.Select(f => d.Objects.AddBrep(f)));
+                else
+                    for (var i = 0; i < 5; i++)
+                        ids.Add(d.Objects.AddBrep(new BoundingBox(new Point3d(0, 0, i * 3.5), new Point3d(30, 20, (i + 1) * 3.5)).ToBrep()));
             });
             _floors = ids;
             // The person opens the Facade tab, which shows the facade preview; the panel's startup
@@ -76,9 +79,9 @@ namespace GarriZo.Tests.Licensed
         });
 
         /// <summary>+ Building, then + Facade Zone from the picked floor solids.</summary>
-        private FacadeZoneView NewZone()
+        private FacadeZoneView NewZone(params Brep[] floors)
         {
-            OpenWithFloors();
+            OpenWithFloors(floors);
             Press(Form, b => b.Text.Contains("Building"));
             Select(_floors);
             Press(Form, b => b.Text.Contains("Facade Zone"));
@@ -183,6 +186,47 @@ namespace GarriZo.Tests.Licensed
             Assert.Contains(Scope + "::Window Glass", layersByOperation["DivideWidthAlternatingOperation"]);
             var saved = Assert.Single(Assert.Single(SavedData(_doc).FacadePluginData.BuildingFacades).FacadeZones);
             Assert.Equal(3, saved.FacadeOperations.Count);
+        }
+
+        /// <summary>The XY extent of each managed block of an operation, shrunk by reach, storey by storey.</summary>
+        private List<double[]> Footprints(string operation, double reach) => ManagedBlocks().Where(b => Definition(b).Contains(operation))
+            .Select(b => b.Geometry.GetBoundingBox(true)).OrderBy(b => Math.Round(b.Min.Z, 3)).ThenBy(b => b.Min.X).ThenBy(b => b.Min.Y)
+            .Select(b => new[] { b.Min.X + reach, b.Min.Y + reach, b.Max.X - reach, b.Max.Y - reach }.Select(v => Math.Round(v, 3)).ToArray()).ToList();
+
+        [Fact]
+        public void F5_FloorsTurnedAgainstEachOther_EachGetsThePlateAndBalconyOfItsOwnOutline()
+        {
+            // An L-shaped floor and the same floor turned half a turn, then a 30 × 20 floor and the same
+            // floor turned a quarter turn.
+            var l = new[] { new Point3d(0, 0, 0), new Point3d(30, 0, 0), new Point3d(30, 8, 0), new Point3d(12, 8, 0), new Point3d(12, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0) };
+            var box = new[] { new Point3d(0, 0, 0), new Point3d(30, 0, 0), new Point3d(30, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 0) };
+            var outlines = new[] { l, l.Select(p => new Point3d(30 - p.X, 20 - p.Y, 0)).ToArray(), box, box.Select(p => new Point3d(20 - p.Y, p.X, 0)).ToArray() };
+            var zoneView = NewZone(outlines.Select((o, i) => Extrusion.Create(new PolylineCurve(o.Select(p => new Point3d(p.X, p.Y, i * 3.5))), 3.5, true).ToBrep()).ToArray());
+
+            ApplySaved(zoneView.SavedDesignExpander, "Balconies and Glazing");
+
+            // Each storey's plate covers its own floor, and its balcony reaches 1.5 m past it all round.
+            var floors = Ui(() => _floors.Select(id => _doc.Objects.FindId(id).Geometry.GetBoundingBox(true))
+                .Select(b => new[] { b.Min.X, b.Min.Y, b.Max.X, b.Max.Y }).ToList());
+            Assert.Equal(floors, Footprints("FloorPlates", 0));
+            Assert.Equal(floors, Footprints("PlateOffsetBalcony", 1.5));
+        }
+
+        [Fact]
+        public void F5_FloorsOfEqualPerimeter_EachBalconyGetsRailingsOfItsOwnShape()
+        {
+            // Four storeys of 100 m perimeter but different outline, so their balcony edges are
+            // equally long.
+            var sizes = new[] { (30, 20), (35, 15), (25, 25), (40, 10) };
+            var zoneView = NewZone(sizes.Select((s, i) => new BoundingBox(new Point3d(0, 0, i * 3.5), new Point3d(s.Item1, s.Item2, (i + 1) * 3.5)).ToBrep()).ToArray());
+
+            ApplySaved(zoneView.SavedDesignExpander, "Balconies and Glazing");
+            // Each glass railing runs round the edge of its own storey's balcony.
+            Assert.Equal(Footprints("PlateOffsetBalcony", 0), Footprints("SimpleRailing", 0));
+
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Picket Balconies");
+            // Each 25 mm top rail follows the edge of its own balcony piece.
+            Assert.Equal(Footprints("MultiBalcony", 0), Footprints("PicketRailingTopRail", 0.025));
         }
 
         /// <summary>The 21 facade operations, as the registry names them.</summary>
