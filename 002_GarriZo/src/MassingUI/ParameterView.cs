@@ -12,7 +12,7 @@ namespace GarriZo.MassingUI
     public abstract class ParameterView
     {
         public IUIParameter Parameter { get; protected set; }
-        public bool IsTownDown { get; protected set; }
+        public bool IsTornDown { get; protected set; }
         readonly System.Collections.Generic.List<System.Action> _teardown = new System.Collections.Generic.List<System.Action>();
 
         public ParameterView(IUIParameter parameter)
@@ -31,10 +31,10 @@ namespace GarriZo.MassingUI
 
         public void TearDown()
         {
-            if (IsTownDown)
+            if (IsTornDown)
                 return;
 
-            IsTownDown = true;
+            IsTornDown = true;
             // Each cleanup runs even if an earlier one throws; after teardown the list is empty
             // and Parameter is null.
             for (int i = 0; i < _teardown.Count; i++)

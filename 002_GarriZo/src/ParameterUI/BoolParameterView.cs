@@ -36,7 +36,7 @@ namespace GarriZo.ParameterUI
             _checkedChangedHandler += (_, _) =>
             {
                 // Ignores change events that fire while the view is being torn down.
-                if (IsTownDown) return;
+                if (IsTornDown) return;
 
                 RunUiGuarded("BooleanParameterView.CheckedChanged", () =>
                 {
