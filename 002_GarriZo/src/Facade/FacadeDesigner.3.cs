@@ -107,7 +107,7 @@ namespace GarriZo.Facade
                 Conduit.PreviewWires = WireBreps;
                 // This must run before the assignment below, because it refreshes the
                 // BlockTransforms field that the conduit receives.
-                GetBockTransforms();
+                RefreshBlockTransforms();
                 Conduit.BlockTransforms = BlockTransforms;
             }
             UpdateText();
@@ -779,7 +779,7 @@ namespace GarriZo.Facade
             });
         }
 
-        private void GetBockTransforms()
+        private void RefreshBlockTransforms()
         {
             BlockTransforms = EnumerateVisibleZones().Where(z => z.CompositeOperations != null)
                 .SelectMany(z => z.CompositeOperations).Where(c => c?.Operations != null).SelectMany(c => c.Operations)
