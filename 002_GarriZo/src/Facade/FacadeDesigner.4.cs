@@ -592,9 +592,8 @@ namespace GarriZo.Facade
 
             public List<(int Start, int End)> Batches { get; } = new List<(int Start, int End)>();
 
-            // The ids in plan order, the zone keys they were detached from, the transforms they had
+            // The zone keys the ids were detached from, the transforms they had
             // before an edit moved them (null when unknown) and the zones to mark fully unlinked.
-            public List<Guid> Sockets => OrderedObjectIds;
             public HashSet<string> Keys { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public IDictionary<Guid, Transform> ResolvedTransforms { get; set; }
             public bool HasOriginalTransformsLookup => ResolvedTransforms != null;

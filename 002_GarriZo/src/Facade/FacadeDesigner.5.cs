@@ -52,7 +52,7 @@ namespace GarriZo.Facade
 			{
 				int start = plan.Batches[batchIndex].Item1;
 				int endExclusive = plan.Batches[batchIndex].Item2;
-				int moved = await FormUiHelpers.InvokeOnUiThreadAsync(() => DetachSocketBatch(plan.Sockets, plan.Keys, plan.ResolvedTransforms, start, endExclusive, plan.HasOriginalTransformsLookup, plan.FullyUnlinked, markZonesFullyUnlinked, affectedZoneKeys, detachedDefinitionIndexBySourceName, detachBatchId)).ConfigureAwait(false);
+				int moved = await FormUiHelpers.InvokeOnUiThreadAsync(() => DetachObjectBatch(plan.OrderedObjectIds, plan.Keys, plan.ResolvedTransforms, start, endExclusive, plan.HasOriginalTransformsLookup, plan.FullyUnlinked, markZonesFullyUnlinked, affectedZoneKeys, detachedDefinitionIndexBySourceName, detachBatchId)).ConfigureAwait(false);
 				if (moved > 0)
 				{
 					detachedAny = true;
@@ -100,7 +100,7 @@ namespace GarriZo.Facade
 		// Detaches the objects from start to endExclusive (UI thread) and returns how many were
 		// detached. Their zone keys go into keys and affectedZoneKeys, and into fullyUnlinked when
 		// the zones are to be marked fully unlinked.
-		private int DetachSocketBatch(List<Guid> sockets, HashSet<string> keys, IDictionary<Guid, Transform> resolvedTransforms, int start, int endExclusive, bool hasOriginalTransformsLookup, HashSet<string> fullyUnlinked, bool markZonesFullyUnlinked, HashSet<string> affectedZoneKeys, Dictionary<string, int> detachedDefinitionIndexBySourceName, string detachBatchId)
+		private int DetachObjectBatch(List<Guid> objectIds, HashSet<string> keys, IDictionary<Guid, Transform> resolvedTransforms, int start, int endExclusive, bool hasOriginalTransformsLookup, HashSet<string> fullyUnlinked, bool markZonesFullyUnlinked, HashSet<string> affectedZoneKeys, Dictionary<string, int> detachedDefinitionIndexBySourceName, string detachBatchId)
 		{
 			RhinoDoc doc = GarriZoPlugin.Instance?.CurrentDocument;
 			if (doc == null || _isTornDown)
@@ -113,7 +113,7 @@ namespace GarriZo.Facade
 			{
 				for (int i = start; i < endExclusive; i++)
 				{
-					if (TryUnlinkManagedPreviewObject(doc, sockets[i], detachBatchId, hasOriginalTransformsLookup ? resolvedTransforms : null, detachedDefinitionIndexBySourceName, keys))
+					if (TryUnlinkManagedPreviewObject(doc, objectIds[i], detachBatchId, hasOriginalTransformsLookup ? resolvedTransforms : null, detachedDefinitionIndexBySourceName, keys))
 					{
 						moved++;
 					}
