@@ -80,9 +80,9 @@ namespace GarriZo.Facade
 				// and redraw before the next batch.
 				await Task.Delay(1).ConfigureAwait(continueOnCapturedContext: false);
 			}
-			// Duplicates are tidied once, after all batches, and only for the zones that were
-			// touched.
-			await FormUiHelpers.InvokeOnUiThreadAsync(() => DeduplicateManagedInstanceBlocks(affectedZoneKeys, plan.FullyUnlinked)).ConfigureAwait(false);
+			// The unlinked zones are finished once, after all batches, and only the zones that
+			// were touched.
+			await FormUiHelpers.InvokeOnUiThreadAsync(() => FinishUnlinkedZones(affectedZoneKeys, plan.FullyUnlinked)).ConfigureAwait(false);
 			stopwatch.Stop();
 			FacadePerformanceTelemetry.RecordActionTiming("unlink_async", affectedZoneKeys.Count, stopwatch.ElapsedMilliseconds);
 			FacadePerformanceTelemetry.RecordCatalogTotalDefinitions(GarriZoPlugin.Instance?.CurrentDocument?.InstanceDefinitions?.Count ?? 0, "unlink_async");
@@ -134,7 +134,7 @@ namespace GarriZo.Facade
 		// Runs once after the last batch (UI thread): the touched zones' operations are flagged for
 		// rebuild, marked fully unlinked when asked and queued for relink, and the orphan sweep
 		// drops the managed block definitions no instance uses any more.
-		private void DeduplicateManagedInstanceBlocks(HashSet<string> affectedZoneKeys, HashSet<string> fullyUnlinked)
+		private void FinishUnlinkedZones(HashSet<string> affectedZoneKeys, HashSet<string> fullyUnlinked)
 		{
 			RhinoDoc doc = GarriZoPlugin.Instance?.CurrentDocument;
 			if (doc == null || _isTornDown)
