@@ -687,8 +687,8 @@ namespace GarriZo.Facade.Operations
         foreach (Curve seg in atomicSegments)
         {
             if (seg == null) continue;
-            if (bottomEdge.ClosestPoint(seg.PointAtStart, out double apidw))
-                divisionParams.Add(apidw);
+            if (bottomEdge.ClosestPoint(seg.PointAtStart, out double startParam))
+                divisionParams.Add(startParam);
         }
         divisionParams.Sort();
         List<double> divParamsDedup = new List<double>(divisionParams.Count);
