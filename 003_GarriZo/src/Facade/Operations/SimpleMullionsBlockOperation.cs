@@ -188,7 +188,7 @@ namespace GarriZo.Facade.Operations
 			// This is the quantum used for the definition key. It is the larger of 1 mm in
 			// document units and ten times the facade tolerance, so sizes that differ by less than
 			// it produce the same key.
-			var nometricScale = Math.Max(
+			var keyQuantum = Math.Max(
 				DocumentUnitUtils.ConvertMillimetersToActiveDocumentUnits(1.0),
 				FacadeOperation.GetFacadeGeometryTolerance(0.1, 1.0) * 10.0);
 
@@ -224,10 +224,10 @@ namespace GarriZo.Facade.Operations
 				var sizeX = sourceBounds.IsValid ? Math.Abs(sourceBounds.Max.X - sourceBounds.Min.X) : 0.0;
 				var sizeY = sourceBounds.IsValid ? Math.Abs(sourceBounds.Max.Y - sourceBounds.Min.Y) : 0.0;
 				var sizeZ = sourceBounds.IsValid ? Math.Abs(sourceBounds.Max.Z - sourceBounds.Min.Z) : 0.0;
-				var quantizedWidth = QuantizeStable(_width.Value, nometricScale);
-				var quantizedSizeX = QuantizeStable(sizeX, nometricScale);
-				var quantizedSizeY = QuantizeStable(sizeY, nometricScale);
-				var quantizedSizeZ = QuantizeStable(sizeZ, nometricScale);
+				var quantizedWidth = QuantizeStable(_width.Value, keyQuantum);
+				var quantizedSizeX = QuantizeStable(sizeX, keyQuantum);
+				var quantizedSizeY = QuantizeStable(sizeY, keyQuantum);
+				var quantizedSizeZ = QuantizeStable(sizeZ, keyQuantum);
 				// The key is built from the quantized width, the panel's bounding box size and the
 				// source definition, so only panels of one definition share a mullion definition;
 				// depth is not part of the key.
