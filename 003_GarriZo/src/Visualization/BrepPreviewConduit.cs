@@ -1224,10 +1224,10 @@ namespace GarriZo.Visualization
             if (minuend == null || subtrahend == null)
                 return null;
 
-            double homegrownTolerance = Math.Max(tolerance, RhinoMath.SqrtEpsilon);
+            double booleanTolerance = Math.Max(tolerance, RhinoMath.SqrtEpsilon);
             try
             {
-                return Brep.CreateBooleanDifference(minuend, subtrahend, homegrownTolerance);
+                return Brep.CreateBooleanDifference(minuend, subtrahend, booleanTolerance);
             }
             catch
             {
