@@ -654,12 +654,12 @@ namespace GarriZo.Rh.MassingUI
 					var app = GarriZoPlugin.Instance;
 					// Tab index 1 is both selected and saved as LastTabIndex, so the panel reopens
 					// on that tab.
-					if (app?.UnifiedMassingPanel is UnifiedForm utabs &&
-					    utabs.Tabs is not null &&
-					    utabs.Tabs.SelectedIndex != 1)
+					if (app?.UnifiedMassingPanel is UnifiedForm unifiedForm &&
+					    unifiedForm.Tabs is not null &&
+					    unifiedForm.Tabs.SelectedIndex != 1)
 					{
 						app.Settings.SetInteger("LastTabIndex", 1);
-						utabs.Tabs.SelectedIndex = 1;
+						unifiedForm.Tabs.SelectedIndex = 1;
 						didTogglePreview = true;
 					}
 
@@ -1937,11 +1937,11 @@ namespace GarriZo.Rh.MassingUI
 			await FormUiHelpers.InvokeOnUiThreadAsync(() =>
 			{
 				GarriZoPlugin.Instance.SaveStateToDocument();
-				if (GarriZoPlugin.Instance?.UnifiedMassingPanel is UnifiedForm utabs &&
-				    utabs.Tabs is not null &&
-				    utabs.Tabs.SelectedIndex != 1)
+				if (GarriZoPlugin.Instance?.UnifiedMassingPanel is UnifiedForm unifiedForm &&
+				    unifiedForm.Tabs is not null &&
+				    unifiedForm.Tabs.SelectedIndex != 1)
 				{
-					utabs.Tabs.SelectedIndex = 1;
+					unifiedForm.Tabs.SelectedIndex = 1;
 				}
 				return 0;
 			}).ConfigureAwait(false);
