@@ -25,11 +25,11 @@ namespace GarriZo.Visualization
             n /= Math.Sqrt(len);
 
             var up = preferredUp;
-            double ulen = up.SquareLength;
-            if (ulen < 1e-24)
+            double upLengthSquared = up.SquareLength;
+            if (upLengthSquared < 1e-24)
                 up = Vector3d.ZAxis;
             else
-                up /= Math.Sqrt(ulen);
+                up /= Math.Sqrt(upLengthSquared);
 
             // Near-parallel up and view directions give a degenerate cross product, so another
             // world axis is taken.
