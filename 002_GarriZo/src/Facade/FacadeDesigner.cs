@@ -788,7 +788,7 @@ namespace GarriZo.Facade {
             Interlocked.Increment(ref _zonePreviewUpdateDebounceVersion);
         }
 
-        public void SetDisplayColours(object senders, EventArgs e)
+        public void SetDisplayColours(object sender, EventArgs e)
         {
             if (_isTornDown || Conduit == null || LayerUtils == null)
             {
