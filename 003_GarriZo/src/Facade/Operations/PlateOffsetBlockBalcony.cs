@@ -39,7 +39,7 @@ namespace GarriZo.Facade.Operations
 
         #region Operation's properties
 
-        public double OffsetDistane => _offsetDistance.Value;
+        public double OffsetDistance => _offsetDistance.Value;
 
         /// <summary>
         /// An empty key set means this operation never takes part in uniqueness matching against
