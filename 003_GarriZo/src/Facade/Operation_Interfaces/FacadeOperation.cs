@@ -989,9 +989,9 @@ namespace GarriZo.Facade.Operation_Interfaces
             // Clears this step's own flag before re-registering, so the step counts as fresh while
             // Execute runs.
             SetRebuild(false);
-            // Registration is idempotent, because AddToDepencyRebuilds skips a delegate that is
+            // Registration is idempotent, because AddToDependencyRebuilds skips a delegate that is
             // already in the list, so repeated Apply calls do not stack callbacks.
-            AddToDepencyRebuilds(SetRebuild);
+            AddToDependencyRebuilds(SetRebuild);
 
             var resetSw = Stopwatch.StartNew();
             // Reset must come before Execute so output lists, pending batch state and issue flags
@@ -1099,7 +1099,7 @@ namespace GarriZo.Facade.Operation_Interfaces
                 ParentOperation.SetRebuild(rebuild);
         }
 
-        public void AddToDepencyRebuilds(Action<bool> rebuildAction)
+        public void AddToDependencyRebuilds(Action<bool> rebuildAction)
         {
             if (!DependencyRebuilds.Contains(rebuildAction))
                 DependencyRebuilds.Add(rebuildAction);
@@ -1144,7 +1144,7 @@ namespace GarriZo.Facade.Operation_Interfaces
         public void SetDependency<T>(T match) where T : FacadeOperation
         {
             _dependencies[match.GetType()] = match;
-            match.AddToDepencyRebuilds(SetRebuild);
+            match.AddToDependencyRebuilds(SetRebuild);
         }
 
         /// <summary>
@@ -1153,7 +1153,7 @@ namespace GarriZo.Facade.Operation_Interfaces
         public void SetOptionalDependency<T>(T match) where T : FacadeOperation
         {
             _optionalDependencies[match.GetType()] = match;
-            match.AddToDepencyRebuilds(SetRebuild);
+            match.AddToDependencyRebuilds(SetRebuild);
         }
 
         /// <summary>

@@ -941,7 +941,7 @@ namespace GarriZo.Facade.Operations
 
             _boundReferenceProvider = resolved;
             if (_boundReferenceProvider != null)
-                _boundReferenceProvider.AddToDepencyRebuilds(SetRebuild);
+                _boundReferenceProvider.AddToDependencyRebuilds(SetRebuild);
         }
 
         /// <summary>

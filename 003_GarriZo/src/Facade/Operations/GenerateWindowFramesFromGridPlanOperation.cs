@@ -1783,7 +1783,7 @@ namespace GarriZo.Facade.Operations
 
             _boundReferenceProvider = desiredProvider;
             if (_boundReferenceProvider != null)
-                _boundReferenceProvider.AddToDepencyRebuilds(SetRebuild);
+                _boundReferenceProvider.AddToDependencyRebuilds(SetRebuild);
         }
 
         private static double ResolveTopologyQuantum(double tolerance)
