@@ -909,7 +909,7 @@ namespace GarriZo.DetailedMassing
         {
             FormUiHelpers.RunMassingConduitAction(
                 "MassingForm.HighlightAllBuildingVisibility",
-                conduit => conduit.SetHighlighedHiddenBreps(GetAllBuildingBreps(), System.Drawing.Color.Yellow));
+                conduit => conduit.SetHighlightedHiddenBreps(GetAllBuildingBreps(), System.Drawing.Color.Yellow));
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ namespace GarriZo.Rh
                     return;
                 }
 
-                conduit.SetHighlighedHiddenBreps(_model.GetAllSubMassingBreps(), System.Drawing.Color.Yellow);
+                conduit.SetHighlightedHiddenBreps(_model.GetAllSubMassingBreps(), System.Drawing.Color.Yellow);
             });
         }
 

@@ -499,17 +499,17 @@ namespace GarriZo.Visualization
             RedrawActiveDoc();
         }
 
-        public void SetHighlighedHiddenBreps(List<GeometryBase> breps)
+        public void SetHighlightedHiddenBreps(List<GeometryBase> breps)
         {
             _highlightedHiddenBreps = new HashSet<GeometryBase>(breps);
             _hoverOverlays.Clear();
             CachedBoundingBox = null;
             RedrawActiveDoc();
         }
-        public void SetHighlighedHiddenBreps(List<GeometryBase> breps, Color color)
+        public void SetHighlightedHiddenBreps(List<GeometryBase> breps, Color color)
         {
             highlightHiddenColor = color;
-            SetHighlighedHiddenBreps(breps);
+            SetHighlightedHiddenBreps(breps);
         }
         public void ClearHighlightHidden()
         {
