@@ -190,8 +190,8 @@ namespace GarriZo.DetailedMassing.Operations
                     continue;
                 }
 
-                BoundingBox breapBox = brep.GetBoundingBox(true);
-                double normalized = singleInRange ? 0.0 : (breapBox.Min.Z - referenceZ) / zRange;
+                BoundingBox brepBox = brep.GetBoundingBox(true);
+                double normalized = singleInRange ? 0.0 : (brepBox.Min.Z - referenceZ) / zRange;
                 double normalizedGraph = _scaleGraph.Evaluate(normalized);
                 double scaleValue = (1 - normalizedGraph) * scaleStart + normalizedGraph * scaleEnd;
 
