@@ -11,7 +11,6 @@ using GarriZo.Rh.MassingUI;
 using GarriZo.UI;
 using EtoColor = Eto.Drawing.Color;
 using EtoButton = Eto.Forms.Button;
-using NativeColorDialog = Rhino.UI.ColorDialog;
 
 namespace GarriZo.MassingUI
 {

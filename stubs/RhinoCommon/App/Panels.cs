@@ -137,11 +137,6 @@ namespace Rhino.UI
             return ShowMessageResult.OK;
         }
     }
-
-    /// <summary>Rhino's colour dialog; GarriZo names it (as NativeColorDialog) but shows Eto's.</summary>
-    public class ColorDialog
-    {
-    }
 }
 
 namespace Rhino.UI.Forms
