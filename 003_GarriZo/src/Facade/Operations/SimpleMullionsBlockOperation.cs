@@ -276,9 +276,9 @@ namespace GarriZo.Facade.Operations
 						}
 
 						var joinWatch = Stopwatch.StartNew();
-						Curve preflip;
+						Curve outerLoopCurve;
 						var cacheHit = false;
-						preflip = GetOrCreateOuterLoopCurve(
+						outerLoopCurve = GetOrCreateOuterLoopCurve(
 							input0,
 							face0,
 							_width.Value,
@@ -287,14 +287,14 @@ namespace GarriZo.Facade.Operations
 						joinWatch.Stop();
 						joinMsTotal += joinWatch.ElapsedMilliseconds;
 						if (cacheHit) outerLoopCacheHits++; else outerLoopCacheMisses++;
-						if (preflip == null)
+						if (outerLoopCurve == null)
 						{
 							ReportRecoverableIssue(RebuildErrorCode.OperationFailed, "Simple mullions: failed to join panel edges.", "");
 							return null;
 						}
 
 						var offsetWatch = Stopwatch.StartNew();
-						var offsetCurves = preflip.OffsetOnSurface(face0, _width.Value, FacadeOperation.GetFacadeGeometryTolerance(0.05, 1.0));
+						var offsetCurves = outerLoopCurve.OffsetOnSurface(face0, _width.Value, FacadeOperation.GetFacadeGeometryTolerance(0.05, 1.0));
 						offsetWatch.Stop();
 						offsetOnSurfaceMsTotal += offsetWatch.ElapsedMilliseconds;
 						if (offsetWatch.ElapsedMilliseconds > maxOffsetOnSurfaceMs)
