@@ -122,7 +122,7 @@ namespace GarriZo.Facade.Operation_Interfaces
 
             // Only the first offset result is kept, and any extra pieces or output curves are
             // dropped. An empty or null result gives null.
-            var repaired = Brep.CreateOffsetBrep(
+            var offsetBreps = Brep.CreateOffsetBrep(
                 source,
                 distance,
                 solid,
@@ -130,7 +130,7 @@ namespace GarriZo.Facade.Operation_Interfaces
                 tolerance,
                 out _,
                 out _);
-            return repaired?.FirstOrDefault();
+            return offsetBreps?.FirstOrDefault();
         }
 
         private static Brep TransformBrepToLocal(Brep source, Plane placementPlane)
