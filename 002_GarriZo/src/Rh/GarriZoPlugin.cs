@@ -2747,7 +2747,7 @@ namespace GarriZo.Rh
                     ActionRunOptionPresets.OtherBackgroundSilent())
                     .ContinueWith(task =>
                     {
-                        RhinoApp.InvokeOnUiThread((Action)(() =>
+                        RhinoApp.InvokeOnUiThread(() =>
                         {
                             try
                             {
@@ -2759,7 +2759,7 @@ namespace GarriZo.Rh
                             {
                                 CrashReporter.TryWriteReport("RhPlugin.QueuePostLoadFacadeSolve.ContinuationUi", ex, ActionRunOptionPresets.EtoUi());
                             }
-                        }));
+                        });
                     });
             }
             catch (Exception ex)
@@ -3090,7 +3090,7 @@ namespace GarriZo.Rh
 
             // Important: let Rhino finish its own unit conversion before we re-read
             // document geometry and update Mass form / configured External Geometry UI.
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 if (!_isDocInitialized || !ReferenceEquals(doc, ActiveOrCurrentDocument))
                     return;
@@ -3106,7 +3106,7 @@ namespace GarriZo.Rh
                 // Recompute only after the conversion pass and refreshed UI state are both complete.
                 MassingDesigner?.SolveMassing();
                 FacadeDesigner?.PerformOperations(true);
-            }));
+            });
 
             ReleaseUnitChangeFacadeLinkProtectionWhenFacadeIdle();
         }

@@ -31,7 +31,7 @@ namespace GarriZo.Testing
         /// </summary>
         public Snapshot TakeSnapshot(TestBase test)
         {
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 var panel = GarriZoPlugin.Instance?.UnifiedMassingPanel;
                 if (panel?.Tabs?.Pages != null && panel.Tabs.Pages.Count > 1)
@@ -39,7 +39,7 @@ namespace GarriZo.Testing
                     panel.Tabs.SelectedIndex = 1;
                     GarriZoPlugin.Instance.PanelActions.TogglePreview(1);
                 }
-            }));
+            });
 
             // Capturing starts at once after queueing the UI-thread work above; nothing here waits
             // for that tab switch and preview toggle to finish.
@@ -154,11 +154,11 @@ namespace GarriZo.Testing
             RhinoApp.SetCommandPrompt("Command");
             if (unlinked > 0 && doc != null)
             {
-                RhinoApp.InvokeOnUiThread((Action)(() =>
+                RhinoApp.InvokeOnUiThread(() =>
                 {
                     doc.Objects.UnselectAll();
                     doc.Views.Redraw();
-                }));
+                });
             }
 
             return unlinked;

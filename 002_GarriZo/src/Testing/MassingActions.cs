@@ -984,14 +984,14 @@ namespace GarriZo.Testing
         {
             // Panel state is UI-bound, so it is changed on the UI thread; the snapshot then reads
             // the designer state.
-            RhinoApp.InvokeOnUiThread((Action)(() => {
+            RhinoApp.InvokeOnUiThread(() => {
                 var panel = GarriZoPlugin.Instance?.UnifiedMassingPanel;
                 if (panel?.Tabs != null && panel.Tabs.Pages != null && panel.Tabs.Pages.Count > 0)
                 {
                     panel.Tabs.SelectedIndex = 0;
                     GarriZoPlugin.Instance.PanelActions.TogglePreview(0);
                 }
-            }));
+            });
 
             var snapshot = new Snapshot(test.Name, test.Timestamp);
 

@@ -491,7 +491,7 @@ namespace GarriZo.Testing
         /// </summary>
         public void TogglePreview(int idx)
         {
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 if (UnifiedForm == null || UnifiedForm.IsDisposed || UnifiedForm.Tabs == null)
                     return;
@@ -522,7 +522,7 @@ namespace GarriZo.Testing
                     pluginForPreview.FacadeForm.ToggleConduitButton.Text =
                         ButtonStyleHelpers.GetPreviewLabel(pluginForPreview.FacadeDesigner.IsPreviewVisible);
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -588,10 +588,10 @@ namespace GarriZo.Testing
             if (panelType == null)
                 throw new ArgumentNullException(nameof(panelType));
 
-            RhinoApp.InvokeOnUiThread((Action)(() =>
+            RhinoApp.InvokeOnUiThread(() =>
             {
                 Panels.ClosePanel(panelType);
-            }));
+            });
 
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < timeoutMs)
@@ -599,10 +599,10 @@ namespace GarriZo.Testing
                 // This starts as true, so a callback that has not run yet is taken as still
                 // visible and the loop waits.
                 var visible = true;
-                RhinoApp.InvokeOnUiThread((Action)(() =>
+                RhinoApp.InvokeOnUiThread(() =>
                 {
                     visible = Panels.IsPanelVisible(panelType);
-                }));
+                });
 
                 if (!visible)
                     return;
@@ -687,7 +687,7 @@ namespace GarriZo.Testing
             while (sw.ElapsedMilliseconds < timeoutMs)
             {
                 var ready = false;
-                RhinoApp.InvokeOnUiThread((Action)(() =>
+                RhinoApp.InvokeOnUiThread(() =>
                 {
                     var activeDoc = RhinoDoc.ActiveDoc;
                     // Initialization is tried only when the document's plugin data is readable,
@@ -716,7 +716,7 @@ namespace GarriZo.Testing
                         && plugin.FacadeDesigner != null
                         && plugin.MassingActions != null
                         && plugin.FacadeActions != null;
-                }));
+                });
 
                 if (ready)
                     return;

@@ -601,7 +601,7 @@ namespace GarriZo.Rh.FacadeUI
                     // Results must be applied on the UI thread. The TaskCompletionSource lets this
                     // async method wait for that callback to finish and receive any exception it
                     // throws.
-                    RhinoApp.InvokeOnUiThread((Action)(() =>
+                    RhinoApp.InvokeOnUiThread(() =>
                     {
                         try
                         {
@@ -638,7 +638,7 @@ namespace GarriZo.Rh.FacadeUI
                                 ActionRunOptionPresets.EtoUi());
                             tcs.TrySetException(ex);
                         }
-                    }));
+                    });
 
                     // Awaiting here rethrows any exception from ApplySolveResults, so the purge
                     // scope in the finally block still closes.
@@ -944,7 +944,7 @@ namespace GarriZo.Rh.FacadeUI
                     {
                         Exception applyError = null;
                         var done = new ManualResetEventSlim(false);
-                        RhinoApp.InvokeOnUiThread((Action)(() =>
+                        RhinoApp.InvokeOnUiThread(() =>
                         {
                             try
                             {
@@ -958,7 +958,7 @@ namespace GarriZo.Rh.FacadeUI
                             {
                                 done.Set();
                             }
-                        }));
+                        });
                         // This wait has no timeout and ignores the token. If the UI thread is
                         // itself waiting on this solve, the two block each other.
                         done.Wait();
