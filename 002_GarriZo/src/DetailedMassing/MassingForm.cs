@@ -944,9 +944,8 @@ namespace GarriZo.DetailedMassing
                     continue;
                 }
 
-                // The cast to GarriZoBase gives access to GetAllSubMassingBreps for the whole
-                // building, podium and towers.
-                var breps = ((GarriZoBase)massing).GetAllSubMassingBreps();
+                // GetAllSubMassingBreps gives the breps of the whole building, podium and towers.
+                var breps = massing.GetAllSubMassingBreps();
                 if (breps != null && breps.Count > 0)
                 {
                     result.AddRange(breps);
@@ -975,7 +974,7 @@ namespace GarriZo.DetailedMassing
                     continue;
                 }
 
-                var breps = ((GarriZoBase)buildingView.Model)?.GetAllSubMassingBreps();
+                var breps = buildingView.Model?.GetAllSubMassingBreps();
                 if (breps != null && breps.Count > 0)
                 {
                     result.AddRange(breps);

@@ -769,7 +769,7 @@ namespace GarriZo.Facade
         {
             Conduit.PreviewTexts.Clear();
             foreach (var facadeZone in EnumerateVisibleZones())
-                Conduit.AddText(facadeZone.InputBoundingBox.Center, ((GarriZoBase)facadeZone).Name);
+                Conduit.AddText(facadeZone.InputBoundingBox.Center, facadeZone.Name);
             // The redraw is marshalled to the UI thread. Toggling Enabled off and on makes the
             // conduit pick up the new text before the views redraw.
             FormUiHelpers.InvokeOnUiThreadSafe("FacadeDesigner.UpdatePreview.Redraw", () => {

@@ -1589,7 +1589,7 @@ namespace GarriZo.Rh.FacadeUI
             if (zoneId >= 0)
             {
                 if (!string.IsNullOrWhiteSpace((Model as GarriZoBase)?.Name))
-                    aliases.Add($"{((GarriZoBase)Model).Name}_Zone{zoneId}");
+                    aliases.Add($"{Model.Name}_Zone{zoneId}");
                 if (!string.IsNullOrWhiteSpace(Model?.Building?.Name))
                     aliases.Add($"{Model.Building.Name}_Zone{zoneId}");
             }
