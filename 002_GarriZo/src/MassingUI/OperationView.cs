@@ -218,7 +218,7 @@ namespace GarriZo.MassingUI
 
             // A null owner shows the dialog without a parent window; anything other than OK leaves
             // the color unchanged.
-            var result = dialog.ShowDialog((Window)null);
+            var result = dialog.ShowDialog(null);
             if (result != global::Eto.Forms.DialogResult.Ok)
                 return;
 

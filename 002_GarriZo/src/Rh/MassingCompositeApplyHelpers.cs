@@ -28,7 +28,7 @@ namespace GarriZo.Rh
             for (int i = 0; i < sourceComposite.Operations.Count; i++)
             {
                 MassingOperation operation = sourceComposite.Operations[i];
-                OperationView opView = new OperationView(targetView, operation, (ActionRunOptions)null);
+                OperationView opView = new OperationView(targetView, operation, null);
                 targetView.OperationViews.Add(opView);
                 targetView.CompositeOperation.Operations.Add(operation);
             }

@@ -755,7 +755,7 @@ namespace GarriZo.Shared_Elements
                 // cache helpers.
                 if (r.OwnsScaledBmp && r.ScaledBmp != null)
                 {
-                    try { ((Image)r.ScaledBmp).Dispose(); } catch { }
+                    try { r.ScaledBmp.Dispose(); } catch { }
                 }
 
                 r.ApplyHandler = null;
@@ -838,7 +838,7 @@ namespace GarriZo.Shared_Elements
             }
             else if (cached.ScaledBitmap != null)
             {
-                try { ((Image)cached.ScaledBitmap).Dispose(); } catch { }
+                try { cached.ScaledBitmap.Dispose(); } catch { }
                 cached.ScaledBitmap = null;
             }
 
@@ -878,7 +878,7 @@ namespace GarriZo.Shared_Elements
                 {
                     if (cached?.ScaledBitmap != null)
                     {
-                        try { ((Image)cached.ScaledBitmap).Dispose(); } catch { }
+                        try { cached.ScaledBitmap.Dispose(); } catch { }
                     }
                 }
                 _previewCache.Remove(key);
@@ -893,7 +893,7 @@ namespace GarriZo.Shared_Elements
                 var bmp = cached?.ScaledBitmap;
                 if (bmp != null)
                 {
-                    try { ((Image)bmp).Dispose(); } catch { }
+                    try { bmp.Dispose(); } catch { }
                 }
             }
 

@@ -957,7 +957,7 @@ namespace GarriZo.Testing
             }
 
             // Zero is treated as missing, so "0" gives null.
-            return value > 0 ? value : (int?)null;
+            return value > 0 ? value : null;
         }
 
         private static ImportedMassingType ParseMassingType(string text)

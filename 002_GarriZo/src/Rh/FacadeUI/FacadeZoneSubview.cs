@@ -331,7 +331,7 @@ namespace GarriZo.Rh.FacadeUI
 
             _hasIssueCached = hasIssue;
             StatusLabel.Text = hasIssue ? "!" : "";
-            StatusLabel.ToolTip = hasIssue ? "This section has an issue in its composite operation stack." : (string)null;
+            StatusLabel.ToolTip = hasIssue ? "This section has an issue in its composite operation stack." : null;
             StatusLabel.Invalidate();
             _header?.Invalidate();
         }

@@ -1282,7 +1282,7 @@ namespace GarriZo.Rh.FacadeUI
 
                 var compositeFacadeOperation = FacadeOperationFactory.OperationFromSaveData(
                     compositeOperation.Tag,
-                    (Dictionary<string, object>)compositeOperation.Parameters,
+                    compositeOperation.Parameters,
                     GarriZoPlugin.Instance.LayerUtils);
 
                 // This await has no ConfigureAwait, so it resumes on the UI context that
@@ -1309,7 +1309,7 @@ namespace GarriZo.Rh.FacadeUI
                 {
                     Type = op.Type,
                     Tag = op.Tag.ToString(),
-                    Parameters = (Dictionary<string, object>)op.Parameters
+                    Parameters = op.Parameters
                 });
                 return Newtonsoft.Json.JsonConvert.SerializeObject(lite, Newtonsoft.Json.Formatting.None);
             }
