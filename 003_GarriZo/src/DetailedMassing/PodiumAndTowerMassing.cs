@@ -23,7 +23,7 @@ namespace GarriZo.DetailedMassing
         }
 
         // Protected copy constructor: used by the CreateShallowClone override.
-        protected PodiumMassing(PodiumMassing src) : base((Massing)src) { }
+        protected PodiumMassing(PodiumMassing src) : base(src) { }
 
         protected override Massing CreateShallowClone() => new PodiumMassing(this);
 
@@ -207,7 +207,7 @@ namespace GarriZo.DetailedMassing
         }
 
         // Protected copy constructor: used by the CreateShallowClone override.
-        protected TowerMassing(TowerMassing src) : base((Massing)src)
+        protected TowerMassing(TowerMassing src) : base(src)
         {
             // Id is copied here because the base copy constructor does not know about it.
             Id = src.Id;

@@ -167,7 +167,7 @@ namespace GarriZo.Parameter_Interfaces
         {
             return new Dictionary<string, object>
             {
-                { "Value", HasSymbolicValue ? _symbolicToken : (object)_value }
+                { "Value", HasSymbolicValue ? _symbolicToken : _value }
             };
         }
 

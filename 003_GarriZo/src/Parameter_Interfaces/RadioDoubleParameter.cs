@@ -66,13 +66,13 @@ namespace GarriZo.Parameter_Interfaces
                             _value = d;
                             break;
                         case float f:
-                            _value = (double)f;
+                            _value = f;
                             break;
                         case int i:
-                            _value = (double)i;
+                            _value = i;
                             break;
                         case long l:
-                            _value = (double)l;
+                            _value = l;
                             break;
                         case decimal m:
                             _value = (double)m;

@@ -1074,7 +1074,7 @@ namespace GarriZo.Facade.Operations
             var points = new List<string>(sampleCount);
             for (int i = 0; i < sampleCount; i++)
             {
-                double t = sampleCount == 1 ? 0.0 : (double)i / (double)(sampleCount - 1);
+                double t = sampleCount == 1 ? 0.0 : (double)i / (sampleCount - 1);
                 double length = t * totalLength;
                 // If the arc-length lookup fails, the parameter at the same fraction of the domain
                 // is used instead.

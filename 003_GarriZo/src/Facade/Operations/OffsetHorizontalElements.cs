@@ -675,20 +675,20 @@ namespace GarriZo.Facade.Operations
             return new List<IUIParameter>
             {
                 // Vertical element parameters
-                _verticalWidth   as IUIParameter,
-                _verticalDepth   as IUIParameter,
+                _verticalWidth,
+                _verticalDepth,
 
                 // Horizontal element parameters
-                _horizontalHeight as IUIParameter,
-                _horizontalDepth  as IUIParameter,
-                _horizontalLength as IUIParameter,
+                _horizontalHeight,
+                _horizontalDepth,
+                _horizontalLength,
 
                 // Frequency parameters
-                _floorFrequency  as IUIParameter,
-                _floorShift      as IUIParameter,
+                _floorFrequency,
+                _floorShift,
 
                 // Cap top parameter
-                _capTop          as IUIParameter
+                _capTop
             };
         }
 
