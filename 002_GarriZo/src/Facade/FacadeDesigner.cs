@@ -119,7 +119,7 @@ namespace GarriZo.Facade {
         public FacadeDesigner()
         {
             LayerUtils = GarriZoPlugin.Instance.LayerUtils;
-            _onIdle = new EventHandler(SetDisplayColours);
+            _onIdle = SetDisplayColours;
             _onReplaceRhinoObject = OnReplaceRhinoObject;
             RhinoApp.Idle += _onIdle;
             RhinoDoc.ReplaceRhinoObject += _onReplaceRhinoObject;
@@ -623,7 +623,7 @@ namespace GarriZo.Facade {
 
             if (_onIdle == null)
             {
-                _onIdle = new EventHandler(SetDisplayColours);
+                _onIdle = SetDisplayColours;
             }
 
             DesignerLifecycleHelpers.RehookIdle(_onIdle);
