@@ -2534,12 +2534,11 @@ namespace GarriZo.Rh
             }
 
             var existingOps = existing.MassingCompositeOperation?.Operations ?? new List<MassingOperation>();
-            var targetSaves = targetOps;
-            if (existingOps.Count != targetSaves.Count || !DoMassingOperationTypesMatch(existingOps, targetSaves))
+            if (existingOps.Count != targetOps.Count || !DoMassingOperationTypesMatch(existingOps, targetOps))
             {
-                if (!TryReplaceMassingOperationsInPlace(compositeView, targetSaves, out var replaceFailure))
+                if (!TryReplaceMassingOperationsInPlace(compositeView, targetOps, out var replaceFailure))
                 {
-                    failureReason = replaceFailure ?? $"operation structure mismatch existing={existingOps.Count} target={targetSaves.Count}";
+                    failureReason = replaceFailure ?? $"operation structure mismatch existing={existingOps.Count} target={targetOps.Count}";
                     return false;
                 }
 
@@ -2550,10 +2549,10 @@ namespace GarriZo.Rh
             }
 
             MassingOperation firstChangedOperation = null;
-            for (int i = 0; i < targetSaves.Count; i++)
+            for (int i = 0; i < targetOps.Count; i++)
             {
                 var existingOp = existingOps[i];
-                var targetOpSave = targetSaves[i];
+                var targetOpSave = targetOps[i];
                 if (existingOp == null || targetOpSave == null)
                 {
                     failureReason = $"null operation at index={i}";

@@ -231,9 +231,8 @@ namespace GarriZo.Rh
                 displayInput.Transform(mirrorDisplay);
             displayInput ??= displayMesh;
 
-            var split = preferredSplit;
-            var splitDir = split != null && split.UseYAxisDirection ? basePlane.YAxis : basePlane.XAxis;
-            if (split != null && split.ReverseSplitDirection) splitDir = -splitDir;
+            var splitDir = preferredSplit != null && preferredSplit.UseYAxisDirection ? basePlane.YAxis : basePlane.XAxis;
+            if (preferredSplit != null && preferredSplit.ReverseSplitDirection) splitDir = -splitDir;
             // Without a split, floor dimensions follow the base plane X axis.
             if (!splitDir.Unitize()) return false;
 
@@ -241,18 +240,17 @@ namespace GarriZo.Rh
             if (mVerts == null || mVerts.Count == 0) return false;
 
             var tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? RhinoMath.ZeroTolerance;
-            var front = splitDir;
             var zAx = Vector3d.ZAxis;
             // Uses world Z, unlike the split dimensions which use the base plane's Z axis. A
             // vertical split direction makes both cross products zero and yields no preview.
-            var side = Vector3d.CrossProduct(zAx, front);
+            var side = Vector3d.CrossProduct(zAx, splitDir);
             if (!side.Unitize())
             {
-                side = Vector3d.CrossProduct(Vector3d.ZAxis, front);
+                side = Vector3d.CrossProduct(Vector3d.ZAxis, splitDir);
                 if (!side.Unitize()) return false;
             }
 
-            (_, _, var anchor) = ProjectedInterval(mVerts, front);
+            (_, _, var anchor) = ProjectedInterval(mVerts, splitDir);
             var (minSide, maxSide) = ProjectedMinMax(mVerts, side);
             var anchorSide = Dot(anchor, side);
             var posSideMax = maxSide - anchorSide;
@@ -317,10 +315,10 @@ namespace GarriZo.Rh
 
             if (segs.Count == 0) return false;
 
-            var labelShift = -front;
+            var labelShift = -splitDir;
             if (!labelShift.Unitize()) labelShift = -Vector3d.XAxis;
 
-            var (minProj, maxProj, _) = ProjectedInterval(mVerts, front);
+            var (minProj, maxProj, _) = ProjectedInterval(mVerts, splitDir);
             var frontExtent = Math.Max(0.0, maxProj - minProj);
             // Four corners come from two front positions (the near face and the far face along the
             // split axis) combined with the two side extremes. Each floor band gets one dimension
@@ -358,7 +356,7 @@ namespace GarriZo.Rh
                     {
                         var frontEdge = topShelves[fe];
                         var sideShift = leftRightShelves[fs];
-                        var edgePoint = anchor + front * frontEdge + side * sideShift;
+                        var edgePoint = anchor + splitDir * frontEdge + side * sideShift;
                         // Each corner's dimension points away from the mass centre in plan, so
                         // labels sit outside the footprint. When the corner coincides with the
                         // centre, it falls back to pointing back along the split axis.
@@ -521,12 +519,11 @@ namespace GarriZo.Rh
                 .ToList();
             if (splitDistances.Count == 0) return false;
 
-            var front = splitDir;
             var upRef = basePlane.ZAxis.IsZero ? Vector3d.ZAxis : basePlane.ZAxis;
-            var side = Vector3d.CrossProduct(upRef, front);
+            var side = Vector3d.CrossProduct(upRef, splitDir);
             if (!side.Unitize())
             {
-                side = Vector3d.CrossProduct(Vector3d.ZAxis, front);
+                side = Vector3d.CrossProduct(Vector3d.ZAxis, splitDir);
                 if (!side.Unitize()) return false;
             }
 
@@ -596,8 +593,8 @@ namespace GarriZo.Rh
             segments = new List<ConduitDimensionSegment>();
             for (var ci = 0; ci < cuts.Count - 1; ci++)
             {
-                var p0 = GroundProject(anchor + front * cuts[ci]);
-                var p1 = GroundProject(anchor + front * cuts[ci + 1]);
+                var p0 = GroundProject(anchor + splitDir * cuts[ci]);
+                var p1 = GroundProject(anchor + splitDir * cuts[ci + 1]);
                 var run = cuts[ci + 1] - cuts[ci];
                 var label = run.ToString("0.###", CultureInfo.InvariantCulture);
 

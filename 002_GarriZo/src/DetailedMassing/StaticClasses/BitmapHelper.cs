@@ -38,8 +38,7 @@ namespace GarriZo.DetailedMassing.StaticClasses
                 DrawGrid = false
             };
 
-            var bmp = ViewCapture.CaptureToBitmap(settings);
-            return bmp;
+            return ViewCapture.CaptureToBitmap(settings);
         }
 
         /// <summary>

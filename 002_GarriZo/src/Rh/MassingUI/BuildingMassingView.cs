@@ -1061,7 +1061,6 @@ namespace GarriZo.Rh.MassingUI
 				stats.PodiumBrepsCount = podiumBreps?.Count ?? 0;
 				var podiumCollapsed = CollapseFloorBrepsForFacadeExport(PodiumMassingView.Model, podiumBreps, doc, out var podiumMergedAway);
 				stats.PodiumMergedAwayCount += podiumMergedAway;
-				var podiumBrepsForExport = podiumCollapsed;
 				var podiumGuids = new List<Guid>(stats.PodiumBrepsCount);
 				var podiumAttrs = new ObjectAttributes
 				{
@@ -1084,7 +1083,7 @@ namespace GarriZo.Rh.MassingUI
 				swPodiumAdds = Stopwatch.StartNew();
 				await InvokeUiWithRetriesAsync(() =>
 				{
-					var podiumView = facadeBuilding.AddFacadeZone(podiumBrepsForExport, podiumGuids, false);
+					var podiumView = facadeBuilding.AddFacadeZone(podiumCollapsed, podiumGuids, false);
 					ApplyExportedZoneName(podiumView, PodiumMassingView.Model.Name);
 					SetZoneManagedExportLink(podiumView?.Model, PodiumMassingView.Model);
 					return podiumView;
@@ -1107,7 +1106,6 @@ namespace GarriZo.Rh.MassingUI
 					var towerCollapsed = CollapseFloorBrepsForFacadeExport(towerView.Model, towerBreps, doc, out var towerMergedAway);
 					stats.TowerBrepsCount += towerCount;
 					stats.TowerMergedAwayCount += towerMergedAway;
-					var towerBrepsForExport = towerCollapsed;
 					var towerGuids = new List<Guid>(towerCount);
 					var towerAttrs = new ObjectAttributes
 					{
@@ -1130,7 +1128,7 @@ namespace GarriZo.Rh.MassingUI
 					swPodiumAdds = Stopwatch.StartNew();
 					await InvokeUiWithRetriesAsync(() =>
 					{
-						var towerCreatedView = facadeBuilding.AddFacadeZone(towerBrepsForExport, towerGuids, false);
+						var towerCreatedView = facadeBuilding.AddFacadeZone(towerCollapsed, towerGuids, false);
 						ApplyExportedZoneName(towerCreatedView, towerView.Model.Name);
 						SetZoneManagedExportLink(towerCreatedView?.Model, towerView.Model);
 						return towerCreatedView;
