@@ -935,7 +935,6 @@ namespace GarriZo.DetailedMassing
             // does not change the shared building default.
             var floorSystemClone = floorSystem.Clone();
             floorSystemClone.DefaultFloorHeight = standardStoreyHeight;
-            var baseZ = minZ;
             var totalHeight = maxZ - minZ;
             var assignments = FloorAssignments;
             var isDoubleHeightLobby = DoubleHeightLobby;
@@ -943,7 +942,7 @@ namespace GarriZo.DetailedMassing
             var isTowerContext = this is TowerMassing;
             var allowLooseOnlyFallback = false;
             var initialFloorBands = floorSystemClone.BuildFloorBands(
-                                        baseZ,
+                                        minZ,
                                         totalHeight,
                                         assignments,
                                         isDoubleHeightLobby,
@@ -964,7 +963,7 @@ namespace GarriZo.DetailedMassing
             podiumTopFloorIndexUsed = podiumTopFloorIndex;
 
             return floorSystemClone.BuildFloorBands(
-                       baseZ,
+                       minZ,
                        totalHeight,
                        FloorAssignments,
                        DoubleHeightLobby,

@@ -1067,11 +1067,9 @@ namespace GarriZo.Facade.Operations
                             .Where(s => s != null)
                             .Select(s =>
                             {
-                                // d and local are the same curve. The copy that is returned has
-                                // already been moved to WorldXY.
+                                // The copy that is returned has already been moved to WorldXY.
                                 var d = s.DuplicateCurve();
-                                var local = d;
-                                local?.Transform(Transform.PlaneToPlane(projectionPlane, Plane.WorldXY));
+                                d?.Transform(Transform.PlaneToPlane(projectionPlane, Plane.WorldXY));
                                 return d;
                             })
                             .Where(s => s != null)

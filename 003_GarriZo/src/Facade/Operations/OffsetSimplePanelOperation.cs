@@ -2830,7 +2830,7 @@ namespace GarriZo.Facade.Operations
             // The definition key mixes the quantized parent tokens with the local geometry
             // signature. Panels from the same parent share a block definition only when their
             // local solids also match after quantization.
-            var rawDefinitionKey = FacadeSignatureService.BuildKey(
+            var definitionKey = FacadeSignatureService.BuildKey(
                 Name,
                 new[]
                 {
@@ -2844,7 +2844,6 @@ namespace GarriZo.Facade.Operations
                     new FacadeSignatureParam("geom", geometrySignature)
                 });
 
-            var definitionKey = rawDefinitionKey;
             // MaxFailureSamples (12) is also passed as the hash argument here, so changing the
             // failure sample cap changes the traced signature hash as well.
             var definitionSignatureHash =

@@ -98,11 +98,10 @@ namespace GarriZo.Facade.Operations
                 }
                 balconyEdge.Transform(blockInstance.Transform);
 
-                var divideDistance = spacing;
                 // Passing true includes the curve start point, so a 1000 mm edge gets points at 0,
                 // 200, 400, 600, 800 and 1000; an edge shorter than the spacing can yield no
                 // parameters.
-                var params_ = balconyEdge.DivideByLength(divideDistance, true);
+                var params_ = balconyEdge.DivideByLength(spacing, true);
                 if (params_ == null || params_.Length == 0)
                 {
                     failures++;
