@@ -915,7 +915,7 @@ namespace GarriZo.Testing
             }
 
             // Expand tiny boxes slightly to avoid degenerate closed curve.
-            var epsilon = Math.Max(tol * 2.0, 1.490116119385e-08);
+            var epsilon = Math.Max(tol * 2.0, RhinoMath.SqrtEpsilon);
             minU -= epsilon;
             minV -= epsilon;
             maxU += epsilon;

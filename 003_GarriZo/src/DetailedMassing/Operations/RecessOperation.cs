@@ -233,7 +233,7 @@ namespace GarriZo.DetailedMassing.Operations
             double s = _scale.Value;
             // Unlike Apply, this falls back to a fixed tolerance when there is no active document,
             // so the preview does not fail in that case.
-            double modelTolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 1.490116119385e-8;
+            double modelTolerance = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? RhinoMath.SqrtEpsilon;
 
             foreach (int index in targetSet)
             {

@@ -911,7 +911,7 @@ namespace GarriZo.Facade.Operations
 
                     // The short-segment limit never drops below about 1.49e-8, so a zero tolerance
                     // still removes degenerate segments.
-                    candidate.RemoveShortSegments(Math.Max(tolerance, 1.490116119385e-08));
+                    candidate.RemoveShortSegments(Math.Max(tolerance, RhinoMath.SqrtEpsilon));
                     if (!candidate.IsClosed)
                     {
                         // A curve that stays open after simplifying gets one join attempt. If that
@@ -1439,7 +1439,7 @@ namespace GarriZo.Facade.Operations
             worldPlaneV2.Transform(Transform.PlaneToPlane(placementPlane, Plane.WorldXY));
             var area = Math.Abs(AreaMassProperties.Compute(worldPlaneV2)?.Area ?? 0.0);
             var perimeter = worldPlaneV2.GetLength();
-            var lengthQuantum = Math.Max(tolerance * 10.0, 1.490116119385e-08);
+            var lengthQuantum = Math.Max(tolerance * 10.0, RhinoMath.SqrtEpsilon);
             string QLen(double value) => QuantizeStable(value, lengthQuantum).ToString("F6", CultureInfo.InvariantCulture);
             var rotationInvariantShapeKey = PlateCurveSignatureHelpers.BuildRotationInvariantPlateSignature(worldPlaneV2, area, tolerance);
             var perimeterKey = "per=" + QLen(perimeter);

@@ -1008,7 +1008,7 @@ namespace GarriZo.Facade.Operations
             }
 
             var tokenTolerance = DocumentUnitUtils.ConvertMillimetersToActiveDocumentUnits(millimeters);
-            return Math.Max(fallbackTolerance, Math.Max(tokenTolerance, 1.490116119385000E-08));
+            return Math.Max(fallbackTolerance, Math.Max(tokenTolerance, RhinoMath.SqrtEpsilon));
         }
 
         private static bool IsQuantizedReuseSignatureMode()

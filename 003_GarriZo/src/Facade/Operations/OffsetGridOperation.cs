@@ -82,7 +82,7 @@ namespace GarriZo.Facade.Operations
         /// </summary>
         static double QuantizeStable(double value, double tolerance)
         {
-            double step = Math.Max(tolerance, 1.490116119385e-08);
+            double step = Math.Max(tolerance, Rhino.RhinoMath.SqrtEpsilon);
             return Math.Round(value / step) * step;
         }
 

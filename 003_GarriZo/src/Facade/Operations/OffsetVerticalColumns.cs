@@ -845,7 +845,7 @@ namespace GarriZo.Facade.Operations
             from.Unitize();
             to.Unitize();
             double crossZ = Vector3d.CrossProduct(from, to).Z;
-            const double planarTol = 1.490116119385e-08;
+            const double planarTol = Rhino.RhinoMath.SqrtEpsilon;
             if (Math.Abs(crossZ) <= planarTol)
             {
                 return 0;

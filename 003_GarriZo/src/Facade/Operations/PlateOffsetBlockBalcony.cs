@@ -227,7 +227,7 @@ namespace GarriZo.Facade.Operations
             }
             // Capping closes the open extruded side surface into a solid using its planar bottom
             // and top outlines.
-            Brep cappedBrep = extrusionBrep.CapPlanarHoles(1.490116119385E-08);
+            Brep cappedBrep = extrusionBrep.CapPlanarHoles(RhinoMath.SqrtEpsilon);
             extrusionTimer.Stop();
             state.ExtrusionMsTotal += extrusionTimer.ElapsedMilliseconds;
             if (cappedBrep == null)
@@ -1283,7 +1283,7 @@ namespace GarriZo.Facade.Operations
                 return string.Empty;
             }
 
-            projected.RemoveShortSegments(Math.Max(tolerance, 1.490116119385E-08));
+            projected.RemoveShortSegments(Math.Max(tolerance, RhinoMath.SqrtEpsilon));
             AreaMassProperties amp = AreaMassProperties.Compute(projected);
             if (amp == null)
             {
@@ -1308,7 +1308,7 @@ namespace GarriZo.Facade.Operations
             // 2.5) = 2.5 and a length step of max(0.1, 0.5) = 0.5.
             double areaQuantum = Math.Max(1.0, tolerance * tolerance * 1000.0);
             double lengthQuantum = Math.Max(0.1, tolerance * 10.0);
-            double compactness = length > 1.490116119385E-08 ? 4.0 * Math.PI * area / (length * length) : 0.0;
+            double compactness = length > RhinoMath.SqrtEpsilon ? 4.0 * Math.PI * area / (length * length) : 0.0;
             double compactnessQuantum = 1e-05;
             return string.Join("|", new[]
             {
@@ -1320,7 +1320,7 @@ namespace GarriZo.Facade.Operations
 
         private static double QuantizeValue(double value, double quantum)
         {
-            double step = quantum > 0.0 ? quantum : 1.490116119385E-08;
+            double step = quantum > 0.0 ? quantum : RhinoMath.SqrtEpsilon;
             // Rounds to the nearest multiple of the step, with halves rounded away from zero. For
             // example, 12.3 with a step of 0.5 becomes 24.6, which rounds to 25, giving 12.5. A
             // non-positive quantum uses a tiny step instead.
