@@ -90,7 +90,7 @@ namespace GarriZo.Rh
         private uint _initializingDocSerial;
         private EventHandler _onDocumentUnitMonitorIdle;
         private EventHandler<UnitsChangedWithScalingEventArgs> _onUnitsChangedWithScaling;
-        private UnitSystem _lastObservedModelUnitSystem = (UnitSystem)255;
+        private UnitSystem _lastObservedModelUnitSystem = UnitSystem.Unset;
         private uint _lastObservedUnitDocSerial = 0;
         private readonly object _postLoadFacadeSolveLock = new object();
         private PendingPostLoadFacadeSolve _pendingPostLoadFacadeSolve;
@@ -516,7 +516,7 @@ namespace GarriZo.Rh
             CurrentDocument = null;
             IsInitialized = false;
             _lastObservedUnitDocSerial = 0;
-            _lastObservedModelUnitSystem = (UnitSystem)255;
+            _lastObservedModelUnitSystem = UnitSystem.Unset;
             Interlocked.Exchange(ref _unitChangeFacadeLinkProtection, null)?.Dispose();
 
             lock (_postLoadFacadeSolveLock)
@@ -2997,7 +2997,7 @@ namespace GarriZo.Rh
             if (activeDoc == null)
             {
                 _lastObservedUnitDocSerial = 0;
-                _lastObservedModelUnitSystem = (UnitSystem)255;
+                _lastObservedModelUnitSystem = UnitSystem.Unset;
                 return;
             }
 
