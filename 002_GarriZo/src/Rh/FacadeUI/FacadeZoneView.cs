@@ -70,12 +70,12 @@ namespace GarriZo.Rh.FacadeUI
             var ctorTotal = Stopwatch.StartNew();
             BuildingView = buildingView;
             LogCtorProfile(
-                $"zone_ctor_start building={BuildingView?.Model?.Name ?? "<null>"} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+                $"zone_ctor_start building={BuildingView?.Model?.Name ?? "<null>"} zone={Model?.Name ?? "<null>"}");
 
             var phaseStopwatch = Stopwatch.StartNew();
             SavedDesignSection = new SavedDesignSection(SectionType.Mass, ApplyCompositeFacade);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_saved_design_section ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_saved_design_section ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             var savedDesignLayoutWidthHint = GarriZoPlugin.Instance?.FacadeForm?.GetCurrentSavedDesignLayoutWidthHint();
             if ((savedDesignLayoutWidthHint ?? 0) > 0)
@@ -86,22 +86,22 @@ namespace GarriZo.Rh.FacadeUI
                 SavedDesignSection,
                 expanded: false);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_saved_design_expander ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_saved_design_expander ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             PlateSubview = new FacadeZoneSubview(Model, this, SectionType.Plate);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_subview_plate ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_subview_plate ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             GlazingSubview = new FacadeZoneSubview(Model, this, SectionType.Glazing);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_subview_glazing ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_subview_glazing ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             OffsetSubview = new FacadeZoneSubview(Model, this, SectionType.Offset);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_subview_offset ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_subview_offset ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             _zoneLinkToggleButton = new Button().Describe("Unlinks managed block instances in this zone, or relinks queued changes for this zone.");
@@ -118,7 +118,7 @@ namespace GarriZo.Rh.FacadeUI
             // created.
             RefreshLinkToggleButton();
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_link_ui ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_link_ui ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             var operationStack = new StackLayout
@@ -144,7 +144,7 @@ namespace GarriZo.Rh.FacadeUI
             // controls.
             _contentLayout.Items.Insert(0, _zoneLinkBanner);
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_layout ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_layout ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
 
             phaseStopwatch.Restart();
             Section = CreateSection(
@@ -159,13 +159,13 @@ namespace GarriZo.Rh.FacadeUI
                 UnHighlightSetInputs,
                 extraHeaderControls: new[] { _zoneLinkToggleButton });
             phaseStopwatch.Stop();
-            LogCtorProfile($"zone_ctor_create_section ms={phaseStopwatch.ElapsedMilliseconds} zone={(Model as GarriZoBase)?.Name ?? "<null>"}");
+            LogCtorProfile($"zone_ctor_create_section ms={phaseStopwatch.ElapsedMilliseconds} zone={Model?.Name ?? "<null>"}");
             // The queue feedback is hooked after CreateSection, so the remove and set-inputs
             // buttons exist when the first refresh runs.
             HookQueueFeedback();
             ctorTotal.Stop();
             LogCtorProfile(
-                $"zone_ctor_end building={BuildingView?.Model?.Name ?? "<null>"} zone={(Model as GarriZoBase)?.Name ?? "<null>"} totalMs={ctorTotal.ElapsedMilliseconds}");
+                $"zone_ctor_end building={BuildingView?.Model?.Name ?? "<null>"} zone={Model?.Name ?? "<null>"} totalMs={ctorTotal.ElapsedMilliseconds}");
         }
 
         private static void LogCtorProfile(string message)
@@ -541,7 +541,7 @@ namespace GarriZo.Rh.FacadeUI
         {
             LogZoneSolveTrace(string.Format(
                 "solve_start zone={0} zoneId={1} updateVis={2} threadId={3}",
-                (Model as GarriZoBase)?.Name ?? "<null>",
+                Model?.Name ?? "<null>",
                 Model?.Id.ToString() ?? "<null>",
                 updateVis,
                 Thread.CurrentThread.ManagedThreadId));
@@ -762,7 +762,7 @@ namespace GarriZo.Rh.FacadeUI
             catch (Exception ex)
             {
                 LogZoneSolveTrace(
-                    $"set_inputs_post_solve_diff_error zone={(Model as GarriZoBase)?.Name ?? "<null>"} ex={ex.GetType().Name}:{ex.Message}");
+                    $"set_inputs_post_solve_diff_error zone={Model?.Name ?? "<null>"} ex={ex.GetType().Name}:{ex.Message}");
             }
             finally
             {
@@ -1267,7 +1267,7 @@ namespace GarriZo.Rh.FacadeUI
             var zoneIndex = zoneIndexValue ?? -1;
             facadeApplyPayload["BuildingIndex"] = buildingIndex;
             facadeApplyPayload["ZoneIndex"] = zoneIndex;
-            facadeApplyPayload["ZoneTitle"] = (Model as GarriZoBase)?.Name ?? string.Empty;
+            facadeApplyPayload["ZoneTitle"] = Model?.Name ?? string.Empty;
             facadeApplyPayload["CompositeOperationsJson"] = SerializeOperationList(imported?.Operations);
 
             // Each saved operation goes to the subview matching its tag. Tags with no matching
@@ -1333,7 +1333,7 @@ namespace GarriZo.Rh.FacadeUI
         {
             return new Dictionary<string, object>
             {
-                ["ZoneTitle"] = (Model as GarriZoBase)?.Name ?? string.Empty,
+                ["ZoneTitle"] = Model?.Name ?? string.Empty,
                 ["BuildingName"] = BuildingView?.Model?.Name ?? string.Empty,
             };
         }
@@ -1588,7 +1588,7 @@ namespace GarriZo.Rh.FacadeUI
             var zoneId = Model?.Id ?? -1;
             if (zoneId >= 0)
             {
-                if (!string.IsNullOrWhiteSpace((Model as GarriZoBase)?.Name))
+                if (!string.IsNullOrWhiteSpace(Model?.Name))
                     aliases.Add($"{Model.Name}_Zone{zoneId}");
                 if (!string.IsNullOrWhiteSpace(Model?.Building?.Name))
                     aliases.Add($"{Model.Building.Name}_Zone{zoneId}");
