@@ -657,11 +657,10 @@ namespace GarriZo.Facade.Operations
 
             bool hasPrevPlacementAngle = false;
             double prevPlacementAngleDeg = 0.0;
-            var shapeKeyLastXAxis = new Dictionary<string, Vector3d>(StringComparer.Ordinal);
             for(int orderedIndex = 0; orderedIndex < orderedInputs.Count; orderedIndex++)
             {
                 var ordered = orderedInputs[orderedIndex];
-                if (ProcessOrderedInput(context, orderedIndex, ordered.OriginalIndex, ordered.Brep, tol, emitter, failureSamples, seenShapeKeys, seenSignatures, shapeKeyLastXAxis, ref hasPrevPlacementAngle, ref prevPlacementAngleDeg, verbose, trace, stats, fingerprintRecords, normalizeDecisionRecords))
+                if (ProcessOrderedInput(context, orderedIndex, ordered.OriginalIndex, ordered.Brep, tol, emitter, failureSamples, seenShapeKeys, seenSignatures, ref hasPrevPlacementAngle, ref prevPlacementAngleDeg, verbose, trace, stats, fingerprintRecords, normalizeDecisionRecords))
                     createdAny = true;
             }
 
@@ -990,7 +989,7 @@ namespace GarriZo.Facade.Operations
             return areas;
         }
 
-        private bool ProcessOrderedInput(FacadeZone context, int orderedIndex, int inputIndex, Brep brep, double tolerance, FacadeBlockEmissionService emitter, List<string> failureSamples, HashSet<string> seenShapeKeys, HashSet<string> seenSignatures, Dictionary<string, Vector3d> lastXAxisByShapeKey, ref bool hasPrevPlacementAngle, ref double prevPlacementAngleDeg, bool verbose, Action<string> trace, RunStats stats, List<FloorplateFingerprintRecord> fingerprintRecords, List<FloorplateNormalizeDecisionRecord> normalizeDecisionRecords)
+        private bool ProcessOrderedInput(FacadeZone context, int orderedIndex, int inputIndex, Brep brep, double tolerance, FacadeBlockEmissionService emitter, List<string> failureSamples, HashSet<string> seenShapeKeys, HashSet<string> seenSignatures, ref bool hasPrevPlacementAngle, ref double prevPlacementAngleDeg, bool verbose, Action<string> trace, RunStats stats, List<FloorplateFingerprintRecord> fingerprintRecords, List<FloorplateNormalizeDecisionRecord> normalizeDecisionRecords)
         {
             if (brep == null)
             {
@@ -1170,7 +1169,7 @@ namespace GarriZo.Facade.Operations
                 });
             }
 
-            return ExecutePlacementAndEmission(context, orderedIndex, inputIndex, joined, constructionPlane, tolerance, emitter, failureSamples, seenShapeKeys, seenSignatures, lastXAxisByShapeKey, ref hasPrevPlacementAngle, ref prevPlacementAngleDeg, trace, stats, fingerprintRecords);
+            return ExecutePlacementAndEmission(context, orderedIndex, inputIndex, joined, constructionPlane, tolerance, emitter, failureSamples, seenShapeKeys, seenSignatures, ref hasPrevPlacementAngle, ref prevPlacementAngleDeg, trace, stats, fingerprintRecords);
         }
 
         private static void WriteFloorplatePlacementDiagnostics(
@@ -1471,7 +1470,7 @@ namespace GarriZo.Facade.Operations
             }
         }
 
-        private bool ExecutePlacementAndEmission(FacadeZone context, int orderedIndex, int inputIndex, Curve joined, Plane projectionPlane, double tolerance, FacadeBlockEmissionService emitter, List<string> failureSamples, HashSet<string> seenShapeKeys, HashSet<string> seenSignatures, Dictionary<string, Vector3d> lastXAxisByShapeKey, ref bool hasPrevPlacementAngle, ref double prevPlacementAngleDeg, Action<string> trace, RunStats stats, List<FloorplateFingerprintRecord> fingerprintRecords)
+        private bool ExecutePlacementAndEmission(FacadeZone context, int orderedIndex, int inputIndex, Curve joined, Plane projectionPlane, double tolerance, FacadeBlockEmissionService emitter, List<string> failureSamples, HashSet<string> seenShapeKeys, HashSet<string> seenSignatures, ref bool hasPrevPlacementAngle, ref double prevPlacementAngleDeg, Action<string> trace, RunStats stats, List<FloorplateFingerprintRecord> fingerprintRecords)
         {
             // Every processed input is recorded here before emission, even if emission later
             // fails. The generation trace counts those slabs too.

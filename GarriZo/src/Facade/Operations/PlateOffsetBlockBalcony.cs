@@ -1426,7 +1426,6 @@ namespace GarriZo.Facade.Operations
             public readonly Dictionary<string, int> RoofCurveCache = new Dictionary<string, int>(StringComparer.Ordinal);
             public readonly Dictionary<string, Curve> BaseOffsetCurveCache = new Dictionary<string, Curve>(StringComparer.Ordinal);
             public readonly Dictionary<string, Curve> RoofAwareOffsetCurveCache = new Dictionary<string, Curve>(StringComparer.Ordinal);
-            public readonly Dictionary<string, Plane> NoRoofReferencePlaneCache = new Dictionary<string, Plane>(StringComparer.Ordinal);
             public long OffsetMsTotal;
             public long RoofPrepMsTotal;
             public long UnionMsTotal;
