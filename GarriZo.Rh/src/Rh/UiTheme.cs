@@ -60,7 +60,9 @@ namespace GarriZo.Rh
             ? Color.FromArgb(185, 185, 185, 255)
             : Colors.DimGray;
 
-        public static Color WarningText => _isDark
+        public static Color WarningText => WarningTextFor(_isDark);
+
+        private static Color WarningTextFor(bool dark) => dark
             ? Color.FromArgb(255, 190, 90, 255)
             : Colors.DarkOrange;
 
@@ -68,11 +70,15 @@ namespace GarriZo.Rh
             ? Color.FromArgb(235, 175, 95, 255)
             : Color.FromArgb(200, 120, 20, 255);
 
-        public static Color ErrorText => _isDark
+        public static Color ErrorText => ErrorTextFor(_isDark);
+
+        private static Color ErrorTextFor(bool dark) => dark
             ? Color.FromArgb(255, 140, 140, 255)
             : Colors.DarkRed;
 
-        public static Color SuccessText => _isDark
+        public static Color SuccessText => SuccessTextFor(_isDark);
+
+        private static Color SuccessTextFor(bool dark) => dark
             ? Color.FromArgb(140, 225, 160, 255)
             : Colors.DarkGreen;
 
@@ -542,11 +548,11 @@ namespace GarriZo.Rh
         private static bool TryGetOtherThemeStatusColor(Color fg, out Color statusColor)
         {
             statusColor = fg;
-            if (IsNear(fg, _isDark ? Colors.DarkOrange : Color.FromArgb(255, 190, 90, 255)))
+            if (IsNear(fg, WarningTextFor(!_isDark)))
                 statusColor = WarningText;
-            else if (IsNear(fg, _isDark ? Colors.DarkRed : Color.FromArgb(255, 140, 140, 255)))
+            else if (IsNear(fg, ErrorTextFor(!_isDark)))
                 statusColor = ErrorText;
-            else if (IsNear(fg, _isDark ? Colors.DarkGreen : Color.FromArgb(140, 225, 160, 255)))
+            else if (IsNear(fg, SuccessTextFor(!_isDark)))
                 statusColor = SuccessText;
             else
                 return false;
