@@ -93,15 +93,11 @@ namespace GarriZo.Parameter_Interfaces
                 // last anchor sits below x = 1.
                 if (x <= B.P.X || i == _nodes.Count - 2) // last segment clamps up
                 {
-                    // local t in [0,1] with linear x mapping (x is 1D)
+                    // local t in [0,1] solved from x (x is 1D)
                     double x0 = A.P.X, x1 = B.P.X;
-                    // Two anchors at the same X would make t divide by zero. Sanitize keeps X
+                    // Two anchors at the same X leave no X range to solve t over. Sanitize keeps X
                     // strictly increasing, so this guards lists set directly on _nodes.
                     if (Math.Abs(x1 - x0) < 1e-8) return A.P.Y;
-                    // t is a linear share of X and not a solved Bézier parameter. For x0 = 0.2, x1
-                    // = 0.6 and x = 0.3, t = 0.25. The Y result follows the control points' Y,
-                    // while any X bend the handles draw is ignored.
-                    double t = Math.Min(1.0, (x - x0) / (x1 - x0));
 
                     // Build *absolute* controls:
                     // P0 = A.P; C1 = A.P + A.Out (relative handle)
@@ -111,6 +107,18 @@ namespace GarriZo.Parameter_Interfaces
                     var p1 = A.P + A.Out;
                     var p2 = B.P + B.In;
                     var p3 = B.P;
+
+                    // t is the Bézier parameter at which the drawn segment reaches x, found by
+                    // bisection: the segment's X runs from x0 at t = 0 to x1 at t = 1, so the
+                    // result follows the curve as drawn, handles' X bend included.
+                    double lo = 0.0, hi = 1.0;
+                    for (int k = 0; k < 40; k++)
+                    {
+                        double m = 0.5 * (lo + hi), u = 1.0 - m;
+                        double bx = u * u * u * p0.X + 3 * u * u * m * p1.X + 3 * u * m * m * p2.X + m * m * m * p3.X;
+                        if (bx < x) lo = m; else hi = m;
+                    }
+                    double t = 0.5 * (lo + hi);
 
                     return CubicBezierY((float)t, p0, p1, p2, p3);
                 }

@@ -325,6 +325,45 @@ namespace GarriZo.Tests.Licensed
             Assert.Equal(before[1].Select(b => Math.Round(b.Min.X, 6)), Storey(1).Select(b => Math.Round(b.Min.X, 6)));
         }
 
+        [Fact]
+        public void F7_ShiftingDynamicWidths_MovesEachFloorsPanelsByItsShift()
+        {
+            var zoneView = NewZone();
+            ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
+            ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Dynamic Width");
+            List<double>[] Starts() => Enumerable.Range(0, 5).Select(floor => ManagedBlocks().Where(b => Definition(b).Contains("DivideWidthDynamicOperation"))
+                .Select(b => b.Geometry.GetBoundingBox(true)).Where(b => Math.Abs(b.Min.Z - (floor * 3.5 + 0.2)) < 1e-6)
+                .Select(b => Math.Round(b.Min.X, 6)).OrderBy(x => x).ToList()).ToArray();
+            var stack = zoneView.GlazingSubview.ManualControlsExpander;
+            Ui(() => stack.Expanded = true);
+            Settle();
+            // Shift A, Shift B and Alt Shift show 0.00, in that order.
+            void Type(int unedited, string text)
+            {
+                Ui(() =>
+                {
+                    var box = Descendants(stack).OfType<TextBox>().Distinct().Where(t => t.Text == "0.00").ElementAt(unedited);
+                    box.Focus();
+                    box.Text = text;
+                    Buttons(Form).First().Focus();
+                });
+                Settle();
+            }
+            var before = Starts();
+
+            // The pattern repeats every six floors: the ground floor takes Shift B, the fourth floor Shift A.
+            Type(0, "0.25");
+            var shifted = Starts();
+            Assert.Equal(before[0], shifted[0]);
+            Assert.NotEqual(before[3], shifted[3]);
+
+            // Alt Shift adds to the shift of the even floors alone.
+            Type(1, "0.25");
+            var alternated = Starts();
+            Assert.NotEqual(shifted[0], alternated[0]);
+            Assert.Equal(shifted[1], alternated[1]);
+        }
+
         private static void Rename(GarriZo.Rh.DynamicUISection section, string title) => Ui(() =>
         {
             section.TitleTextBox.Focus();

@@ -231,6 +231,13 @@ namespace GarriZo.Tests.Licensed
                     Assert.Equal(0.0, TurnDegrees(before[0], after[0]), 6);
                     Assert.Equal(45.0, TurnDegrees(before.Last(), after.Last()), 6);
                     Assert.Equal(Ui(() => VolumeMassProperties.Compute(before.Last()).Volume), Ui(() => VolumeMassProperties.Compute(after.Last()).Volume), 3);
+                    // Each floor turns by the graph's drawn curve at its height: the default ramp, a Bézier from (0,0) to (1,1) with handles (0.25,0) and (-0.25,0).
+                    var drawn = Enumerable.Range(0, 10001).Select(s => s / 10000.0).Select(t => (X: 0.75 * t + 0.75 * t * t - 0.5 * t * t * t, Y: 3 * t * t - 2 * t * t * t)).ToList();
+                    for (var k = 0; k < after.Count; k++)
+                    {
+                        double x = (Box(before[k]).Min.Z - Box(before[0]).Min.Z) / (Box(before.Last()).Min.Z - Box(before[0]).Min.Z), y = TurnDegrees(before[k], after[k]) / 45;
+                        Assert.Contains(drawn, p => Math.Abs(p.X - x) < 1e-3 && Math.Abs(p.Y - y) < 1e-3);
+                    }
                     break;
                 case "FilletVerticalEdgesOperation":
                     // The stand-in's fillet returns its input unchanged: the operation runs on every floor's vertical edges without an issue and keeps the floors.

@@ -293,14 +293,20 @@ namespace GarriZo.Facade.Operations
                     maxValue: _shiftB.Value);
 
                 // Even-numbered floors start their pattern with width 1 and odd-numbered floors
-                // with width 2, which staggers the joints between floors.
+                // with width 2, which staggers the joints between floors. They also get the
+                // alternating shift on top of the interpolated shift.
                 bool alternating = i % 2 == 0;
+                if (alternating)
+                {
+                    shift += _alternatingShift.Value;
+                }
 
                 var split = DivideAlternating(
                     curveForPanels,
                     width1,
                     width2,
-                    odd: alternating);
+                    odd: alternating,
+                    shift: shift);
 
                 for (int j = 0; j < split.Item1.Count; j++)
                 {
@@ -435,13 +441,15 @@ namespace GarriZo.Facade.Operations
         /// segment end. For example, take a 3000-long segment with a = 1000, b = 500 and odd =
         /// true. The centre panel is a at 1000–2000. Toward the start come b at 500–1000 and a at
         /// 0–500, and toward the end come b at 2000–2500 and a at 2500–3000. The panel curves and
-        /// their flags are returned in the same order, matched by index.
+        /// their flags are returned in the same order, matched by index. A shift moves the centre
+        /// panel, and so every joint, along each segment.
         /// </summary>
         public static Tuple<List<Curve>, List<bool>> DivideAlternating(
             Curve curve,
             double lengthA,
             double lengthB,
-            bool odd)
+            bool odd,
+            double shift = 0.0)
         {
             var panels = new List<Curve>();
             var isOdd = new List<bool>();
@@ -477,7 +485,7 @@ namespace GarriZo.Facade.Operations
                 }
 
                 var pattern = odd ? a : b;
-                var fMid = 0.5 * segLength;
+                var fMid = Math.Min(segLength, Math.Max(0.0, 0.5 * segLength + shift));
                 // The centre panel is clamped to the segment. A segment shorter than the pattern
                 // width becomes a single panel covering its whole length.
                 var start = Math.Max(0.0, fMid - 0.5 * pattern);
