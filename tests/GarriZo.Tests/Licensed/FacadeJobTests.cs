@@ -303,9 +303,7 @@ namespace GarriZo.Tests.Licensed
             var zoneView = NewZone();
             ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
             ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Alternating Width");
-            // The panels of a storey stand on its 200 mm floor plate.
-            List<BoundingBox> Storey(int floor) => ManagedBlocks().Where(b => Definition(b).Contains("DivideWidthAlternatingOperation"))
-                .Select(b => b.Geometry.GetBoundingBox(true)).Where(b => Math.Abs(b.Min.Z - (floor * 3.5 + 0.2)) < 1e-6).OrderBy(b => b.Min.X).ThenBy(b => b.Min.Y).ToList();
+            List<double> Storey(int floor) => PanelStarts("DivideWidthAlternatingOperation", floor);
             var before = new[] { Storey(0), Storey(1) };
             var stack = zoneView.GlazingSubview.ManualControlsExpander;
             Ui(() => stack.Expanded = true);
@@ -321,9 +319,13 @@ namespace GarriZo.Tests.Licensed
             Settle();
 
             // The ground floor is the first odd floor: its panels move, the next floor's stay.
-            Assert.NotEqual(before[0].Select(b => Math.Round(b.Min.X, 6)), Storey(0).Select(b => Math.Round(b.Min.X, 6)));
-            Assert.Equal(before[1].Select(b => Math.Round(b.Min.X, 6)), Storey(1).Select(b => Math.Round(b.Min.X, 6)));
+            Assert.NotEqual(before[0], Storey(0));
+            Assert.Equal(before[1], Storey(1));
         }
+
+        /// <summary>Where the panels an operation places on a storey start along X; they stand on the storey's 200 mm floor plate.</summary>
+        private List<double> PanelStarts(string operation, int floor) => ManagedBlocks().Where(b => Definition(b).Contains(operation))
+            .Select(b => b.Geometry.GetBoundingBox(true)).Where(b => Math.Abs(b.Min.Z - (floor * 3.5 + 0.2)) < 1e-6).Select(b => Math.Round(b.Min.X, 6)).OrderBy(x => x).ToList();
 
         [Fact]
         public void F7_ShiftingDynamicWidths_MovesEachFloorsPanelsByItsShift()
@@ -331,9 +333,7 @@ namespace GarriZo.Tests.Licensed
             var zoneView = NewZone();
             ApplySaved(zoneView.PlateSubview.SavedDesignExpander, "Floor Plates");
             ApplySaved(zoneView.GlazingSubview.SavedDesignExpander, "Dynamic Width");
-            List<double>[] Starts() => Enumerable.Range(0, 5).Select(floor => ManagedBlocks().Where(b => Definition(b).Contains("DivideWidthDynamicOperation"))
-                .Select(b => b.Geometry.GetBoundingBox(true)).Where(b => Math.Abs(b.Min.Z - (floor * 3.5 + 0.2)) < 1e-6)
-                .Select(b => Math.Round(b.Min.X, 6)).OrderBy(x => x).ToList()).ToArray();
+            List<double>[] Starts() => Enumerable.Range(0, 5).Select(floor => PanelStarts("DivideWidthDynamicOperation", floor)).ToArray();
             var stack = zoneView.GlazingSubview.ManualControlsExpander;
             Ui(() => stack.Expanded = true);
             Settle();

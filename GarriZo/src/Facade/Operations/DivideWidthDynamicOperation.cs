@@ -485,7 +485,7 @@ namespace GarriZo.Facade.Operations
                 }
 
                 var pattern = odd ? a : b;
-                var fMid = Math.Min(segLength, Math.Max(0.0, 0.5 * segLength + shift));
+                var fMid = Clamp(0.5 * segLength + shift, 0.0, segLength);
                 // The centre panel is clamped to the segment. A segment shorter than the pattern
                 // width becomes a single panel covering its whole length.
                 var start = Math.Max(0.0, fMid - 0.5 * pattern);
